@@ -1,0 +1,282 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+
+namespace Tia.Core
+{
+    // The start: one verb per run, its options, the gates before attach, the attach, the answer.
+    public static class Program
+    {
+        // What a verb needs before it runs: nothing, the attached Portal, or the project open in it.
+        enum Needs { None, Portal, Project }
+
+        sealed class Verb
+        {
+            public string Name, Usage;
+            public Needs Needs;
+            public Func<Options, TiaSession, object> Call;
+        }
+
+        static Verb V(string usage, Needs needs, Func<Options, TiaSession, object> call)
+        {
+            // The name is the usage line up to its first option: "kb header --file PATH" is "kb header".
+            string[] words = usage.Split(' ');
+            string name = string.Join(" ", words.Take(1).Concat(words.Skip(1).TakeWhile(w => !w.StartsWith("-") && !w.StartsWith("["))));
+            return new Verb { Name = name, Usage = usage, Needs = needs, Call = call };
+        }
+
+        // The verb table: usage line (the help line), what it needs, and the call.
+        static readonly Verb[] Verbs =
+        {
+            // A. Start, help and portal-free verbs
+            V("-v", Needs.None, (o, s) => new Dictionary<string, object> {
+                { "openness", OpennessBuild.Major }, { "layout", OpennessBuild.Layout },
+                { "features", OpennessBuild.Features.Split(' ') } }),
+            V("env [--full]", Needs.None, (o, s) => PortalEnv.Run(o.Flag("full"))),
+            V("licenses [--like TEXT] [--full]", Needs.None, (o, s) => Licenses.Run(o["like"], o.Flag("full"))),
+            V("kb header --file PATH", Needs.None, (o, s) => KbHeader(o["file"])),
+            V("kb read --file PATH", Needs.None, (o, s) => new Dictionary<string, object> { { "file", o["file"] }, { "text", KnowledgeBase.Read(o["file"]) } }),
+            V("delete-project --dir DIR [--apply]", Needs.None, (o, s) => Paths.RemoveProject(Paths.DeletableProject(o["dir"]), o.Flag("apply"))),
+            V("net-layout --dir DIR [--set FILE.json] [--apply]", Needs.None, (o, s) => NetLayout.Run(o["dir"], o["set"], o.Flag("apply"))),
+            V("check-requirements --file REQUIREMENTS.json", Needs.None, (o, s) => Requirements.Check(ReadRequirements(o["file"]))),
+
+            // C. Hardware and network
+            V("list-device-groups", Needs.Project, (o, s) => DeviceGroups.List(s)),
+            V("add-device-group --name PARENT/CHILD [--apply]", Needs.Project, (o, s) => DeviceGroups.Add(s, o["name"], o.Flag("apply"))),
+            V("delete-device-group --name PARENT/CHILD [--force] [--apply]", Needs.Project, (o, s) => DeviceGroups.Delete(s, o["name"], o.Flag("force"), o.Flag("apply"))),
+        };
+
+        // Options every verb takes.
+        const string GlobalUsage = "global options: [--format v1|v2] [--select PATHS] [--out FILE] [--no-study] [--no-backup]";
+
+        public static int Main(string[] args)
+        {
+            return Run(args, Console.Out, Console.IsOutputRedirected);
+        }
+
+        /// <summary>One run: prints the answer to <paramref name="output"/> and returns the exit code.</summary>
+        public static int Run(string[] args, TextWriter output, bool agent)
+        {
+            args = args ?? new string[0];
+            if (args.Length == 0 || args[0] == "--help" || args[0] == "-h" || args[0] == "help")
+            {
+                output.WriteLine("tia-cli: one verb per run; writes are dry runs without --apply.");
+                foreach (Verb v in Verbs)
+                {
+                    string note = OpennessCompatibility.HelpNote(v.Name);
+                    output.WriteLine("  tia " + v.Usage + (note == null ? "" : "  " + note));
+                }
+                output.WriteLine("  " + GlobalUsage);
+                return 0;
+            }
+            var clock = Stopwatch.StartNew();
+            Verb verb = Find(args);
+            string name = verb?.Name ?? args[0];
+            Options options = null;
+            try
+            {
+                if (verb == null)
+                    return Fail(output, name, new Refusal("Unknown verb '" + args[0] + "'." + ErrorText.UnknownVerbHint(args[0], Verbs.Select(v => v.Name))), args, null, agent);
+                options = Options.Parse(args.Skip(verb.Name.Split(' ').Length).ToArray());
+                options.Check(verb.Usage + " " + GlobalUsage);
+                string refusal = OpennessCompatibility.Refusal(args);
+                if (refusal != null) throw new Refusal(refusal);
+                StudyGateCheck(verb.Name, options, args);
+                if (options.Flag("no-backup")) Ops.NoBackup = true;
+
+                object result;
+                long attachMs = -1;
+                if (verb.Needs == Needs.None) result = verb.Call(options, null);
+                else
+                {
+                    using (var session = new TiaSession())
+                    {
+                        attachMs = clock.ElapsedMilliseconds;
+                        if (verb.Needs == Needs.Project && session.Project == null)
+                            throw new InvalidOperationException("No project is open in the Portal: open one there, then rerun " + verb.Name + ".");
+                        result = verb.Call(options, session);
+                    }
+                }
+                return Answer(output, verb.Name, result, options, agent, clock.ElapsedMilliseconds, attachMs);
+            }
+            catch (Exception ex)
+            {
+                return Fail(output, name, ex, args, options, agent);
+            }
+        }
+
+        static Verb Find(string[] args)
+        {
+            // A verb of two words ("kb read") is matched before a verb of one.
+            if (args.Length > 1)
+            {
+                Verb two = Verbs.FirstOrDefault(v => v.Name == args[0] + " " + args[1]);
+                if (two != null) return two;
+            }
+            return Verbs.FirstOrDefault(v => v.Name == args[0]);
+        }
+
+        /// <summary>A refusal before anything was attached or written: exit code 2.</summary>
+        sealed class Refusal : Exception
+        {
+            public Refusal(string message) : base(message) { }
+        }
+
+        // A gated write needs a study receipt from the last 8 h, or --no-study, which leaves an audit line.
+        static void StudyGateCheck(string verb, Options options, string[] args)
+        {
+            if (StudyGate.Guide(verb) == null || !options.Flag("apply")) return;
+            string receipt = Path.Combine("workspace", "study-receipt.txt");
+            if (File.Exists(receipt) && DateTime.Now - File.GetLastWriteTime(receipt) < TimeSpan.FromHours(8)) return;
+            if (!options.Flag("no-study")) throw new Refusal(StudyGate.Refusal(verb));
+            Directory.CreateDirectory("workspace");
+            File.AppendAllText(Path.Combine("workspace", "study-log.txt"),
+                DateTime.Now.ToString("s") + " --no-study: tia " + string.Join(" ", args) + Environment.NewLine);
+        }
+
+        static int Answer(TextWriter output, string verb, object result, Options options, bool agent, long ms, long attachMs)
+        {
+            string format = Envelope.Format(false, options["format"], Environment.GetEnvironmentVariable("TIA_FORMAT"), agent);
+            string select = options["select"];
+            object shown = result;
+            if (format == "v2")
+            {
+                var wrapped = Envelope.Wrap(verb, select == null ? result : Select.Project(result, Select.ForEnvelope(select)));
+                wrapped["action"] = Envelope.Planned((string)wrapped["action"], wrapped["data"] as IDictionary<string, object>);
+                wrapped["ms"] = ms;
+                if (attachMs >= 0) wrapped["attachMs"] = attachMs;
+                shown = wrapped;
+            }
+            else if (select != null) shown = Select.Project(result, select);
+            var d = result as IDictionary<string, object>;
+            int code = d != null && d.TryGetValue("error", out object error) && error != null ? 1 : 0;
+            string file = options["out"];
+            if (file == null)
+            {
+                output.WriteLine(Json(shown));
+                return code;
+            }
+            // --out writes the whole answer and prints what names it, with a sample.
+            string full = Path.GetFullPath(file);
+            string dir = Path.GetDirectoryName(full);
+            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+            File.WriteAllText(full, Json(shown));
+            output.WriteLine(Json(new Dictionary<string, object> {
+                { "verb", verb }, { "ok", code == 0 }, { "file", full }, { "fileRel", Relative(full) },
+                { "head", Envelope.ValueSample(format == "v2" ? ((IDictionary<string, object>)shown)["data"] : shown) } }));
+            return code;
+        }
+
+        static string Relative(string full)
+        {
+            string here = Directory.GetCurrentDirectory().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return full.StartsWith(here, StringComparison.Ordinal) ? full.Substring(here.Length) : full;
+        }
+
+        // A failure: the error keys Envelope knows, filled from what the exception says.
+        static int Fail(TextWriter output, string verb, Exception ex, string[] args, Options options, bool agent)
+        {
+            while ((ex is TargetInvocationException || ex is AggregateException) && ex.InnerException != null) ex = ex.InnerException;
+            string type = ex.GetType().Name;
+            int code = ex is Refusal ? 2 : 1;
+            string message = ex.Message;
+            string[] call = ErrorText.SplitCallHeader(message);
+            string io = ErrorText.IoMessage(ex, args);
+            var answer = new Dictionary<string, object> { { "error", io ?? (call != null ? call[1] : message) } };
+            if (io != null || call != null) answer["detail"] = message;
+            answer["known"] = ErrorText.Known(message);
+            answer["exitCode"] = code;
+            var causes = new List<string>();
+            for (Exception inner = ex.InnerException; inner != null; inner = inner.InnerException) causes.Add(inner.Message);
+            if (causes.Count > 0) answer["causes"] = causes;
+            if (call != null) answer["api"] = call[0];
+            if (!(ex is Refusal)) answer["type"] = type;
+            if (ErrorText.IsInternal(type)) answer["internal"] = ErrorText.OwnFrame(ex.StackTrace);
+            answer["at"] = XmlPosition.From(ex);
+            answer["next"] = ErrorText.NextFor(type);
+            foreach (string key in answer.Where(kv => kv.Value == null).Select(kv => kv.Key).ToList()) answer.Remove(key);
+            string format = Envelope.Format(false, options?["format"], Environment.GetEnvironmentVariable("TIA_FORMAT"), agent);
+            output.WriteLine(Json(format == "v2" ? Envelope.Wrap(verb, answer) : (object)answer));
+            return code;
+        }
+
+        static string Json(object value)
+        {
+            return JsonConvert.SerializeObject(value, Formatting.Indented);
+        }
+
+        static object KbHeader(string file)
+        {
+            string first = File.ReadLines(file).FirstOrDefault();
+            if (!KnowledgeBase.IsSealed(first))
+                throw new ArgumentException("kb: " + file + " is not a sealed knowledge-base file; read it directly.");
+            return new Dictionary<string, object> { { "file", file }, { "header", first.Substring(KnowledgeBase.Magic.Length + 1) } };
+        }
+
+        static RequirementsConfig ReadRequirements(string file)
+        {
+            try { return JsonConvert.DeserializeObject<RequirementsConfig>(File.ReadAllText(file)) ?? new RequirementsConfig(); }
+            catch (JsonException ex) { throw new ArgumentException("Requirements file: " + file + " is not valid JSON (" + ex.Message + ")."); }
+        }
+
+        /// <summary>The options of one verb: <c>--name value</c>, repeatable ones in order, bare flags.</summary>
+        sealed class Options
+        {
+            readonly Dictionary<string, List<string>> values = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+            readonly HashSet<string> flags = new HashSet<string>(StringComparer.Ordinal);
+
+            public static Options Parse(string[] args)
+            {
+                var o = new Options();
+                for (int i = 0; i < args.Length; i++)
+                {
+                    if (!args[i].StartsWith("--", StringComparison.Ordinal) || args[i].Length == 2)
+                        throw new Refusal("'" + args[i] + "' is not an option: options are written --name value (tia --help).");
+                    string name = args[i].Substring(2);
+                    // An option followed by another option, or last, is a bare flag.
+                    if (i + 1 >= args.Length || args[i + 1].StartsWith("--", StringComparison.Ordinal)) { o.flags.Add(name); continue; }
+                    if (!o.values.TryGetValue(name, out List<string> list)) o.values[name] = list = new List<string>();
+                    list.Add(args[++i]);
+                }
+                return o;
+            }
+
+            /// <summary>The value given last, or null.</summary>
+            public string this[string name] { get { return values.TryGetValue(name, out List<string> l) ? l[l.Count - 1] : null; } }
+
+            /// <summary>Every value of a repeatable option, in order; empty when absent.</summary>
+            public List<string> All(string name) { return values.TryGetValue(name, out List<string> l) ? l : new List<string>(); }
+
+            public bool Flag(string name) { return flags.Contains(name); }
+
+            public int? Int(string name)
+            {
+                string text = this[name];
+                if (text == null) return null;
+                if (!int.TryParse(text, out int n)) throw new Refusal("--" + name + " takes a whole number, not '" + text + "'.");
+                return n;
+            }
+
+            static readonly Regex Required = new Regex(@"(--[a-z][a-z0-9-]*) [^\s\-\[]");
+
+            // Against the verb's usage line: value lists (--kind a|b), and the options the line
+            // writes outside brackets.
+            public void Check(string usage)
+            {
+                foreach (var group in OptionEnums.FromLine(usage))
+                    foreach (string value in All(group.Key.Substring(2)))
+                        if (!group.Value.Contains(value)) throw new Refusal(OptionEnums.Refusal(group.Key, value, group.Value));
+                string outside = Regex.Replace(usage, @"\[[^\]]*\]", "");
+                foreach (Match m in Required.Matches(outside))
+                    if (this[m.Groups[1].Value.Substring(2)] == null)
+                        throw new Refusal(m.Groups[1].Value + " is required: tia " + usage.Split(new[] { " global options:" }, StringSplitOptions.None)[0]);
+            }
+        }
+    }
+}
