@@ -46,10 +46,22 @@ namespace Tia.Core
             V("net-layout --dir DIR [--set FILE.json] [--apply]", Needs.None, (o, s) => NetLayout.Run(o["dir"], o["set"], o.Flag("apply"))),
             V("check-requirements --file REQUIREMENTS.json", Needs.None, (o, s) => Requirements.Check(ReadRequirements(o["file"]))),
 
+            // B. PLC program
+
             // C. Hardware and network
             V("list-device-groups", Needs.Project, (o, s) => DeviceGroups.List(s)),
             V("add-device-group --name PARENT/CHILD [--apply]", Needs.Project, (o, s) => DeviceGroups.Add(s, o["name"], o.Flag("apply"))),
             V("delete-device-group --name PARENT/CHILD [--force] [--apply]", Needs.Project, (o, s) => DeviceGroups.Delete(s, o["name"], o.Flag("force"), o.Flag("apply"))),
+
+            // D. Online and simulation
+
+            // E. Security and access
+
+            // F. Safety and drives
+
+            // G. Classic HMI and texts
+
+            // H. WinCC Unified
         };
 
         // Options every verb takes.
