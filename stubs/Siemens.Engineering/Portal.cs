@@ -93,7 +93,7 @@ namespace Siemens.Engineering
 
     public class ProjectComposition : EngineeringComposition<Project> { }
 
-    public class Project : EngineeringObject
+    public partial class Project : EngineeringObject
     {
         public FileInfo Path { get { var p = Get<string>("Path"); return p == null ? null : new FileInfo(p); } }
         public DeviceComposition Devices { get { return Composition<DeviceComposition>("Devices"); } }

@@ -23,3 +23,15 @@ namespace Siemens.Engineering.Multiuser
     /// <summary>A multiuser local session the portal has open.</summary>
     public partial class LocalSession : EngineeringObject { }
 }
+
+namespace Siemens.Engineering.Hmi
+{
+    /// <summary>The software of a classic HMI device item.</summary>
+    public partial class HmiTarget : Siemens.Engineering.SW.Software { }
+}
+
+namespace Siemens.Engineering.HmiUnified
+{
+    /// <summary>The software of a WinCC Unified device item.</summary>
+    public partial class HmiSoftware : Siemens.Engineering.SW.Software { }
+}
