@@ -68,8 +68,8 @@ namespace Tia.Core
     {
         // EQUIP on|off.
         private static readonly Regex OnOff = new Regex(@"^(\S+)\s+(on|off)$", RegexOptions.IgnoreCase);
-        // A tag, grouped: "LOY_FENV_M", "CLR_M for 1 s".
-        private static readonly Regex TagFor = new Regex(@"^(\S+)(?:\s+for\s+\S+)?$", RegexOptions.IgnoreCase);
+        // A tag, grouped: "LOY_FENV_M", "CLR_M for 1 s" (the time is a number and its unit).
+        private static readonly Regex TagFor = new Regex(@"^(\S+)(?:\s+for\s+\S+(?:\s+\S+)?)?$", RegexOptions.IgnoreCase);
         // A `when` that names neither a tag nor an equipment.
         private const string Breaker = "own breaker open";
 

@@ -98,7 +98,7 @@ namespace Siemens.Engineering
         public FileInfo Path { get { var p = Get<string>("Path"); return p == null ? null : new FileInfo(p); } }
         public DeviceComposition Devices { get { return Composition<DeviceComposition>("Devices"); } }
         public DeviceUserGroupComposition DeviceGroups { get { return Composition<DeviceUserGroupComposition>("DeviceGroups"); } }
-        public DeviceSystemGroup UngroupedDevicesGroup { get { return Child<DeviceSystemGroup>("UngroupedDevicesGroup"); } }
+        public DeviceSystemGroup UngroupedDevicesGroup { get { return Child<DeviceSystemGroup>("UngroupedDevicesGroup") ?? Add("UngroupedDevicesGroup", new DeviceSystemGroup { Name = "Ungrouped devices" }); } }
     }
 
     /// <summary>
