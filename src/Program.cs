@@ -56,6 +56,35 @@ namespace Tia.Core
             // D. Online and simulation
 
             // E. Security and access
+            V("list-users", Needs.Project, (o, s) => UserAccess.ListUsers(s)),
+            V("list-roles", Needs.Project, (o, s) => UserAccess.ListRoles(s)),
+            V("list-device-rights [--device NAME]", Needs.Project, (o, s) => UserAccess.ListDeviceRights(s, o["device"])),
+            V("list-workspaces [--objects]", Needs.Project, (o, s) => UserAccess.ListWorkspaces(s, o.Flag("objects"))),
+            V("add-workspace --name NAME [--dir DIR] [--language CULTURE] [--apply]", Needs.Project, (o, s) => UserAccess.AddWorkspace(s, o["name"], o["dir"], o["language"], o.Flag("apply"))),
+            V("delete-workspace --name NAME [--apply]", Needs.Project, (o, s) => UserAccess.DeleteWorkspace(s, o["name"], o.Flag("apply"))),
+            V("add-workspace-object [--plc NAME] --workspace NAME --block BLOCK [--format FORMAT] [--apply]", Needs.Project, (o, s) => UserAccess.AddObject(s, s.GetPlc(o["plc"]), o["workspace"], o["block"], o["format"], o.Flag("apply"))),
+            V("sync-workspace --workspace NAME [--block NAME] --to workspace|project [--apply]", Needs.Project, (o, s) => UserAccess.SyncWorkspace(s, o["workspace"], o["block"], o["to"], o.Flag("apply"))),
+            V("list-webserver-users [--plc NAME]", Needs.Project, (o, s) => Webserver.ListUsers(s, s.GetPlc(o["plc"]))),
+            V("set-webserver-user [--plc NAME] --name USER [--permissions NAMES] [--password PW] [--apply]", Needs.Project, (o, s) => Webserver.SetUser(s, s.GetPlc(o["plc"]), o["name"], o["permissions"], o["password"], o.Flag("apply"))),
+            V("delete-webserver-user [--plc NAME] --name USER [--apply]", Needs.Project, (o, s) => Webserver.DeleteUser(s, s.GetPlc(o["plc"]), o["name"], o.Flag("apply"))),
+            V("list-webserver-tables [--plc NAME] [--kind watch|force]", Needs.Project, (o, s) => Webserver.ListTables(s, s.GetPlc(o["plc"]), o["kind"])),
+            V("set-webserver-table [--plc NAME] --kind watch|force --table NAME [--access none|read|write] [--remove] [--apply]", Needs.Project, (o, s) => Webserver.SetTable(s, s.GetPlc(o["plc"]), o["kind"], o["table"], o["access"], o.Flag("remove"), o.Flag("apply"))),
+            V("list-web-pages [--plc NAME]", Needs.Project, (o, s) => Webserver.ListWebPages(s, s.GetPlc(o["plc"]))),
+            V("set-system-web-pages [--plc NAME] --state on|off [--apply]", Needs.Project, (o, s) => Webserver.SetSystemWebPages(s, s.GetPlc(o["plc"]), o["state"], o.Flag("apply"))),
+            V("list-simple-webserver-users --device NAME [--item PATH]", Needs.Project, (o, s) => Webserver.ListSimpleUsers(s, o["device"], o["item"])),
+            V("set-simple-webserver-user --device NAME [--item PATH] --name USER [--active on|off] [--permissions NAME] [--password PW] [--apply]", Needs.Project, (o, s) => Webserver.SetSimpleUser(s, o["device"], o["item"], o["name"], o["active"], o["permissions"], o["password"], o.Flag("apply"))),
+            V("list-opcua [--plc NAME] [--kind server|simatic|reference] [--like TEXT]", Needs.Project, (o, s) => OpcUa.List(s.GetPlc(o["plc"]), o["kind"], o["like"])),
+            V("list-opcua-access [--plc NAME]", Needs.Project, (o, s) => OpcUa.ListAccess(s.GetPlc(o["plc"]))),
+            V("export-opcua [--plc NAME] --kind server|simatic|reference --name NAME [--file FILE.xml] [--out-dir DIR]", Needs.Project, (o, s) => OpcUa.Export(s.GetPlc(o["plc"]), o["kind"], o["name"], o["file"], o["out-dir"])),
+            V("import-opcua [--plc NAME] --kind server|reference --name NAME [--file FILE.xml] [--apply]", Needs.Project, (o, s) => OpcUa.Import(s.GetPlc(o["plc"]), o["kind"], o["name"], o["file"], o.Flag("apply"))),
+            V("delete-opcua [--plc NAME] --kind server|simatic|reference --name NAME [--apply]", Needs.Project, (o, s) => OpcUa.Delete(s.GetPlc(o["plc"]), o["kind"], o["name"], o.Flag("apply"))),
+            V("list-opcua-users [--plc NAME]", Needs.Project, (o, s) => OpcUa.ListUsers(s, s.GetPlc(o["plc"]))),
+            V("set-opcua-user [--plc NAME] --name USER --password PW [--apply]", Needs.Project, (o, s) => OpcUa.SetUser(s, s.GetPlc(o["plc"]), o["name"], o["password"], o.Flag("apply"))),
+            V("delete-opcua-user [--plc NAME] --name USER [--apply]", Needs.Project, (o, s) => OpcUa.DeleteUser(s, s.GetPlc(o["plc"]), o["name"], o.Flag("apply"))),
+            V("list-markings [--conflicted]", Needs.Project, (o, s) => Marks.List(s, o.Flag("conflicted"))),
+            V("mark-state [--plc NAME] --name SYMBOL", Needs.Project, (o, s) => Marks.State(s, s.GetPlc(o["plc"]), o["name"])),
+            V("mark-object [--plc NAME] --name SYMBOL [--apply]", Needs.Project, (o, s) => Marks.Mark(s, s.GetPlc(o["plc"]), o["name"], false, o.Flag("apply"))),
+            V("unmark-object [--plc NAME] --name SYMBOL [--apply]", Needs.Project, (o, s) => Marks.Mark(s, s.GetPlc(o["plc"]), o["name"], true, o.Flag("apply"))),
 
             // F. Safety and drives
 
