@@ -140,7 +140,7 @@ namespace Siemens.Engineering.HW.Features
         {
             if (password == null || password.Length == 0)
                 throw new EngineeringTargetInvocationException("Error when calling method 'SetPassword' of type '" + GetType().FullName + "'. The password is empty.");
-            Set("PasswordHash", StandinSecret.Hash(password));
+            StandinSecret.Keep(this, password);
         }
     }
 }

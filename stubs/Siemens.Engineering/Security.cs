@@ -11,7 +11,10 @@ using System.Text;
 
 namespace Siemens.Engineering
 {
-    /// <summary>Passwords are kept as a hash, so a wrong one is refused and none is written in clear.</summary>
+    /// <summary>
+    /// Passwords are kept as a hash in a child of their holder (not an attribute, so no listing of
+    /// attributes shows it), so a wrong one is refused and none is written in clear.
+    /// </summary>
     internal static class StandinSecret
     {
         internal static string Hash(SecureString secret)
@@ -20,7 +23,27 @@ namespace Siemens.Engineering
             using (var sha = SHA256.Create())
                 return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(text)));
         }
+
+        internal static bool IsKept(EngineeringObject holder) { return holder.Child<KeptSecret>("KeptSecret") != null; }
+
+        internal static void Keep(EngineeringObject holder, SecureString secret)
+        {
+            Forget(holder);
+            var kept = holder.Add("KeptSecret", new KeptSecret());
+            kept.Set("Hash", Hash(secret));
+        }
+
+        /// <summary>True when the password is the kept one, or none is kept.</summary>
+        internal static bool Matches(EngineeringObject holder, SecureString secret)
+        {
+            var kept = holder.Child<KeptSecret>("KeptSecret");
+            return kept == null || kept.Get<string>("Hash") == Hash(secret);
+        }
+
+        internal static void Forget(EngineeringObject holder) { holder.Group("KeptSecret").Clear(); }
     }
+
+    internal class KeptSecret : EngineeringObject { }
 }
 
 namespace Siemens.Engineering.Security
@@ -64,6 +87,14 @@ namespace Siemens.Engineering.Security
         /// <summary>A fresh copy of the store's template for this usage; amending it leaves the store's one alone.</summary>
         public CertificateTemplate GetCertificateTemplate(CertificateUsage usage)
         {
+            // A CPU whose password for confidential configuration data is not set issues no certificate.
+            for (IEngineeringObject at = Parent; at != null; at = at.Parent)
+                if (at is HW.DeviceItem item)
+                {
+                    if (item.GetService<HW.Features.PlcMasterSecretConfigurator>() is HW.Features.PlcMasterSecretConfigurator secret && secret.MasterSecretConfiguration == HW.Features.PlcMasterSecretConfiguration.WithoutPassword)
+                        throw new EngineeringTargetInvocationException("Error when calling method 'GetCertificateTemplate' of type '" + GetType().FullName + "'. The password for confidential PLC configuration data is not set.");
+                    break;
+                }
             var seed = Group("Templates").OfType<CertificateTemplate>().FirstOrDefault(t => t.Get<string>("Usage") == usage.ToString());
             if (seed == null)
                 throw new EngineeringTargetInvocationException("Error when calling method 'GetCertificateTemplate' of type '" + GetType().FullName + "'. No certificate template for usage '" + usage + "'.");
@@ -167,16 +198,15 @@ namespace Siemens.Engineering.HW.Features
         public void Protect(SecureString password)
         {
             if (password.Length == 0) throw new EngineeringTargetInvocationException("Error when calling method 'Protect' of type '" + GetType().FullName + "'. The password is empty.");
-            Set("PasswordHash", StandinSecret.Hash(password));
+            StandinSecret.Keep(this, password);
             Set("MasterSecretConfiguration", PlcMasterSecretConfiguration.WithPassword.ToString());
         }
 
         public void Unprotect(SecureString password)
         {
-            string kept = Get<string>("PasswordHash");
-            if (kept != null && kept != StandinSecret.Hash(password))
+            if (!StandinSecret.Matches(this, password))
                 throw new EngineeringTargetInvocationException("Error when calling method 'Unprotect' of type '" + GetType().FullName + "'. The password is wrong.");
-            Attributes.Remove("PasswordHash");
+            StandinSecret.Forget(this);
             Set("MasterSecretConfiguration", PlcMasterSecretConfiguration.None.ToString());
         }
     }
@@ -242,6 +272,42 @@ namespace Siemens.Engineering.HW.Features
             string newer = Get<string>("InstalledVersion");
             if (item != null && newer != null && item.Attributes.ContainsKey("FirmwareVersion")) item.Set("FirmwareVersion", newer);
             Set("CanUpdate", false);
+            return true;
+        }
+    }
+}
+
+namespace Siemens.Engineering.MC.Drives
+{
+    public partial class DriveObject : EngineeringObject
+    {
+        public Security Security { get { return Child<Security>("Security"); } }
+    }
+
+    /// <summary>The security functions of a drive object (3rd-generation SINAMICS): UMAC and drive data encryption.</summary>
+    public class Security : EngineeringObject
+    {
+        public DriveUmacConfiguration UmacConfiguration { get { return Child<DriveUmacConfiguration>("UmacConfiguration"); } }
+        public DriveDataEncryption DriveDataEncryption { get { return Child<DriveDataEncryption>("DriveDataEncryption"); } }
+    }
+
+    public class DriveUmacConfiguration : EngineeringObject
+    {
+        public bool Activate() { Set("UmacActive", true); return true; }
+        public bool Deactivate() { Set("UmacActive", false); return true; }
+    }
+
+    /// <summary>Drive data encryption: the first activation keeps the password; a wrong one is refused (false).</summary>
+    public class DriveDataEncryption : EngineeringObject
+    {
+        public bool Activate(SecureString password) { return Switch(password, true); }
+        public bool Deactivate(SecureString password) { return Switch(password, false); }
+
+        bool Switch(SecureString password, bool on)
+        {
+            if (password == null || password.Length == 0 || !StandinSecret.Matches(this, password)) return false;
+            if (!StandinSecret.IsKept(this)) StandinSecret.Keep(this, password);
+            Set("EncryptionActive", on);
             return true;
         }
     }

@@ -52,7 +52,7 @@ namespace Siemens.Engineering.HW.Features
         {
             if (password == null || password.Length == 0)
                 throw new EngineeringTargetInvocationException("Error when calling method 'SetPassword' of type '" + GetType().FullName + "'. The password is empty.");
-            Set("PasswordHash", StandinSecret.Hash(password));
+            StandinSecret.Keep(this, password);
         }
     }
 
@@ -167,7 +167,7 @@ namespace Siemens.Engineering.HW.Features
         {
             if (password == null || password.Length == 0)
                 throw new EngineeringTargetInvocationException("Error when calling method 'SetPassword' of type '" + GetType().FullName + "'. The password is empty.");
-            Set("PasswordHash", StandinSecret.Hash(password));
+            StandinSecret.Keep(this, password);
         }
     }
 }
