@@ -1,0 +1,400 @@
+using System;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tia.Tests
+{
+    // The security and access verbs (area E) on a stand-in portal written per test.
+    [Collection("portal")]
+    public class SecurityTests
+    {
+        const string Umac = "<UmacConfigurator><ProjectUsers><ProjectUser Name='alice' IsActive='true' SessionTimeOut='30' Roles='Engineer' /></ProjectUsers>"
+            + "<UmcUsers><UmcUser Name='bob' Roles='Operator' /></UmcUsers><AnonymousUser><ProjectUser Name='Anonymous' IsActive='false' /></AnonymousUser>"
+            + "<SystemRoles><SystemRole Name='Engineer' EngineeringRights='OpenProject' DeviceRights='FullAccess' /></SystemRoles>"
+            + "<CustomRoles><CustomRole Name='Operator' DeviceRights='Web' /></CustomRoles>"
+            + "<EngineeringFunctionRights><EngineeringFunctionRight Name='OpenProject' /></EngineeringFunctionRights></UmacConfigurator>";
+
+        const string Cpu = "<UmacDevice><AvailableDeviceFunctionRights><SystemDeviceFunctionRight Name='FullAccess' Identifier='1' /><CustomDeviceFunctionRight Name='Web' Identifier='9' /></AvailableDeviceFunctionRights></UmacDevice>"
+            + "<WebserverUserManagement><WebserverUsers><WebserverUser Name='admin' Permissions='ReadTags' /></WebserverUsers></WebserverUserManagement>"
+            + "<WatchAndForceTableAccessManager><WatchtableAccessRules><WatchTableAccessRule WatchTable='Watch_1' Access='Read' /></WatchtableAccessRules></WatchAndForceTableAccessManager>"
+            + "<SystemWebPagesFeature EnableSystemWebPages='true' /><DefaultWebPagesFeature><WebApplicationConfigurations><WebApplicationConfiguration Name='Dash' ApplicationType='WebApplication' IsDefault='true' /></WebApplicationConfigurations></DefaultWebPagesFeature>"
+            + "<OpcUaUserManagement><OpcUaUsers><OpcUaUser Name='ua' /></OpcUaUsers></OpcUaUserManagement>";
+
+        const string Software = "<Services><OpcUaProvider><CommunicationGroup><OpcUaCommunicationGroup><ServerInterfaceGroup><ServerInterfaceGroup>"
+            + "<ServerInterfaces><ServerInterface Name='Line_UA' /></ServerInterfaces><SimaticInterfaces><SimaticInterface Name='SIMATIC_IF' /></SimaticInterfaces>"
+            + "<ReferenceNamespaces><ReferenceNamespace Name='PackML' /></ReferenceNamespaces>"
+            + "<AccessControl><OpcUaAccessControl><RoleMappings><RoleMapping Name='Operator'><NamespacePermissions><NamespacePermission NamespaceIndex='3' Read='true' /></NamespacePermissions></RoleMapping></RoleMappings></OpcUaAccessControl></AccessControl>"
+            + "</ServerInterfaceGroup></ServerInterfaceGroup></OpcUaCommunicationGroup></CommunicationGroup></OpcUaProvider></Services>"
+            + "<BlockGroup><PlcBlockSystemGroup><Blocks><FB Name='Motor_FB' /><FC Name='Valve_FC' /></Blocks></PlcBlockSystemGroup></BlockGroup>"
+            + "<TagTableGroup><PlcTagTableSystemGroup><TagTables><PlcTagTable Name='Motors'><Tags><PlcTag Name='Start' /></Tags></PlcTagTable></TagTables></PlcTagTableSystemGroup></TagTableGroup>"
+            + "<WatchAndForceTableGroup><PlcWatchAndForceTableSystemGroup><WatchTables><PlcWatchTable Name='Watch_1' /></WatchTables><ForceTables><PlcForceTable Name='Force_1' /></ForceTables>"
+            + "<Groups><PlcWatchAndForceTableUserGroup Name='Lab'><WatchTables><PlcWatchTable Name='Watch_2' /></WatchTables></PlcWatchAndForceTableUserGroup></Groups></PlcWatchAndForceTableSystemGroup></WatchAndForceTableGroup>";
+
+        static string Module(string name, string users) =>
+            "<DeviceItem Name='" + name + "'><Services><SimpleWebserverUserManagement><WebserverUsers>" + users + "</WebserverUsers></SimpleWebserverUserManagement></Services></DeviceItem>";
+
+        const string Markings = "<LocalSessions><LocalSession Name='LS'><MarkingService><MarkingService><Markings>"
+            + "<Marking Type='FC' Object='Valve_FC' MarkState='MarkedByOthers' /><Marking Type='PlcTagTable' Object='Motors' MarkState='Conflicted' /></Markings></MarkingService></MarkingService></LocalSession></LocalSessions>";
+
+        /// <summary>
+        /// A portal with one project: PLC_1 (CPU services, OPC UA, blocks, tables), Scale_1 (a module with
+        /// simple webserver users), UMAC and a VCI workspace rooted in <paramref name="root"/>.
+        /// </summary>
+        static string State(string root, string projectServices = null, string sessions = Markings, string modules = null)
+        {
+            string services = projectServices ?? Umac + "<VersionControlInterface><WorkspaceGroup><WorkspaceSystemGroup><Workspaces>"
+                + "<Workspace Name='Main' RootPath='" + Path.Combine(root, "ws") + "' FileFormats='SimaticML,Scl' /></Workspaces>"
+                + "<Groups><WorkspaceUserGroup Name='Lab'><Workspaces><Workspace Name='Trial' /></Workspaces></WorkspaceUserGroup></Groups></WorkspaceSystemGroup></WorkspaceGroup></VersionControlInterface>";
+            string xml = "<TiaPortal Id='4242'>" + sessions + "<Projects><Project Name='P'><Services>" + services + "</Services><Devices>"
+                + "<Device Name='PLC_1'><DeviceItems><DeviceItem Name='PLC_1'><Services><SoftwareContainer><Software><PlcSoftware Name='PLC_1'>" + Software
+                + "</PlcSoftware></Software></SoftwareContainer>" + Cpu + "</Services></DeviceItem></DeviceItems></Device>"
+                + "<Device Name='Scale_1'><DeviceItems><DeviceItem Name='Rack'><DeviceItems>" + (modules ?? Module("WP341", "<SimpleWebserverUser Name='service' Active='true' Permissions='Read' />"))
+                + "</DeviceItems></DeviceItem></DeviceItems></Device></Devices></Project></Projects></TiaPortal>";
+            string file = Path.Combine(root, "portal.xml");
+            File.WriteAllText(file, xml);
+            Environment.SetEnvironmentVariable("TIA_STANDIN", file);
+            return file;
+        }
+
+        static JToken Ok(params string[] args)
+        {
+            var r = Cli.Run(args);
+            Assert.True(r.Code == 0, r.Text);
+            return r.Answer;
+        }
+
+        static string Error(params string[] args)
+        {
+            var r = Cli.Run(args);
+            Assert.NotEqual(0, r.Code);
+            return (string)r.Answer["error"];
+        }
+
+        // ---- UMAC ----
+
+        [Fact]
+        public void ListUsersNamesEveryKindWithRoles()
+        {
+            State(Cli.Dir());
+            var a = Ok("list-users");
+            Assert.Equal(new[] { "alice:project:Engineer", "bob:umc-user:Operator" }, a["users"].Select(u => u["name"] + ":" + u["kind"] + ":" + string.Join(",", u["roles"])));
+            Assert.Equal("Anonymous", (string)a["anonymousUser"]);
+        }
+
+        [Fact]
+        public void ListRolesCarriesTheirEngineeringRights()
+        {
+            State(Cli.Dir());
+            var a = Ok("list-roles");
+            Assert.Equal("OpenProject", (string)a["roles"][0]["engineeringRights"][0]);
+            Assert.Equal("custom", (string)a["roles"][1]["kind"]);
+        }
+
+        [Fact]
+        public void ListDeviceRightsGivesTheRightsEachRoleHoldsOnTheDevice()
+        {
+            State(Cli.Dir());
+            var a = Ok("list-device-rights", "--device", "plc_1");
+            Assert.Equal("Engineer:FullAccess Operator:Web", string.Join(" ", a["devices"][0]["assignedByRole"].Select(r => r["role"] + ":" + r["rights"][0]["name"])));
+            Assert.Equal(2, a["devices"][0]["available"].Count());
+            Assert.Contains("does not exist or does not expose UmacDevice", Error("list-device-rights", "--device", "Scale_1"));
+        }
+
+        [Fact]
+        public void WithoutUmacTheListsAnswerUnsupported()
+        {
+            State(Cli.Dir(), projectServices: "");
+            var a = Ok("list-roles");
+            Assert.False((bool)a["supported"]);
+            Assert.Empty(a["roles"]);
+        }
+
+        // ---- Version control ----
+
+        [Fact]
+        public void ListWorkspacesWalksTheGroups()
+        {
+            State(Cli.Dir());
+            var a = Ok("list-workspaces", "--objects");
+            Assert.Equal("Main: Trial:Lab", string.Join(" ", a["workspaces"].Select(w => w["name"] + ":" + w["group"])));
+            Assert.Empty(a["workspaces"][0]["objects"]);
+        }
+
+        [Fact]
+        public void AddWorkspaceCreatesItsFolderOrReusesTheNamedOne()
+        {
+            string root = Cli.Dir();
+            State(root);
+            string dir = Path.Combine(root, "new");
+            Assert.Equal("create", (string)Ok("add-workspace", "--name", "New", "--dir", dir, "--language", "de-DE")["action"]);
+            Assert.False(Directory.Exists(dir));
+            Ok("add-workspace", "--name", "New", "--dir", dir, "--language", "de-DE", "--apply");
+            Assert.True(Directory.Exists(dir));
+            Assert.Equal("de-DE", (string)Ok("list-workspaces")["workspaces"][1]["language"]);
+            Assert.Equal("reuse", (string)Ok("add-workspace", "--name", "Trial")["action"]);
+        }
+
+        [Fact]
+        public void DeleteWorkspaceNeedsAKnownName()
+        {
+            State(Cli.Dir());
+            Assert.Equal("Workspace 'Nope' not found. Known: Main, Trial", Error("delete-workspace", "--name", "Nope"));
+            Ok("delete-workspace", "--name", "Trial", "--apply");
+            Assert.Equal(1, (int)Ok("list-workspaces")["count"]);
+        }
+
+        [Fact]
+        public void AddWorkspaceObjectExportsTheBlockIntoTheRoot()
+        {
+            string root = Cli.Dir();
+            State(root);
+            var a = Ok("add-workspace-object", "--workspace", "Main", "--block", "Motor_FB", "--apply");
+            Assert.Equal("SimaticML", (string)a["format"]);
+            Assert.True(File.Exists(Path.Combine(root, "ws", "Motor_FB.xml")));
+            Assert.Equal("reuse", (string)Ok("add-workspace-object", "--workspace", "Main", "--block", "Motor_FB")["action"]);
+            Assert.Equal("Block 'Ghost' not found.", Error("add-workspace-object", "--workspace", "Main", "--block", "Ghost"));
+        }
+
+        [Fact]
+        public void SyncWorkspaceBringsAnEditedFileIntoTheProject()
+        {
+            string root = Cli.Dir();
+            State(root);
+            Ok("add-workspace-object", "--workspace", "Main", "--block", "Motor_FB", "--apply");
+            File.WriteAllText(Path.Combine(root, "ws", "Motor_FB.xml"), "<edited />");
+            var dry = Ok("sync-workspace", "--workspace", "Main", "--to", "project");
+            Assert.Equal("Different", (string)dry["objects"][0]["compare"]);
+            Assert.Equal("Identical", (string)Ok("sync-workspace", "--workspace", "Main", "--block", "motor_fb", "--to", "project", "--apply")["objects"][0]["result"]);
+            Assert.Contains("&lt;edited /&gt;", File.ReadAllText(Path.Combine(root, "portal.xml")));
+            Assert.Equal("Object 'Pump' is not connected to workspace 'Main'.", Error("sync-workspace", "--workspace", "Main", "--block", "Pump", "--to", "workspace"));
+        }
+
+        [Fact]
+        public void WithoutVciListingSaysSoAndWritesAreRefused()
+        {
+            State(Cli.Dir(), projectServices: Umac);
+            Assert.False((bool)Ok("list-workspaces")["supported"]);
+            Assert.StartsWith("GetService<VersionControlInterface> returned null", Error("add-workspace", "--name", "X", "--apply"));
+        }
+
+        // ---- Webserver ----
+
+        [Fact]
+        public void ListWebserverUsersShowsTheirPermissions()
+        {
+            State(Cli.Dir());
+            Assert.Equal("ReadTags", (string)Ok("list-webserver-users")["users"][0]["permissions"]);
+        }
+
+        [Fact]
+        public void SetWebserverUserCreatesWithPermissionsAndPassword()
+        {
+            State(Cli.Dir());
+            Assert.StartsWith("--password is required to create", Error("set-webserver-user", "--name", "op", "--permissions", "ReadTags"));
+            Assert.StartsWith("invalid --permissions 'Root'", Error("set-webserver-user", "--name", "op", "--permissions", "Root", "--password", "pw"));
+            Ok("set-webserver-user", "--name", "op", "--permissions", "readtags,WriteTags", "--password", "pw", "--apply");
+            var update = Ok("set-webserver-user", "--name", "admin", "--permissions", "WriteTags", "--apply");
+            Assert.Equal("update", (string)update["action"]);
+            Assert.Equal("admin:WriteTags op:ReadTags, WriteTags", string.Join(" ", Ok("list-webserver-users")["users"].Select(u => u["userName"] + ":" + u["permissions"])));
+        }
+
+        [Fact]
+        public void DeleteWebserverUserRemovesAKnownOne()
+        {
+            State(Cli.Dir());
+            Assert.StartsWith("User 'ghost' does not exist", Error("delete-webserver-user", "--name", "ghost"));
+            Ok("delete-webserver-user", "--name", "admin", "--apply");
+            Assert.Equal(0, (int)Ok("list-webserver-users")["count"]);
+        }
+
+        [Fact]
+        public void ListWebserverTablesFiltersByKind()
+        {
+            State(Cli.Dir());
+            Assert.Equal("watch:Watch_1:Read", string.Join(" ", Ok("list-webserver-tables")["rules"].Select(r => r["kind"] + ":" + r["table"] + ":" + r["access"])));
+            Assert.Empty(Ok("list-webserver-tables", "--kind", "force")["rules"]);
+        }
+
+        [Fact]
+        public void SetWebserverTableCreatesUpdatesAndRemovesRules()
+        {
+            State(Cli.Dir());
+            Assert.Equal("create", (string)Ok("set-webserver-table", "--kind", "watch", "--table", "Watch_2", "--access", "write", "--apply")["action"]);
+            Assert.Equal("update", (string)Ok("set-webserver-table", "--kind", "watch", "--table", "Watch_1", "--access", "none", "--apply")["action"]);
+            Assert.Equal("absent", (string)Ok("set-webserver-table", "--kind", "force", "--table", "Force_1", "--remove", "--apply")["action"]);
+            Assert.Equal("--access is required: none | read | write.", Error("set-webserver-table", "--kind", "force", "--table", "Force_1"));
+            Assert.StartsWith("Table 'Watch_9' (kind watch) does not exist", Error("set-webserver-table", "--kind", "watch", "--table", "Watch_9", "--access", "read"));
+            Assert.Equal("watch:Watch_1:None watch:Watch_2:Write", string.Join(" ", Ok("list-webserver-tables")["rules"].Select(r => r["kind"] + ":" + r["table"] + ":" + r["access"])));
+        }
+
+        [Fact]
+        public void ListWebPagesReportsBothFeatures()
+        {
+            State(Cli.Dir());
+            var a = Ok("list-web-pages");
+            Assert.True((bool)a["systemWebPagesEnabled"]);
+            Assert.Equal("Dash", (string)a["webApplications"][0]["name"]);
+        }
+
+        [Fact]
+        public void SetSystemWebPagesWritesOnlyAChange()
+        {
+            State(Cli.Dir());
+            Assert.Equal("disable", (string)Ok("set-system-web-pages", "--state", "off", "--apply")["action"]);
+            Assert.Equal("unchanged", (string)Ok("set-system-web-pages", "--state", "OFF")["action"]);
+            Assert.Equal(2, Cli.Run("set-system-web-pages", "--state", "maybe").Code);
+        }
+
+        [Fact]
+        public void ListSimpleWebserverUsersGivesTheModulePath()
+        {
+            State(Cli.Dir());
+            var a = Ok("list-simple-webserver-users", "--device", "Scale_1");
+            Assert.Equal("Rack/WP341", (string)a["modules"][0]["item"]);
+            Assert.Equal("service", (string)a["modules"][0]["users"][0]["userName"]);
+            Assert.StartsWith("No device item of 'PLC_1' exposes SimpleWebserverUserManagement", Error("list-simple-webserver-users", "--device", "PLC_1"));
+        }
+
+        [Fact]
+        public void SetSimpleWebserverUserChangesAnExistingUser()
+        {
+            State(Cli.Dir());
+            Ok("set-simple-webserver-user", "--device", "Scale_1", "--name", "service", "--active", "off", "--permissions", "ReadWrite", "--password", "pw", "--apply");
+            var user = Ok("list-simple-webserver-users", "--device", "Scale_1")["modules"][0]["users"][0];
+            Assert.Equal("False ReadWrite", user["active"] + " " + user["permissions"]);
+            Assert.StartsWith("User 'nobody' does not exist on 'Rack/WP341'", Error("set-simple-webserver-user", "--device", "Scale_1", "--name", "nobody"));
+        }
+
+        [Fact]
+        public void SetSimpleWebserverUserWantsItemWhenSeveralModulesHaveUsers()
+        {
+            State(Cli.Dir(), modules: Module("WP341", "<SimpleWebserverUser Name='s' />") + Module("WP351", "<SimpleWebserverUser Name='s' />"));
+            Assert.EndsWith("Rack/WP341, Rack/WP351. Pass --item.", Error("set-simple-webserver-user", "--device", "Scale_1", "--name", "s", "--active", "on"));
+            Assert.False((bool)Ok("set-simple-webserver-user", "--device", "Scale_1", "--item", "WP351", "--name", "s")["applied"]);
+        }
+
+        // ---- OPC UA ----
+
+        [Fact]
+        public void ListOpcuaFiltersByKindAndName()
+        {
+            State(Cli.Dir());
+            Assert.Equal(3, (int)Ok("list-opcua")["count"]);
+            Assert.Equal("SIMATIC_IF", (string)Ok("list-opcua", "--kind", "simatic", "--like", "simatic")["interfaces"][0]["name"]);
+        }
+
+        [Fact]
+        public void ListOpcuaAccessShowsRolePermissions()
+        {
+            State(Cli.Dir());
+            var p = Ok("list-opcua-access")["roles"][0]["permissions"][0];
+            Assert.Equal("3 True False", p["index"] + " " + p["read"] + " " + p["write"]);
+        }
+
+        [Fact]
+        public void ExportOpcuaWritesTheInterfaceXml()
+        {
+            string root = Cli.Dir();
+            State(root);
+            var a = Ok("export-opcua", "--kind", "simatic", "--name", "SIMATIC_IF", "--out-dir", root);
+            Assert.Contains("SIMATIC_IF", File.ReadAllText(Path.Combine(root, "SIMATIC_IF.xml")));
+            Assert.StartsWith("OPC UA interface 'simatic_if' (kind simatic) does not exist", Error("export-opcua", "--kind", "simatic", "--name", "simatic_if", "--out-dir", root));
+        }
+
+        [Fact]
+        public void ImportOpcuaReplacesAServerInterfaceAndExportGivesItBack()
+        {
+            string root = Cli.Dir(), file = Path.Combine(root, "line.xml");
+            State(root);
+            File.WriteAllText(file, "<UANodeSet><NamespaceUris><Uri>http://plant/line</Uri></NamespaceUris></UANodeSet>");
+            Assert.Equal("override", (string)Ok("import-opcua", "--kind", "server", "--name", "Line_UA", "--file", file, "--apply")["action"]);
+            Ok("export-opcua", "--kind", "server", "--name", "Line_UA", "--file", Path.Combine(root, "out.xml"));
+            Assert.Equal(File.ReadAllText(file), File.ReadAllText(Path.Combine(root, "out.xml")));
+            Assert.Equal("reference requires --file (Create needs the nodeset XML).", Error("import-opcua", "--kind", "reference", "--name", "DI"));
+            Assert.Equal(2, Cli.Run("import-opcua", "--kind", "simatic", "--name", "X").Code);
+        }
+
+        [Fact]
+        public void DeleteOpcuaNeedsTheExactName()
+        {
+            State(Cli.Dir());
+            Assert.StartsWith("OPC UA interface 'packml'", Error("delete-opcua", "--kind", "reference", "--name", "packml", "--apply"));
+            Ok("delete-opcua", "--kind", "reference", "--name", "PackML", "--apply");
+            Assert.Equal(0, (int)Ok("list-opcua", "--kind", "reference")["count"]);
+        }
+
+        [Fact]
+        public void ListOpcuaUsersNamesThem()
+        {
+            State(Cli.Dir());
+            Assert.Equal("ua", (string)Ok("list-opcua-users")["users"][0]["userName"]);
+        }
+
+        [Fact]
+        public void SetOpcuaUserCreatesOrUpdatesAndKeepsNoClearPassword()
+        {
+            string file = State(Cli.Dir());
+            Assert.Equal("create", (string)Ok("set-opcua-user", "--name", "op", "--password", "s3cret", "--apply")["action"]);
+            Assert.Equal("update", (string)Ok("set-opcua-user", "--name", "ua", "--password", "x")["action"]);
+            Assert.Equal(2, (int)Ok("list-opcua-users")["count"]);
+            Assert.DoesNotContain("s3cret", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void DeleteOpcuaUserRefusesAnUnknownOne()
+        {
+            State(Cli.Dir());
+            Assert.StartsWith("OPC UA user 'ghost' does not exist", Error("delete-opcua-user", "--name", "ghost"));
+            Ok("delete-opcua-user", "--name", "ua", "--apply");
+            Assert.Equal(0, (int)Ok("list-opcua-users")["count"]);
+        }
+
+        // ---- Marking ----
+
+        [Fact]
+        public void ListMarkingsAllOrConflicted()
+        {
+            State(Cli.Dir());
+            Assert.Equal(2, (int)Ok("list-markings")["count"]);
+            Assert.Equal("Motors", (string)Ok("list-markings", "--conflicted")["markings"][0]["object"]);
+        }
+
+        [Fact]
+        public void MarkStateResolvesTheSymbol()
+        {
+            State(Cli.Dir());
+            var a = Ok("mark-state", "--name", "Valve_FC");
+            Assert.Equal("block MarkedByOthers", a["kind"] + " " + a["markState"]);
+            Assert.Equal("tag", (string)Ok("mark-state", "--name", "Start")["kind"]);
+            Assert.Equal("Symbol 'Ghost' not found (block, tag, table or type).", Error("mark-state", "--name", "Ghost"));
+        }
+
+        [Fact]
+        public void MarkObjectMarksAndConflictsWithAnotherUsersMark()
+        {
+            State(Cli.Dir());
+            Assert.False((bool)Ok("mark-object", "--name", "Motor_FB")["applied"]);
+            Assert.Equal("MarkedByMe", (string)Ok("mark-object", "--name", "Motor_FB", "--apply")["markState"]);
+            Assert.Equal("Conflicted", (string)Ok("mark-object", "--name", "Valve_FC", "--apply")["markState"]);
+            Assert.Equal(3, (int)Ok("list-markings")["count"]);
+        }
+
+        [Fact]
+        public void UnmarkObjectDropsOnlyOwnMarks()
+        {
+            State(Cli.Dir());
+            Assert.Equal("MarkedByOthers", (string)Ok("unmark-object", "--name", "Motors", "--apply")["markState"]);
+            Assert.Equal("MarkedByOthers", (string)Ok("unmark-object", "--name", "Valve_FC", "--apply")["markState"]);
+            Assert.Equal(0, (int)Ok("list-markings")["conflicted"]);
+        }
+
+        [Fact]
+        public void MarkingRefusesASingleUserProject()
+        {
+            State(Cli.Dir(), sessions: "");
+            Assert.StartsWith("Marking only exists inside a multiuser local session", Error("list-markings"));
+        }
+    }
+}
