@@ -63,9 +63,9 @@ namespace Tia.Core
             foreach (var spec in entrySpecs ?? new List<string>())
                 entries.Add(WatchTables.ParseEntry(spec));
 
-            // createMissing is false, so resolving the folder never creates one in a preview.
+            // create is false, so resolving the folder never creates one in a preview.
             var group = WatchTables.ResolveGroup(plc.WatchAndForceTableGroup, folder,
-                                                 createMissing: false);
+                                                 create: false);
             var existing = group == null ? null : group.ForceTables.Find(name);
             // Searched only when the table is not in the requested folder. A hit elsewhere (path
             // "" means the root) aborts, because importing here would leave two tables with one
@@ -150,7 +150,7 @@ namespace Tia.Core
             else result["backupSkipped"] = "inconsistent table — Openness refuses to export it";
 
             var target = WatchTables.ResolveGroup(plc.WatchAndForceTableGroup, folder,
-                                                  createMissing: true);
+                                                  create: true);
             // A unique temp file, deleted in finally even when the import throws.
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".xml");
             try

@@ -3,10 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Siemens.Engineering;
+using Siemens.Engineering.Compiler;
 using Siemens.Engineering.SW;
 using Siemens.Engineering.SW.Blocks;
 using Siemens.Engineering.SW.Tags;
 using Siemens.Engineering.SW.Types;
+using Siemens.Engineering.SW.WatchAndForceTables;
 
 namespace Tia.Core
 {
@@ -139,6 +142,148 @@ namespace Tia.Core
         public static string XmlObjectName(string file)
         {
             return (string)RootObject(file)?.Element("AttributeList")?.Element("Name");
+        }
+        // ------------------------------------------------------------- PLC program writes
+
+        /// <summary>Exports a block to <paramref name="file"/>, removing a file an earlier export left: an export never overwrites.</summary>
+        public static void ExportFresh(PlcBlock block, string file, ExportOptions options)
+        {
+            Fresh(file);
+            block.Export(new FileInfo(file), options);
+        }
+
+        /// <summary>Exports a PLC data type to <paramref name="file"/>, as the block overload does.</summary>
+        public static void ExportFresh(PlcType type, string file, ExportOptions options)
+        {
+            Fresh(file);
+            type.Export(new FileInfo(file), options);
+        }
+
+        static void Fresh(string file)
+        {
+            string dir = Path.GetDirectoryName(Path.GetFullPath(file));
+            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+            if (File.Exists(file)) File.Delete(file);
+        }
+
+        /// <summary>
+        /// Refuses a text file that does not start with the UTF-8 byte order mark: without it the
+        /// Portal reads the file in the local code page and every non-ASCII character turns to mojibake.
+        /// </summary>
+        public static void RequireUtf8Bom(string fullPath)
+        {
+            var head = new byte[3];
+            int read;
+            using (var stream = File.OpenRead(fullPath)) read = stream.Read(head, 0, 3);
+            if (read < 3 || head[0] != 0xEF || head[1] != 0xBB || head[2] != 0xBF)
+                throw new InvalidOperationException("'" + fullPath + "' is not UTF-8 with a BOM: save it as \"UTF-8 with BOM\" and run again (without the BOM the Portal reads it in the local code page).");
+        }
+
+        /// <summary>Compiles a block that is not consistent; throws when it stays inconsistent.</summary>
+        public static void EnsureConsistent(PlcBlock block)
+        {
+            if (block.IsConsistent) return;
+            ICompilable compiler = block.GetService<ICompilable>();
+            if (compiler == null)
+                throw new InvalidOperationException("Block '" + block.Name + "' is inconsistent and offers no compile service: compile it in the Portal first.");
+            CompilerResult result = compiler.Compile();
+            if (result.ErrorCount > 0 || !block.IsConsistent)
+                throw new InvalidOperationException("Block '" + block.Name + "' is inconsistent and its compile reported " + result.ErrorCount + " error(s). First error: " + FirstError(result.Messages));
+        }
+
+        /// <summary>The text of the first error in a compiler message tree, depth first: the innermost message says most.</summary>
+        public static string FirstError(IEnumerable<CompilerResultMessage> messages)
+        {
+            foreach (CompilerResultMessage m in messages ?? Enumerable.Empty<CompilerResultMessage>())
+            {
+                if (m.State != CompilerResultState.Error) continue;
+                string inner = FirstError(m.Messages);
+                if (inner != null) return inner;
+                return (string.IsNullOrEmpty(m.Path) ? "" : m.Path + ": ") + m.Description;
+            }
+            return null;
+        }
+
+        /// <summary>The folder the last <see cref="Backup"/> of this run wrote to; null when none was written.</summary>
+        public static string RecoveryDir;
+
+        /// <summary>Exports a watch table to the recovery folder before an import replaces it.</summary>
+        public static void Backup(PlcWatchTable table) { Backup(table.Name, file => table.Export(file, ExportOptions.WithDefaults)); }
+
+        /// <summary>Exports a force table to the recovery folder before an import replaces it.</summary>
+        public static void Backup(PlcForceTable table) { Backup(table.Name, file => table.Export(file, ExportOptions.WithDefaults)); }
+
+        // One recovery folder per run, as net-layout keeps its copy: workspace/recovery/backup-<time>.
+        // --no-backup skips it.
+        static void Backup(string name, Action<FileInfo> export)
+        {
+            if (NoBackup) return;
+            if (RecoveryDir == null)
+                RecoveryDir = Path.GetFullPath(Path.Combine("workspace", "recovery", "backup-" + DateTime.Now.ToString("yyyyMMdd-HHmmss")));
+            export(new FileInfo(ExportPath(RecoveryDir, name)));
+        }
+
+        /// <summary>The project a PLC belongs to.</summary>
+        public static Project ProjectOf(PlcSoftware plc)
+        {
+            for (IEngineeringObject at = plc; at != null; at = at.Parent)
+                if (at is Project project) return project;
+            throw new InvalidOperationException("PLC '" + plc?.Name + "' belongs to no project.");
+        }
+
+        /// <summary>One edit of a block's XML: what it changes, and how to see that it holds.</summary>
+        public sealed class BlockEditStep
+        {
+            /// <summary>Names the edit in a failure: "the parameter 'Speed'".</summary>
+            public string Label;
+            /// <summary>Changes the exported document; runs in a dry run too, so its result can be reported.</summary>
+            public Action<XDocument> Apply;
+            /// <summary>True when the document shows the edit; checked on the edited XML and again on the block after the import.</summary>
+            public Func<XDocument, bool> Proof;
+        }
+
+        /// <summary>
+        /// Edits a block through its XML: exports it to OUTDIR/PREFIX+name.xml, runs every step and checks
+        /// its proof, writes the edited XML beside it, and only with <paramref name="apply"/> imports it
+        /// over the block, exports it again and checks every proof on what the project now holds.
+        /// </summary>
+        public static Dictionary<string, object> EditBlock(PlcSoftware plc, PlcBlock block, string filePrefix, string outDir, bool apply, List<BlockEditStep> steps)
+        {
+            if (block.IsKnowHowProtected)
+                throw new InvalidOperationException("Block '" + block.Name + "' is know-how protected: its XML cannot be exported or edited (unprotect-block first).");
+            string dir = string.IsNullOrEmpty(outDir) ? "." : outDir;
+            string exported = ExportPath(dir, filePrefix + block.Name);
+            block.Export(new FileInfo(exported), ExportOptions.WithDefaults);
+            XDocument doc = XDocument.Load(exported);
+            foreach (BlockEditStep step in steps)
+            {
+                step.Apply(doc);
+                if (!step.Proof(doc))
+                    throw new InvalidOperationException("The edit of " + step.Label + " does not show in the XML of '" + block.Name + "': nothing was imported.");
+            }
+            string edited = ExportPath(dir, filePrefix + block.Name + "_edited");
+            doc.Save(edited);
+            var result = new Dictionary<string, object>
+            {
+                { "plc", plc.Name }, { "block", block.Name }, { "exported", exported }, { "edited", edited }, { "applied", apply }
+            };
+            if (!apply) return result;
+
+            // The import replaces the block in the folder it is in now.
+            var group = block.Parent as PlcBlockGroup ?? plc.BlockGroup;
+            string name = block.Name;
+            XmlPosition.Import(edited, () => group.Blocks.Import(new FileInfo(edited), ImportOptions.Override));
+            PlcBlock made = group.Blocks.Find(name);
+            if (made == null)
+                throw new InvalidOperationException("The import came back with no error, but block '" + name + "' is not in the project.");
+            string check = ExportPath(dir, filePrefix + name + "_imported");
+            made.Export(new FileInfo(check), ExportOptions.WithDefaults);
+            XDocument back = XDocument.Load(check);
+            foreach (BlockEditStep step in steps)
+                if (!step.Proof(back))
+                    throw new InvalidOperationException("The block was imported, but " + step.Label + " is not in what the project holds now (" + check + ").");
+            result["imported"] = check;
+            return result;
         }
     }
 }

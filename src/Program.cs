@@ -47,6 +47,33 @@ namespace Tia.Core
             V("check-requirements --file REQUIREMENTS.json", Needs.None, (o, s) => Requirements.Check(ReadRequirements(o["file"]))),
 
             // B. PLC program
+            V("list-sources [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => Sources.List(s.GetPlc(o["plc"]), o["like"])),
+            V("add-source [--plc NAME] --file FILE [--name NAME] [--apply]", Needs.Project, (o, s) => Sources.Add(s.GetPlc(o["plc"]), o["file"], o["name"], o.Flag("apply"))),
+            V("delete-source [--plc NAME] --name NAME [--apply]", Needs.Project, (o, s) => Sources.Delete(s.GetPlc(o["plc"]), o["name"], o.Flag("apply"))),
+            V("generate-source [--plc NAME] [--name BLOCK] [--folder A/B] --file FILE [--out-dir DIR]", Needs.Project, (o, s) => Sources.Generate(s.GetPlc(o["plc"]), o["name"], o["folder"], o["file"], o["out-dir"])),
+            V("add-fb-param [--plc NAME] --name BLOCK --param SECTION.NAME:TYPE... [--force] [--out-dir DIR] [--apply]", Needs.Project, (o, s) => FbParam.Add(s.GetPlc(o["plc"]), o["name"], MemberSpecs(o.All("param")), o["out-dir"], o.Flag("force"), o.Flag("apply"))),
+            V("delete-fb-param [--plc NAME] --name BLOCK --param SECTION.NAME... [--force] [--out-dir DIR] [--apply]", Needs.Project, (o, s) => FbParam.Remove(s.GetPlc(o["plc"]), o["name"], MemberSpecs(o.All("param")), o["out-dir"], o.Flag("force"), o.Flag("apply"))),
+            V("import-scl [--plc NAME] --file FILE.scl [--apply]", Needs.Project, (o, s) => SclImport.Run(s.GetPlc(o["plc"]), o["file"], o.Flag("apply"))),
+            V("show [--plc NAME] --name NAME", Needs.Project, (o, s) => Editor.Show(s, () => s.GetPlc(o["plc"]), o["name"])),
+            V("list-protection [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => Protection.List(s.GetPlc(o["plc"]), o["like"])),
+            V("protect-block [--plc NAME] --name BLOCK --password PW [--apply]", Needs.Project, (o, s) => Protection.Protect(s.GetPlc(o["plc"]), o["name"], o["password"], o.Flag("apply"))),
+            V("unprotect-block [--plc NAME] --name BLOCK --password PW [--apply]", Needs.Project, (o, s) => Protection.Unprotect(s.GetPlc(o["plc"]), o["name"], o["password"], o.Flag("apply"))),
+            V("plc-checksum [--plc NAME]", Needs.Project, (o, s) => Fingerprints.Checksum(s.GetPlc(o["plc"]))),
+            V("list-fingerprints [--plc NAME] [--name NAME] [--like TEXT] [--kind block|type|udt]", Needs.Project, (o, s) => Fingerprints.List(s.GetPlc(o["plc"]), o["name"], o["like"], o["kind"])),
+            V("db-snapshot [--plc NAME] --name DB [--load] [--start-values] [--file FILE.xml] [--out-dir DIR] [--apply]", Needs.Project, (o, s) => Snapshots.DbSnapshot(s.GetPlc(o["plc"]), o["name"], o["file"], o["out-dir"], o.Flag("load"), o.Flag("start-values"), o.Flag("apply"))),
+            V("generate-loadable [--plc NAME] [--name BLOCKS] [--unit UNIT] [--target plc|plcsim] [--file FILE] [--out-dir DIR] [--force]", Needs.Project, (o, s) => Loadables.Generate(s.GetPlc(o["plc"]), o["name"], o["unit"], o["target"], o["file"], o["out-dir"], o.Flag("force"))),
+            V("list-unused [--plc NAME] [--out-dir DIR]", Needs.Project, (o, s) => Unused.Run(s.GetPlc(o["plc"]), o["out-dir"] ?? ".")),
+            V("export-doc [--plc NAME] [--unit UNIT] [--name NAME] [--folder A/B] --out-dir DIR", Needs.Project, (o, s) => o["unit"] == null
+                ? Documents.Export(s.GetPlc(o["plc"]), o["name"], o["folder"], o["out-dir"])
+                : PlcDocuments.Export(s.GetPlc(o["plc"]), o["unit"], o["name"], o["out-dir"])),
+            V("import-doc [--plc NAME] [--unit UNIT] --dir DIR --name NAME [--folder A/B] [--override] [--apply]", Needs.Project, (o, s) => o["unit"] == null
+                ? Documents.Import(s.GetPlc(o["plc"]), o["dir"], o["name"], o["folder"], o.Flag("override"), o.Flag("apply"))
+                : PlcDocuments.Import(s.GetPlc(o["plc"]), o["unit"], o["dir"], o["name"], o.Flag("override"), o.Flag("apply"))),
+            V("list-watch-tables [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => WatchTables.List(s.GetPlc(o["plc"]), o["like"])),
+            V("set-watch-table [--plc NAME] --name TABLE [--folder A/B] [--entry SYMBOL[:FORMAT]...] [--remove SYMBOL...] [--clear] [--show] [--apply]", Needs.Project, (o, s) => WatchTables.Set(s.GetPlc(o["plc"]), o["name"], o["folder"], o.All("entry"), o.All("remove"), o.Flag("clear"), o.Flag("show"), o.Flag("apply"))),
+            V("delete-watch-table [--plc NAME] --name TABLE [--folder A/B] [--apply]", Needs.Project, (o, s) => WatchTables.Delete(s.GetPlc(o["plc"]), o["name"], o["folder"], o.Flag("apply"))),
+            V("list-force-tables [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => ForceTables.List(s.GetPlc(o["plc"]), o["like"])),
+            V("set-force-table [--plc NAME] --name TABLE [--folder A/B] [--entry SYMBOL[:FORMAT]...] [--remove SYMBOL...] [--clear] [--show] [--apply]", Needs.Project, (o, s) => ForceTables.Set(s.GetPlc(o["plc"]), o["name"], o["folder"], o.All("entry"), o.All("remove"), o.Flag("clear"), o.Flag("show"), o.Flag("apply"))),
 
             // C. Hardware and network
             V("list-device-groups", Needs.Project, (o, s) => DeviceGroups.List(s)),
@@ -235,6 +262,23 @@ namespace Tia.Core
         {
             try { return JsonConvert.DeserializeObject<RequirementsConfig>(File.ReadAllText(file)) ?? new RequirementsConfig(); }
             catch (JsonException ex) { throw new ArgumentException("Requirements file: " + file + " is not valid JSON (" + ex.Message + ")."); }
+        }
+
+        // B. PLC program: each --param "SECTION.NAME[:TYPE]" as a member spec; the type is what follows
+        // the first ':', the name what follows the last '.' before it ("Speed:Real" has no section).
+        static List<DbMember.MemberSpec> MemberSpecs(List<string> specs)
+        {
+            return specs.Select(text =>
+            {
+                int colon = text.IndexOf(':');
+                string path = (colon < 0 ? text : text.Substring(0, colon)).Trim();
+                int dot = path.LastIndexOf('.');
+                return new DbMember.MemberSpec
+                {
+                    Path = dot < 0 ? null : path.Substring(0, dot), Name = path.Substring(dot + 1),
+                    Type = colon < 0 ? null : text.Substring(colon + 1).Trim()
+                };
+            }).ToList();
         }
 
         /// <summary>The options of one verb: <c>--name value</c>, repeatable ones in order, bare flags.</summary>

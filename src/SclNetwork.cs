@@ -378,6 +378,7 @@ internal class SclNetwork
             if (t == null) throw SclSource.Error(_source, _t[0].Pos, "Unclosed call in SCL network.");
             if (t.Kind == SclSource.K.Ws) { callNode.Add(E("Blank", new XAttribute("Num", t.Count))); _p++; continue; }
             if (t.Kind == SclSource.K.Nl) { callNode.Add(E("NewLine", new XAttribute("Num", t.Count))); _p++; continue; }
+            if (t.Kind == SclSource.K.Comment || t.Kind == SclSource.K.BlockComment) { callNode.Add(E("LineComment", new XAttribute("Inserted", t.Kind == SclSource.K.BlockComment ? "true" : "false"), new XAttribute("NoClosingBracket", "false"), E("Text", t.Text))); _p++; continue; }
             if (t.IsSym(")")) { callNode.Add(E("Token", new XAttribute("Text", ")"))); _p++; return; }
             if (t.IsSym(",")) { callNode.Add(E("Token", new XAttribute("Text", ","))); _p++; continue; }
 

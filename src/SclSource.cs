@@ -270,7 +270,7 @@ namespace Tia.Core
                 // Int` then a newline gives "Int".
                 int from = NextCode(all, i + 1), to = from;
                 while (to < all.Count && all[to].Kind != K.Nl && !all[to].IsWord("VAR") && !all[to].IsWord("BEGIN")) to++;
-                b.ReturnType = Collapse(text, all[from].Pos, all[to - 1].End);
+                b.ReturnType = Collapse(text, all[from].Pos, all[LastCode(all, to - 1)].End);
                 i = to; // the return type is read from its own line only
             }
 

@@ -1,0 +1,106 @@
+// Stand-in for the TIA Portal Openness API: the PLC's watch and force tables (area B verbs
+// list/set/delete-watch-table, list/set-force-table, show). Not the real API; see Core.cs.
+// A table's rows are its Entries children, or, once a table was imported, the entries of the
+// document it was imported with.
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace Siemens.Engineering.SW.WatchAndForceTables
+{
+    public enum DisplayFormat
+    {
+        Undef, Any_pointer, BCD, Bin, Bool, Character, Character_sequence, Date, DATE_AND_TIME, DEC_sequence, DEC_signed,
+        DEC_unsigned, Hex, Block_number, Octal, Pointer, Float, Counter, SIMATIC_Time, String, Time, TIME_OF_DAY,
+        Unicode_character, Unicode_character_sequence, Unicode_string, Symbolic
+    }
+
+    public enum MonitorTrigger { Permanent, PermanentAtCycleBegin, PermanentAtCycleEnd, Once }
+
+    public class PlcWatchTableComposition : EngineeringComposition<PlcWatchTable> { }
+
+    public class PlcForceTableComposition : EngineeringComposition<PlcForceTable>
+    {
+        /// <summary>Only amends: a force table the PLC does not have cannot be created by import.</summary>
+        public new IList<PlcForceTable> Import(FileInfo path, ImportOptions options)
+        {
+            string name = (string)XDocument.Load(path.FullName).Root?.Elements().Skip(1).FirstOrDefault()?.Element("AttributeList")?.Element("Name");
+            if (Find(name) == null)
+                throw new EngineeringTargetInvocationException("Error when calling method 'Import' of type '" + GetType().FullName + "'. 'Create' is not supported for force table '" + name + "'.");
+            return base.Import(path, options);
+        }
+    }
+
+    public class PlcWatchAndForceTableUserGroupComposition : EngineeringComposition<PlcWatchAndForceTableUserGroup> { }
+
+    public partial class PlcWatchAndForceTableGroup : EngineeringObject
+    {
+        public PlcWatchTableComposition WatchTables { get { return Composition<PlcWatchTableComposition>("WatchTables"); } }
+        public PlcForceTableComposition ForceTables { get { return Composition<PlcForceTableComposition>("ForceTables"); } }
+        public PlcWatchAndForceTableUserGroupComposition Groups { get { return Composition<PlcWatchAndForceTableUserGroupComposition>("Groups"); } }
+    }
+
+    public partial class PlcWatchAndForceTableSystemGroup : PlcWatchAndForceTableGroup { }
+    public partial class PlcWatchAndForceTableUserGroup : PlcWatchAndForceTableGroup { }
+
+    /// <summary>Shared by both kinds of table.</summary>
+    public abstract partial class PlcTable : EngineeringObject, IShowable
+    {
+        // Consistent unless the state says otherwise.
+        public bool IsConsistent { get { return !Attributes.ContainsKey("IsConsistent") || Get<bool>("IsConsistent"); } }
+
+        public IEnumerable<PlcTableCommentEntry> Entries
+        {
+            get
+            {
+                XElement root = Document == null ? null : Standin.RootObject(Document);
+                if (root == null) return Group("Entries").OfType<PlcTableCommentEntry>().ToList();
+                return (root.Element("ObjectList")?.Elements() ?? Enumerable.Empty<XElement>()).Select(FromXml).ToList();
+            }
+        }
+
+        protected abstract PlcTableCommentEntry NewEntry();
+
+        PlcTableCommentEntry FromXml(XElement e)
+        {
+            PlcTableCommentEntry entry = e.Name.LocalName.EndsWith("CommentEntry") ? new PlcTableCommentEntry() : NewEntry();
+            foreach (XElement a in e.Element("AttributeList")?.Elements().Where(x => !x.HasElements) ?? Enumerable.Empty<XElement>())
+                entry.Attributes[a.Name.LocalName] = a.Value;
+            entry.Parent = this;
+            return entry;
+        }
+
+        public void ShowInEditor() { Set("ShownInEditor", true); }
+    }
+
+    public partial class PlcWatchTable : PlcTable
+    {
+        protected override PlcTableCommentEntry NewEntry() { return new PlcWatchTableEntry(); }
+    }
+
+    public partial class PlcForceTable : PlcTable
+    {
+        protected override PlcTableCommentEntry NewEntry() { return new PlcForceTableEntry(); }
+    }
+
+    /// <summary>A row of a table; a row of this type alone is a comment line.</summary>
+    public partial class PlcTableCommentEntry : EngineeringObject { }
+
+    public partial class PlcWatchTableEntry : PlcTableCommentEntry
+    {
+        public string Address { get { return Get<string>("Address"); } }
+        public DisplayFormat DisplayFormat { get { return Get<DisplayFormat>("DisplayFormat"); } }
+        public MonitorTrigger MonitorTrigger { get { return Get<MonitorTrigger>("MonitorTrigger"); } }
+        public string ModifyValue { get { return Get<string>("ModifyValue"); } }
+    }
+
+    public partial class PlcForceTableEntry : PlcTableCommentEntry
+    {
+        public string Address { get { return Get<string>("Address"); } }
+        public DisplayFormat DisplayFormat { get { return Get<DisplayFormat>("DisplayFormat"); } }
+        public MonitorTrigger MonitorTrigger { get { return Get<MonitorTrigger>("MonitorTrigger"); } }
+        public string ForceValue { get { return Get<string>("ForceValue"); } }
+        public bool ForceIntention { get { return Get<bool>("ForceIntention"); } }
+    }
+}
