@@ -76,6 +76,12 @@ namespace Siemens.Engineering
             return XDocument.Parse(document).Root?.Elements().FirstOrDefault(e => e.Name.LocalName != "Engineering" && e.Name.LocalName != "DocumentInfo");
         }
 
+        // Adds a service child of type T unless the object has one.
+        internal static void Ensure<T>(EngineeringObject o) where T : EngineeringObject, new()
+        {
+            if (o.Groups.Values.SelectMany(g => g).OfType<T>().FirstOrDefault() == null) o.Add("Services", new T());
+        }
+
         internal static T Up<T>(IEngineeringObject o) where T : class
         {
             for (IEngineeringObject at = o; at != null; at = at.Parent)
@@ -260,8 +266,18 @@ namespace Siemens.Engineering.SW
 
 namespace Siemens.Engineering.SW.Blocks
 {
-    public partial class PlcBlock : IShowable, IGenerateSource
+    public partial class PlcBlock : IShowable, IGenerateSource, IEngineeringServiceProvider
     {
+        // Every block offers these services, whether the state file lists them or the block was
+        // just imported (an import makes a new object with only what its document holds).
+        public new T GetService<T>() where T : class
+        {
+            Standin.Ensure<CompileService>(this);
+            Standin.Ensure<FingerprintProvider>(this);
+            Standin.Ensure<PlcBlockProtectionProvider>(this);
+            return base.GetService<T>();
+        }
+
         public bool IsKnowHowProtected { get { return Get<bool>("IsKnowHowProtected"); } }
 
         public void ShowInEditor() { Set("ShownInEditor", true); }
@@ -358,7 +374,15 @@ namespace Siemens.Engineering.SW.Blocks
 namespace Siemens.Engineering.SW.Blocks.Interface
 {
     /// <summary>The interface of a data block, home of its value services.</summary>
-    public partial class PlcBlockInterface : EngineeringObject { }
+    public partial class PlcBlockInterface : EngineeringObject, IEngineeringServiceProvider
+    {
+        // A data block's interface always offers its value service.
+        public new T GetService<T>() where T : class
+        {
+            Standin.Ensure<ValueService>(this);
+            return base.GetService<T>();
+        }
+    }
 
     /// <summary>
     /// A DB's values: start values come from the DB's document (Member/StartValue), actual values are
@@ -480,8 +504,15 @@ namespace Siemens.Engineering.SW.ExternalSources
 
 namespace Siemens.Engineering.SW.Types
 {
-    public partial class PlcType : IShowable
+    public partial class PlcType : IShowable, IEngineeringServiceProvider
     {
+        // Every type offers its fingerprints, as every block does.
+        public new T GetService<T>() where T : class
+        {
+            Standin.Ensure<FingerprintProvider>(this);
+            return base.GetService<T>();
+        }
+
         public void ShowInEditor() { Set("ShownInEditor", true); }
     }
 
