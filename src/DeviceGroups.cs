@@ -153,7 +153,7 @@ namespace Tia.Core
             {
                 found = at.Find(part);
                 if (found == null)
-                    throw new System.InvalidOperationException("Device group '" + path + "' does not exist — list-device-groups shows the tree.");
+                    throw new System.InvalidOperationException("Device group '" + path + "' not found — list-device-groups shows the tree.");
                 at = found.Groups;
             }
             // Split always yields at least one part, so found is never null here.

@@ -45,6 +45,7 @@ namespace Tia.Core
             V("delete-project --dir DIR [--apply]", Needs.None, (o, s) => Paths.RemoveProject(Paths.DeletableProject(o["dir"]), o.Flag("apply"))),
             V("net-layout --dir DIR [--set FILE.json] [--apply]", Needs.None, (o, s) => NetLayout.Run(o["dir"], o["set"], o.Flag("apply"))),
             V("check-requirements --file REQUIREMENTS.json", Needs.None, (o, s) => Requirements.Check(ReadRequirements(o["file"]))),
+            V("batch --steps FILE [--from N]", Needs.None, (o, s) => Batch(o)),
 
             // B. PLC program
 
@@ -93,34 +94,67 @@ namespace Tia.Core
             Options options = null;
             try
             {
-                if (verb == null)
-                    return Fail(output, name, new Refusal("Unknown verb '" + args[0] + "'." + ErrorText.UnknownVerbHint(args[0], Verbs.Select(v => v.Name))), args, null, agent);
-                options = Options.Parse(args.Skip(verb.Name.Split(' ').Length).ToArray());
-                options.Check(verb.Usage + " " + GlobalUsage);
-                string refusal = OpennessCompatibility.Refusal(args);
-                if (refusal != null) throw new Refusal(refusal);
-                StudyGateCheck(verb.Name, options, args);
-                if (options.Flag("no-backup")) Ops.NoBackup = true;
-
-                object result;
-                long attachMs = -1;
-                if (verb.Needs == Needs.None) result = verb.Call(options, null);
-                else
+                if (verb == null) throw Unknown(args[0]);
+                options = Prepare(verb, args);
+                using (var attached = new Attached(clock))
                 {
-                    using (var session = new TiaSession())
-                    {
-                        attachMs = clock.ElapsedMilliseconds;
-                        if (verb.Needs == Needs.Project && session.Project == null)
-                            throw new InvalidOperationException("No project is open in the Portal: open one there, then rerun " + verb.Name + ".");
-                        result = verb.Call(options, session);
-                    }
+                    options.Attached = attached;
+                    object result = Execute(verb, options, attached);
+                    return Answer(output, verb.Name, result, options, agent, clock.ElapsedMilliseconds, attached.Ms);
                 }
-                return Answer(output, verb.Name, result, options, agent, clock.ElapsedMilliseconds, attachMs);
             }
             catch (Exception ex)
             {
                 return Fail(output, name, ex, args, options, agent);
             }
+        }
+
+        static Refusal Unknown(string verb)
+        {
+            return new Refusal("Unknown verb '" + verb + "'." + ErrorText.UnknownVerbHint(verb, Verbs.Select(v => v.Name)));
+        }
+
+        // What runs before anything is attached: the options against the usage line, the Openness
+        // version, the study gate.
+        static Options Prepare(Verb verb, string[] args)
+        {
+            Options options = Options.Parse(args.Skip(verb.Name.Split(' ').Length).ToArray());
+            options.Args = args;
+            options.Check(verb.Usage + " " + GlobalUsage);
+            string refusal = OpennessCompatibility.Refusal(args);
+            if (refusal != null) throw new Refusal(refusal);
+            StudyGateCheck(verb.Name, options, args);
+            if (options.Flag("no-backup")) Ops.NoBackup = true;
+            return options;
+        }
+
+        static object Execute(Verb verb, Options options, Attached attached)
+        {
+            return verb.Call(options, verb.Needs == Needs.None ? null : attached.Session(verb));
+        }
+
+        /// <summary>The one attach of a run, made when the first verb that needs the Portal asks for it.</summary>
+        sealed class Attached : IDisposable
+        {
+            readonly Stopwatch clock;
+            TiaSession session;
+            public long Ms = -1;
+
+            public Attached(Stopwatch clock) { this.clock = clock; }
+
+            public TiaSession Session(Verb verb)
+            {
+                if (session == null)
+                {
+                    session = new TiaSession();
+                    Ms = clock.ElapsedMilliseconds;
+                }
+                if (verb.Needs == Needs.Project && session.Project == null)
+                    throw new InvalidOperationException("No project is open in the Portal: open one there, then rerun " + verb.Name + ".");
+                return session;
+            }
+
+            public void Dispose() { session?.Dispose(); }
         }
 
         static Verb Find(string[] args)
@@ -155,7 +189,8 @@ namespace Tia.Core
         static int Answer(TextWriter output, string verb, object result, Options options, bool agent, long ms, long attachMs)
         {
             string format = Envelope.Format(false, options["format"], Environment.GetEnvironmentVariable("TIA_FORMAT"), agent);
-            string select = options["select"];
+            // A batch projects each step's answer, not its own report.
+            string select = verb == "batch" ? null : options["select"];
             object shown = result;
             if (format == "v2")
             {
@@ -179,9 +214,11 @@ namespace Tia.Core
             string dir = Path.GetDirectoryName(full);
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             File.WriteAllText(full, Json(shown));
-            output.WriteLine(Json(new Dictionary<string, object> {
+            var stub = new Dictionary<string, object> {
                 { "verb", verb }, { "ok", code == 0 }, { "file", full }, { "fileRel", Relative(full) },
-                { "head", Envelope.ValueSample(format == "v2" ? ((IDictionary<string, object>)shown)["data"] : shown) } }));
+                { "head", Envelope.ValueSample(format == "v2" ? ((IDictionary<string, object>)shown)["data"] : shown) } };
+            Envelope.RunStub(stub, d);
+            output.WriteLine(Json(stub));
             return code;
         }
 
@@ -194,16 +231,23 @@ namespace Tia.Core
         // A failure: the error keys Envelope knows, filled from what the exception says.
         static int Fail(TextWriter output, string verb, Exception ex, string[] args, Options options, bool agent)
         {
+            var answer = ErrorAnswer(ex, args);
+            string format = Envelope.Format(false, options?["format"], Environment.GetEnvironmentVariable("TIA_FORMAT"), agent);
+            output.WriteLine(Json(format == "v2" ? Envelope.Wrap(verb, answer) : (object)answer));
+            return (int)answer["exitCode"];
+        }
+
+        static Dictionary<string, object> ErrorAnswer(Exception ex, string[] args)
+        {
             while ((ex is TargetInvocationException || ex is AggregateException) && ex.InnerException != null) ex = ex.InnerException;
             string type = ex.GetType().Name;
-            int code = ex is Refusal ? 2 : 1;
             string message = ex.Message;
             string[] call = ErrorText.SplitCallHeader(message);
             string io = ErrorText.IoMessage(ex, args);
             var answer = new Dictionary<string, object> { { "error", io ?? (call != null ? call[1] : message) } };
             if (io != null || call != null) answer["detail"] = message;
             answer["known"] = ErrorText.Known(message);
-            answer["exitCode"] = code;
+            answer["exitCode"] = ex is Refusal ? 2 : 1;
             var causes = new List<string>();
             for (Exception inner = ex.InnerException; inner != null; inner = inner.InnerException) causes.Add(inner.Message);
             if (causes.Count > 0) answer["causes"] = causes;
@@ -213,9 +257,109 @@ namespace Tia.Core
             answer["at"] = XmlPosition.From(ex);
             answer["next"] = ErrorText.NextFor(type);
             foreach (string key in answer.Where(kv => kv.Value == null).Select(kv => kv.Key).ToList()) answer.Remove(key);
-            string format = Envelope.Format(false, options?["format"], Environment.GetEnvironmentVariable("TIA_FORMAT"), agent);
-            output.WriteLine(Json(format == "v2" ? Envelope.Wrap(verb, answer) : (object)answer));
-            return code;
+            return answer;
+        }
+
+        // The batch: one command line per step, all in this run's attach. A dry step whose "not
+        // found" only blames what an earlier step of the batch plans is pending, not failed; a
+        // failure stops the batch and names the command that resumes it.
+        static object Batch(Options o)
+        {
+            var steps = File.ReadAllLines(o["steps"]).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#"))
+                .Select(Words).Select(w => w.Length > 0 && w[0] == "tia" ? w.Skip(1).ToArray() : w).ToList();
+            int from = DryChain.From(o["from"], steps.Count);
+            List<int> outside = DryChain.OutsideTransaction(steps, from);
+            var planned = new List<KeyValuePair<int, string>>();
+            var kinds = new Dictionary<int, string>();
+            var dialogs = new List<Dictionary<string, object>>();
+            var results = new List<object>();
+            var digest = new List<string>();
+            var errors = new List<object>();
+            int failed = 0, pending = 0;
+            string resume = null;
+            for (int i = from; i < steps.Count && resume == null; i++)
+            {
+                string[] step = steps[i];
+                var row = new Dictionary<string, object> { { "step", i }, { "verb", step[0] } };
+                if (outside.Contains(i)) row["outsideTransaction"] = true;
+                int since = dialogs.Count;
+                string error = null;
+                try
+                {
+                    Verb verb = Find(step) ?? throw Unknown(step[0]);
+                    if (verb.Name == "batch") throw new Refusal("A batch step cannot be a batch.");
+                    Options options = Prepare(verb, step);
+                    options.Attached = o.Attached;
+                    object result = Execute(verb, options, o.Attached);
+                    string select = options["select"] ?? o["select"];
+                    if (select != null) result = Select.Project(result, Select.ForEnvelope(select));
+                    var d = result as IDictionary<string, object>;
+                    row["action"] = d == null ? "read" : Envelope.Planned(Envelope.ActionOf(d), d);
+                    row["result"] = result;
+                    if (d != null && d.TryGetValue("error", out object said) && said != null) error = said.ToString();
+                    string counts = d == null ? null : Envelope.Acceptance(d);
+                    digest.Add(i + " " + step[0] + ": " + row["action"] + (counts == null ? "" : " " + counts) + Envelope.ValueSample(result));
+                }
+                catch (Exception ex)
+                {
+                    row["error"] = ErrorAnswer(ex, step);
+                    error = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException.Message : ex.Message;
+                }
+                if (error != null)
+                {
+                    int blamed = step.Contains("--apply") ? -1 : DryChain.DependsOn(error, planned, kinds);
+                    if (blamed >= 0)
+                    {
+                        pending++;
+                        row["pending"] = "waits for step " + blamed;
+                        digest.Add(i + " " + step[0] + ": pending on step " + blamed);
+                    }
+                    else
+                    {
+                        failed++;
+                        resume = DryChain.Resume(o.Args, i);
+                        errors.Add(new Dictionary<string, object> { { "step", i }, { "error", error } });
+                        digest.Add(i + " " + step[0] + ": failed: " + error);
+                    }
+                }
+                row["ok"] = error == null || row.ContainsKey("pending");
+                if (ModalWatch.Open != null) dialogs.Add(new Dictionary<string, object> { { "title", ModalWatch.Open } });
+                DryChain.Stamp(dialogs, since, i);
+                foreach (string target in DryChain.Targets(step)) planned.Add(new KeyValuePair<int, string>(i, target));
+                kinds[i] = DryChain.Kind(step[0]);
+                results.Add(row);
+            }
+            var report = new Dictionary<string, object>
+            {
+                { "steps", steps.Count }, { "from", from }, { "ran", results.Count },
+                { "failed", failed }, { "pending", pending }, { "aborted", resume != null },
+                { "transaction", new Dictionary<string, object> { { "outside", outside } } },
+                { "digest", digest }, { "errors", errors }, { "results", results },
+            };
+            if (dialogs.Count > 0) report["dialogs"] = dialogs;
+            if (resume != null)
+            {
+                report["resume"] = resume;
+                var stop = (Dictionary<string, object>)errors[errors.Count - 1];
+                report["error"] = "Step " + stop["step"] + " failed: " + stop["error"] + " The steps after it did not run; resume with: " + resume;
+            }
+            return report;
+        }
+
+        // One command line as its words; double quotes keep blanks inside a word.
+        static string[] Words(string line)
+        {
+            var words = new List<string>();
+            var word = new System.Text.StringBuilder();
+            bool quoted = false, any = false;
+            foreach (char c in line)
+            {
+                if (c == '"') { quoted = !quoted; any = true; }
+                else if (char.IsWhiteSpace(c) && !quoted) { if (any) words.Add(word.ToString()); word.Clear(); any = false; }
+                else { word.Append(c); any = true; }
+            }
+            if (any) words.Add(word.ToString());
+            return words.ToArray();
         }
 
         static string Json(object value)
@@ -242,6 +386,9 @@ namespace Tia.Core
         {
             readonly Dictionary<string, List<string>> values = new Dictionary<string, List<string>>(StringComparer.Ordinal);
             readonly HashSet<string> flags = new HashSet<string>(StringComparer.Ordinal);
+            // The whole command line, and the run's attach (the batch hands it to its steps).
+            public string[] Args;
+            public Attached Attached;
 
             public static Options Parse(string[] args)
             {

@@ -204,7 +204,7 @@ namespace Tia.Tests
             Assert.Contains("is not empty", (string)notEmpty.Answer["error"]);
             Cli.Run("delete-device-group", "--name", "Line2", "--force", "--apply");
             Assert.Single(Cli.Run("list-device-groups").Answer["groups"]);
-            Assert.Contains("does not exist", (string)Cli.Run("delete-device-group", "--name", "Nope").Answer["error"]);
+            Assert.Equal("Device group 'Nope' not found — list-device-groups shows the tree.", (string)Cli.Run("delete-device-group", "--name", "Nope").Answer["error"]);
         }
 
         [Fact]
