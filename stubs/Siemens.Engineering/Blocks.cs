@@ -19,7 +19,6 @@ using Siemens.Engineering.SW.Blocks.Interface;
 using Siemens.Engineering.SW.ExternalSources;
 using Siemens.Engineering.SW.Types;
 using Siemens.Engineering.SW.Units;
-using Siemens.Engineering.SW.WatchAndForceTables;
 
 namespace Siemens.Engineering
 {
@@ -232,7 +231,6 @@ namespace Siemens.Engineering.SW
     public partial class PlcSoftware
     {
         public PlcExternalSourceSystemGroup ExternalSourceGroup { get { return Child<PlcExternalSourceSystemGroup>("ExternalSourceGroup") ?? Add("ExternalSourceGroup", new PlcExternalSourceSystemGroup()); } }
-        public PlcWatchAndForceTableSystemGroup WatchAndForceTableGroup { get { return Child<PlcWatchAndForceTableSystemGroup>("WatchAndForceTableGroup") ?? Add("WatchAndForceTableGroup", new PlcWatchAndForceTableSystemGroup()); } }
     }
 
     /// <summary>The program checksum: null until every block of the program is consistent (compiled).</summary>

@@ -1,11 +1,40 @@
 // Stand-in for the TIA Portal Openness API: the PLC's watch and force tables (area B verbs
 // list/set/delete-watch-table, list/set-force-table, show). Not the real API; see Core.cs.
 // A table's rows are its Entries children, or, once a table was imported, the entries of the
-// document it was imported with.
+// document it was imported with. The folders and compositions (first section) are declared as area E
+// declares them, so that one of the two copies can be dropped at merge.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Siemens.Engineering.SW.WatchAndForceTables;
+
+namespace Siemens.Engineering.SW
+{
+    public partial class PlcSoftware
+    {
+        public PlcWatchAndForceTableSystemGroup WatchAndForceTableGroup { get { return Child<PlcWatchAndForceTableSystemGroup>("WatchAndForceTableGroup") ?? Add("WatchAndForceTableGroup", new PlcWatchAndForceTableSystemGroup()); } }
+    }
+}
+
+namespace Siemens.Engineering.SW.WatchAndForceTables
+{
+    public partial class PlcWatchTableComposition : EngineeringComposition<PlcWatchTable> { }
+    public partial class PlcForceTableComposition : EngineeringComposition<PlcForceTable> { }
+    public partial class PlcWatchAndForceTableUserGroupComposition : EngineeringComposition<PlcWatchAndForceTableUserGroup> { }
+
+    public partial class PlcWatchAndForceTableGroup : EngineeringObject
+    {
+        public PlcWatchTableComposition WatchTables { get { return Composition<PlcWatchTableComposition>("WatchTables"); } }
+        public PlcForceTableComposition ForceTables { get { return Composition<PlcForceTableComposition>("ForceTables"); } }
+        public PlcWatchAndForceTableUserGroupComposition Groups { get { return Composition<PlcWatchAndForceTableUserGroupComposition>("Groups"); } }
+    }
+
+    public partial class PlcWatchAndForceTableSystemGroup : PlcWatchAndForceTableGroup { }
+    public partial class PlcWatchAndForceTableUserGroup : PlcWatchAndForceTableGroup { }
+    public partial class PlcWatchTable : EngineeringObject { }
+    public partial class PlcForceTable : EngineeringObject { }
+}
 
 namespace Siemens.Engineering.SW.WatchAndForceTables
 {
@@ -18,9 +47,7 @@ namespace Siemens.Engineering.SW.WatchAndForceTables
 
     public enum MonitorTrigger { Permanent, PermanentAtCycleBegin, PermanentAtCycleEnd, Once }
 
-    public class PlcWatchTableComposition : EngineeringComposition<PlcWatchTable> { }
-
-    public class PlcForceTableComposition : EngineeringComposition<PlcForceTable>
+    public partial class PlcForceTableComposition
     {
         /// <summary>Only amends: a force table the PLC does not have cannot be created by import.</summary>
         public new IList<PlcForceTable> Import(FileInfo path, ImportOptions options)
@@ -32,56 +59,42 @@ namespace Siemens.Engineering.SW.WatchAndForceTables
         }
     }
 
-    public class PlcWatchAndForceTableUserGroupComposition : EngineeringComposition<PlcWatchAndForceTableUserGroup> { }
-
-    public partial class PlcWatchAndForceTableGroup : EngineeringObject
+    // The rows of either kind of table.
+    static class TableRows
     {
-        public PlcWatchTableComposition WatchTables { get { return Composition<PlcWatchTableComposition>("WatchTables"); } }
-        public PlcForceTableComposition ForceTables { get { return Composition<PlcForceTableComposition>("ForceTables"); } }
-        public PlcWatchAndForceTableUserGroupComposition Groups { get { return Composition<PlcWatchAndForceTableUserGroupComposition>("Groups"); } }
+        internal static IEnumerable<PlcTableCommentEntry> Of(EngineeringObject table, System.Func<PlcTableCommentEntry> entry)
+        {
+            XElement root = table.Document == null ? null : Standin.RootObject(table.Document);
+            if (root == null) return table.Group("Entries").OfType<PlcTableCommentEntry>().ToList();
+            return (root.Element("ObjectList")?.Elements() ?? Enumerable.Empty<XElement>()).Select(e =>
+            {
+                PlcTableCommentEntry made = e.Name.LocalName.EndsWith("CommentEntry") ? new PlcTableCommentEntry() : entry();
+                foreach (XElement a in e.Element("AttributeList")?.Elements().Where(x => !x.HasElements) ?? Enumerable.Empty<XElement>())
+                    made.Attributes[a.Name.LocalName] = a.Value;
+                made.Parent = table;
+                return made;
+            }).ToList();
+        }
+
+        // Consistent unless the state says otherwise.
+        internal static bool Consistent(EngineeringObject table)
+        {
+            return !table.Attributes.ContainsKey("IsConsistent") || table.Get<bool>("IsConsistent");
+        }
     }
 
-    public partial class PlcWatchAndForceTableSystemGroup : PlcWatchAndForceTableGroup { }
-    public partial class PlcWatchAndForceTableUserGroup : PlcWatchAndForceTableGroup { }
-
-    /// <summary>Shared by both kinds of table.</summary>
-    public abstract partial class PlcTable : EngineeringObject, IShowable
+    public partial class PlcWatchTable : IShowable
     {
-        // Consistent unless the state says otherwise.
-        public bool IsConsistent { get { return !Attributes.ContainsKey("IsConsistent") || Get<bool>("IsConsistent"); } }
-
-        public IEnumerable<PlcTableCommentEntry> Entries
-        {
-            get
-            {
-                XElement root = Document == null ? null : Standin.RootObject(Document);
-                if (root == null) return Group("Entries").OfType<PlcTableCommentEntry>().ToList();
-                return (root.Element("ObjectList")?.Elements() ?? Enumerable.Empty<XElement>()).Select(FromXml).ToList();
-            }
-        }
-
-        protected abstract PlcTableCommentEntry NewEntry();
-
-        PlcTableCommentEntry FromXml(XElement e)
-        {
-            PlcTableCommentEntry entry = e.Name.LocalName.EndsWith("CommentEntry") ? new PlcTableCommentEntry() : NewEntry();
-            foreach (XElement a in e.Element("AttributeList")?.Elements().Where(x => !x.HasElements) ?? Enumerable.Empty<XElement>())
-                entry.Attributes[a.Name.LocalName] = a.Value;
-            entry.Parent = this;
-            return entry;
-        }
-
+        public bool IsConsistent { get { return TableRows.Consistent(this); } }
+        public IEnumerable<PlcTableCommentEntry> Entries { get { return TableRows.Of(this, () => new PlcWatchTableEntry()); } }
         public void ShowInEditor() { Set("ShownInEditor", true); }
     }
 
-    public partial class PlcWatchTable : PlcTable
+    public partial class PlcForceTable : IShowable
     {
-        protected override PlcTableCommentEntry NewEntry() { return new PlcWatchTableEntry(); }
-    }
-
-    public partial class PlcForceTable : PlcTable
-    {
-        protected override PlcTableCommentEntry NewEntry() { return new PlcForceTableEntry(); }
+        public bool IsConsistent { get { return TableRows.Consistent(this); } }
+        public IEnumerable<PlcTableCommentEntry> Entries { get { return TableRows.Of(this, () => new PlcForceTableEntry()); } }
+        public void ShowInEditor() { Set("ShownInEditor", true); }
     }
 
     /// <summary>A row of a table; a row of this type alone is a comment line.</summary>
