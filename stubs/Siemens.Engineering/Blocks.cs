@@ -28,6 +28,8 @@ namespace Siemens.Engineering
         void ShowInEditor();
     }
 
+    // The project's languages (the watch-table comments are written in each), declared as area G
+    // declares them, so that one of the two copies can be dropped at merge.
     public partial class Project
     {
         public LanguageSettings LanguageSettings { get { return Child<LanguageSettings>("LanguageSettings") ?? Add("LanguageSettings", new LanguageSettings()); } }
@@ -35,14 +37,15 @@ namespace Siemens.Engineering
 
     public class LanguageComposition : EngineeringComposition<Language> { }
 
+    /// <summary>A project language: Culture is its culture name ("en-US").</summary>
+    public partial class Language : EngineeringObject
+    {
+        public CultureInfo Culture { get { return CultureInfo.GetCultureInfo(Get<string>("Culture")); } }
+    }
+
     public partial class LanguageSettings : EngineeringObject
     {
         public LanguageComposition ActiveLanguages { get { return Composition<LanguageComposition>("ActiveLanguages"); } }
-    }
-
-    public partial class Language : EngineeringObject
-    {
-        public CultureInfo Culture { get { return CultureInfo.GetCultureInfo(Get<string>("Culture") ?? Name); } }
     }
 
     public enum DocumentResultState { Success, Failed }
