@@ -62,6 +62,7 @@ namespace Tia.Core
             // G. Classic HMI and texts
 
             // H. WinCC Unified
+            V("lint-unified-screen --file ARTICLE.json [--tags TAGS.json] [--max N]", Needs.None, (o, s) => LintScreen(o["file"], o["tags"], o.Int("max"))),
         };
 
         // Options every verb takes.
@@ -235,6 +236,16 @@ namespace Tia.Core
         {
             try { return JsonConvert.DeserializeObject<RequirementsConfig>(File.ReadAllText(file)) ?? new RequirementsConfig(); }
             catch (JsonException ex) { throw new ArgumentException("Requirements file: " + file + " is not valid JSON (" + ex.Message + ")."); }
+        }
+
+        // H. WinCC Unified: the article and the tag list are read into plain objects, which ScreenLint walks.
+        static object LintScreen(string file, string tagsFile, int? max)
+        {
+            int replaced;
+            var doc = UnifiedScreenFile.Load(file, out replaced);
+            var tags = tagsFile == null ? null : ScreenLint.TagNames(UnifiedScreenFile.Read(tagsFile, out replaced));
+            // No --max lists every finding.
+            return ScreenLint.Run(doc, tags, max ?? -1);
         }
 
         /// <summary>The options of one verb: <c>--name value</c>, repeatable ones in order, bare flags.</summary>
