@@ -62,6 +62,32 @@ namespace Tia.Core
             // G. Classic HMI and texts
 
             // H. WinCC Unified
+            V("unified-info [--device NAME]", Needs.Project, (o, s) => Unified.Info(s, o["device"])),
+            V("create-unified-screen [--device NAME] --screen NAME [--group A/B] [--apply]", Needs.Project, (o, s) => Unified.CreateScreen(s, o["device"], o["screen"], o["group"], o.Flag("apply"))),
+            V("delete-unified-screen [--device NAME] --screen NAME [--apply]", Needs.Project, (o, s) => Unified.DeleteScreen(s, o["device"], o["screen"], o.Flag("apply"))),
+            V("list-unified-items [--device NAME] --screen NAME", Needs.Project, (o, s) => Unified.ListItems(s, o["device"], o["screen"])),
+            V("add-unified-item [--device NAME] --screen NAME [--kind KIND] [--item NAME] [--type CONTAINED_TYPE] [--set ATTR=VALUE...] [--apply]", Needs.Project, (o, s) => Unified.AddItem(s, o["device"], o["screen"], o["kind"], o["item"], o["type"], o.All("set"), o.Flag("apply"))),
+            V("set-unified-item [--device NAME] --screen NAME --item NAME [--part PART] [--set ATTR=VALUE...] [--apply]", Needs.Project, (o, s) => Unified.SetItem(s, o["device"], o["screen"], o["item"], o.All("set"), o["part"], o.Flag("apply"))),
+            V("delete-unified-item [--device NAME] --screen NAME --item NAME [--apply]", Needs.Project, (o, s) => Unified.DeleteItem(s, o["device"], o["screen"], o["item"], o.Flag("apply"))),
+            V("list-dynamizations [--device NAME] --screen NAME [--item NAME]", Needs.Project, (o, s) => Unified.ListDynamizations(s, o["device"], o["screen"], o["item"])),
+            V("set-dynamization [--device NAME] --screen NAME [--item NAME] --property PROP [--kind expression|flashing|resourcelist|script|tag|tagparameter] [--set ATTR=VALUE...] [--apply]", Needs.Project, (o, s) => Unified.SetDynamization(s, o["device"], o["screen"], o["item"], o["property"], o["kind"], o.All("set"), o.Flag("apply"))),
+            V("delete-dynamization [--device NAME] --screen NAME [--item NAME] --property PROP [--apply]", Needs.Project, (o, s) => Unified.DeleteDynamization(s, o["device"], o["screen"], o["item"], o["property"], o.Flag("apply"))),
+            V("add-mapping-entry [--device NAME] --screen NAME [--item NAME] --property PROP --kind range|singlebit|multibit [--set ATTR=VALUE...] [--apply]", Needs.Project, (o, s) => Unified.AddMappingEntry(s, o["device"], o["screen"], o["item"], o["property"], o["kind"], o.All("set"), o.Flag("apply"))),
+            V("set-mapping-entry [--device NAME] --screen NAME [--item NAME] --property PROP --index N [--set ATTR=VALUE...] [--apply]", Needs.Project, (o, s) => Unified.SetMappingEntry(s, o["device"], o["screen"], o["item"], o["property"], o.Int("index").Value, o.All("set"), o.Flag("apply"))),
+            V("delete-mapping-entry [--device NAME] --screen NAME [--item NAME] --property PROP --index N [--apply]", Needs.Project, (o, s) => Unified.DeleteMappingEntry(s, o["device"], o["screen"], o["item"], o["property"], o.Int("index").Value, o.Flag("apply"))),
+            V("set-unified-setting [--device NAME] [--name SETTING] [--value VALUE] [--owner OWNER] [--apply]", Needs.Project, (o, s) => Unified.SetSetting(s, o["device"], o["name"], o["value"], o["owner"], o.Flag("apply"))),
+            V("list-unified-objects [--device NAME] [--kind PATH]", Needs.Project, (o, s) => Unified.ListObjects(s, o["device"], o["kind"])),
+            V("add-unified-object [--device NAME] --kind PATH --name NAME [--type TYPE] [--set ATTR=VALUE...] [--apply]", Needs.Project, (o, s) => Unified.AddObject(s, o["device"], o["kind"], o["name"], o["type"], o.All("set"), o.Flag("apply"))),
+            V("set-unified-object [--device NAME] --kind PATH --name NAME [--set ATTR=VALUE...] [--apply]", Needs.Project, (o, s) => Unified.SetObject(s, o["device"], o["kind"], o["name"], o.All("set"), o.Flag("apply"))),
+            V("delete-unified-object [--device NAME] --kind PATH --name NAME [--apply]", Needs.Project, (o, s) => Unified.DeleteObject(s, o["device"], o["kind"], o["name"], o.Flag("apply"))),
+            V("export-unified-objects [--device NAME] --kind PATH [--name NAME] --out-dir DIR", Needs.Project, (o, s) => Unified.Export(s, o["device"], o["kind"], o["name"], o["out-dir"])),
+            V("import-unified-objects [--device NAME] --kind PATH --dir DIR [--name NAME] [--apply]", Needs.Project, (o, s) => Unified.Import(s, o["device"], o["kind"], o["dir"], o["name"], o.Flag("apply"))),
+            V("validate-unified-objects [--device NAME] --kind PATH [--name NAME]", Needs.Project, (o, s) => Unified.Validate(s, o["device"], o["kind"], o["name"])),
+            V("list-unified-tags [--device NAME] [--table NAME]", Needs.Project, (o, s) => Unified.ListTags(s, o["device"], o["table"])),
+            V("add-unified-tag [--device NAME] --table NAME --name TAG [--type DATATYPE] [--connection NAME] [--address ADDRESS] [--plc-tag TAG] [--apply]", Needs.Project, (o, s) => Unified.AddTag(s, o["device"], o["table"], o["name"], o["type"], o["connection"], o["address"], o.Flag("apply"), o["plc-tag"])),
+            V("delete-unified-tag [--device NAME] --table NAME --name TAG [--apply]", Needs.Project, (o, s) => Unified.DeleteTag(s, o["device"], o["table"], o["name"], o.Flag("apply"))),
+            V("export-unified-screen [--device NAME] --screen NAME", Needs.Project, (o, s) => Unified.ExportScreen(s, o["device"], o["screen"])),
+            V("import-unified-screen [--device NAME] --file ARTICLE.json [--screen NEW_NAME] [--group A/B] [--apply]", Needs.Project, (o, s) => ImportScreen(o, s)),
             V("lint-unified-screen --file ARTICLE.json [--tags TAGS.json] [--max N]", Needs.None, (o, s) => LintScreen(o["file"], o["tags"], o.Int("max"))),
         };
 
@@ -236,6 +262,15 @@ namespace Tia.Core
         {
             try { return JsonConvert.DeserializeObject<RequirementsConfig>(File.ReadAllText(file)) ?? new RequirementsConfig(); }
             catch (JsonException ex) { throw new ArgumentException("Requirements file: " + file + " is not valid JSON (" + ex.Message + ")."); }
+        }
+
+        // H. WinCC Unified: the article is read into plain objects; the loader's count of keys the
+        // file wrote twice goes along as replaced.
+        static object ImportScreen(Options o, TiaSession s)
+        {
+            int replaced;
+            var doc = UnifiedScreenFile.Load(o["file"], out replaced);
+            return Unified.ImportScreen(s, o["device"], doc, o["screen"], o["group"], replaced, o.Flag("apply"));
         }
 
         // H. WinCC Unified: the article and the tag list are read into plain objects, which ScreenLint walks.
