@@ -110,7 +110,7 @@ namespace Tia.Core
             object format, version, screen, items;
             doc.TryGetValue("format", out format);
             if (!Format.Equals(format))
-                throw new ArgumentException("Not a screen article: format is '" + format + "', expected '" + Format + "' (export-unified-screen --out FILE writes one).");
+                throw new ArgumentException("Not a screen article: format is '" + format + "', expected '" + Format + "' (export-unified-screen --format v1 --out FILE writes one).");
             doc.TryGetValue("version", out version);
             long number;
             if (version == null || !long.TryParse(Convert.ToString(version, CultureInfo.InvariantCulture), NumberStyles.Integer, CultureInfo.InvariantCulture, out number) || number != Version)
