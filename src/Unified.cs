@@ -293,6 +293,7 @@ namespace Tia.Core
         {
             string device, screen;
             object owner = DynOwner(session, deviceName, screenName, itemName, out device, out screen);
+            string asked = property;
             owner = InterfaceOwner(owner, ref property);
             var dynamization = FindDynamization(DynamizationsOf(owner), property);
             if (dynamization == null) throw new InvalidOperationException("Property '" + property + "' has no dynamization: set-dynamization --kind creates one first.");
@@ -305,7 +306,7 @@ namespace Tia.Core
             string condition = Convert.ToString(Try(() => Attribute(MappingTableOf(dynamization), "ConditionType")));
             if (string.IsNullOrEmpty(condition) || condition.Equals("None", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(
                 "The mapping table has ConditionType '" + (string.IsNullOrEmpty(condition) ? "?" : condition) +
-                "': creating an entry now kills the whole TIA Portal instance. Choose the condition first, with set-dynamization --property " + property +
+                "': creating an entry now kills the whole TIA Portal instance. Choose the condition first, with set-dynamization --property " + asked +
                 " --set ValueConverter.MappingTable.ConditionType=Range|Bitmask|Singlebit|Expression.");
             var attributes = Pairs(sets);
             BitDynamizationType? bits =

@@ -10,7 +10,7 @@ namespace Tia.Tests
 {
     // Area H (WinCC Unified) through Program's entry, on a panel written per test.
     [Collection("portal")]
-    public class UnifiedTests
+    public class UnifiedTests : IDisposable
     {
         const string Panel = @"<TiaPortal Id='1'><Projects><Project Name='P' Path='/tmp/P/P.ap21'><Devices><Device Name='HMI_1'><DeviceItems>
 <DeviceItem Name='HMI_RT_1'><Services><SoftwareContainer><Software><HmiSoftware Name='HMI_RT_1'>
@@ -40,6 +40,8 @@ namespace Tia.Tests
             System.IO.File.WriteAllText(Path.Combine(dir, "state.xml"), Panel);
             Environment.SetEnvironmentVariable("TIA_STANDIN", Path.Combine(dir, "state.xml"));
         }
+
+        public void Dispose() { Directory.Delete(dir, true); }
 
         static JToken Run(params string[] args)
         {
@@ -150,6 +152,8 @@ namespace Tia.Tests
             // A faceplate interface entry is dynamized through its Value.
             Apply("set-dynamization", "--screen", "Overview", "--item", "FP_M01", "--property", "Interface.moduleInterface", "--kind", "tag", "--set", "Tag=Run");
             Assert.Equal("Run", (string)Run("set-dynamization", "--screen", "Overview", "--item", "FP_M01", "--property", "Interface.moduleInterface")["dynamization"]["Tag"]);
+            // The hint names the property as the user wrote it, not the entry's Value.
+            Assert.Contains("set-dynamization --property Interface.moduleInterface --set", (string)Run("add-mapping-entry", "--screen", "Overview", "--item", "FP_M01", "--property", "Interface.moduleInterface", "--kind", "range")["error"]);
         }
 
         [Fact]
