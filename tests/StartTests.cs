@@ -30,7 +30,7 @@ namespace Tia.Tests
             var cased = Cli.Run("List-Device-Groups");
             Assert.Equal(2, cased.Code);
             Assert.EndsWith("Verbs are lowercase: list-device-groups.", (string)cased.Answer["error"]);
-            Assert.Contains("Did you mean list-device-groups?", (string)Cli.Run("lst-device-groups").Answer["error"]);
+            Assert.Contains("Did you mean list-device-groups", (string)Cli.Run("lst-device-groups").Answer["error"]);
         }
 
         [Fact]

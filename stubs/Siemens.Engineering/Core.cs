@@ -27,6 +27,8 @@ namespace Siemens.Engineering
         IList<EngineeringAttributeInfo> GetAttributeInfos();
     }
 
+    public interface IEngineeringInstance : IEngineeringObject { }
+
     public interface IEngineeringService { }
 
     public interface IEngineeringComposition : IEnumerable
@@ -67,7 +69,7 @@ namespace Siemens.Engineering
     }
 
     /// <summary>The one base every stand-in object derives from.</summary>
-    public class EngineeringObject : IEngineeringObject, IEngineeringService
+    public class EngineeringObject : IEngineeringInstance, IEngineeringService
     {
         internal readonly Dictionary<string, object> Attributes = new Dictionary<string, object>(StringComparer.Ordinal);
         // Children grouped under the name of the property that holds them, in document order.
