@@ -58,6 +58,25 @@ namespace Tia.Core
             // E. Security and access
 
             // F. Safety and drives
+            V("safety-info [--plc NAME]", Needs.Project, (o, s) => Safety.Info(s, s.GetPlc(o["plc"]))),
+            V("list-safety-groups [--plc NAME] [--name GROUP]", Needs.Project, (o, s) => Safety.ListGroups(s.GetPlc(o["plc"]), o["name"])),
+            V("create-safety-group [--plc NAME] --name GROUP [--block BLOCK] [--apply]", Needs.Project, (o, s) => Safety.CreateGroup(s.GetPlc(o["plc"]), o["name"], o["block"], o.Flag("apply"))),
+            V("delete-safety-group [--plc NAME] --name GROUP [--apply]", Needs.Project, (o, s) => Safety.DeleteGroup(s.GetPlc(o["plc"]), o["name"], o.Flag("apply"))),
+            V("set-safety-setting [--plc NAME] [--name SETTING] [--value VALUE] [--apply]", Needs.Project, (o, s) => Safety.SetSetting(s, s.GetPlc(o["plc"]), o["name"], o["value"], o.Flag("apply"))),
+            V("list-safety-tests [--name TEXT]", Needs.Project, (o, s) => Safety.ListTests(s, o["name"])),
+            V("create-safety-test --name TEST --device EVALUATION_DEVICE [--apply]", Needs.Project, (o, s) => Safety.CreateTest(s, o["name"], o["device"], o.Flag("apply"))),
+            V("delete-safety-test --name TEST [--apply]", Needs.Project, (o, s) => Safety.DeleteTest(s, o["name"], o.Flag("apply"))),
+            V("export-safety-test --name TEST [--file FILE.xlsx] [--out-dir DIR]", Needs.Project, (o, s) => Safety.TestReport(s, o["name"], o["file"], o["out-dir"])),
+            V("list-safety-signatures [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => Safety.ListSignatures(s.GetPlc(o["plc"]), o["like"])),
+            V("export-safety-printout [--plc NAME] [--file FILE] [--printer pdf|xps] [--kind all|compact] [--layout NAME]", Needs.Project, (o, s) => Safety.Printout(s.GetPlc(o["plc"]), o["file"], o["printer"], o["kind"], o["layout"])),
+            V("generate-safety-base-id [--plc NAME] [--apply]", Needs.Project, (o, s) => Safety.GenerateBaseId(s.GetPlc(o["plc"]), o.Flag("apply"))),
+            V("list-drive-modules --device NAME [--item TEXT]", Needs.Project, (o, s) => DriveModules.ListModules(s, o["device"], o["item"])),
+            V("set-drive-module-type --device NAME [--item TEXT] --type TYPE_ID [--apply]", Needs.Project, (o, s) => DriveModules.ChangeModuleType(s, o["device"], o["item"], o["type"], o.Flag("apply"))),
+            V("list-drive-safety-tests --device NAME [--item TEXT]", Needs.Project, (o, s) => DriveModules.ListSafetyTests(s, o["device"], o["item"])),
+            V("set-drive-safety-test --device NAME [--item TEXT] [--name IDENTIFIER] [--state on|off|true|false|1|0] [--clear] [--apply]", Needs.Project, (o, s) => DriveModules.SetSafetyTest(s, o["device"], o["item"], o["name"], o["state"], o.Flag("clear"), o.Flag("apply"))),
+            V("export-drive-safety-report --device NAME [--item TEXT] --file PATH [--overwrite] [--apply]", Needs.Project, (o, s) => DriveModules.ExportSafetyReport(s, o["device"], o["item"], o["file"], o.Flag("overwrite"), o.Flag("apply"))),
+            V("list-drive-projection --device NAME [--item TEXT] [--drive-object N] [--dataset N] [--encoder N] [--full]", Needs.Project, (o, s) => DriveProjection.List(s, o["device"], o["item"], o.Int("drive-object"), o.Int("dataset"), o.Int("encoder"), o.Flag("full"))),
+            V("set-drive-projection --device NAME [--item TEXT] [--drive-object N] [--motor N] [--encoder N] [--set NUM=VALUE...] [--encoder-type FLAG[,MODE]] [--equivalent-circuit on|off] [--apply]", Needs.Project, (o, s) => DriveProjection.Set(s, o["device"], o["item"], o.Int("drive-object"), o.Int("motor"), o.Int("encoder"), o.All("set"), o["encoder-type"], o["equivalent-circuit"], o.Flag("apply"))),
 
             // G. Classic HMI and texts
 
