@@ -30,10 +30,10 @@ namespace Tia.Tests
 
         static string Axis(int number, string extra) =>
             "<DriveObject Name=\"Axis_" + number + "\" DriveObjectNumber=\"" + number + "\"><Services><DriveFunctionInterface><HardwareProjection><HardwareProjection>"
-            + "<MotorConfigurations><MotorConfiguration Dataset=\"0\" CanSetEquivalentCircuitDiagramData=\"false\"><RequiredConfigurationEntries>"
+            + "<MotorConfigurations><MotorConfiguration Dataset=\"0\" CanSetEquivalentCircuitDiagramData=\"" + (number == 3 ? "true" : "false") + "\"><RequiredConfigurationEntries>"
             + "<ConfigurationEntry Number=\"305\" Name=\"p305\" Value=\"12.5\" Unit=\"A\" MinValue=\"0.0\" MaxValue=\"100.0\" />"
             + "<ConfigurationEntry Number=\"300\" Name=\"p300\" Value=\"1\" MinValue=\"1\" MaxValue=\"2\" EnumValues=\"1=Induction,2=Synchronous\" />"
-            + "</RequiredConfigurationEntries></MotorConfiguration></MotorConfigurations>"
+            + "</RequiredConfigurationEntries><EquivalentCircuitEntries><ConfigurationEntry Number=\"350\" Name=\"p350\" Value=\"0.5\" /></EquivalentCircuitEntries></MotorConfiguration></MotorConfigurations>"
             + "<EncoderConfigurations><EncoderConfiguration Number=\"0\"><EncoderTypes><ConfigurationEntry Name=\"RotaryLinear\" Value=\"Rotary\" /></EncoderTypes>"
             + "<RequiredConfigurationEntries><ConfigurationEntry Number=\"408\" Name=\"p408\" Value=\"2048\" MinValue=\"1\" MaxValue=\"65535\" /></RequiredConfigurationEntries>"
             + "</EncoderConfiguration></EncoderConfigurations></HardwareProjection></HardwareProjection></DriveFunctionInterface>" + extra + "</Services></DriveObject>";
@@ -276,6 +276,18 @@ namespace Tia.Tests
             Run("set-drive-projection", "--device", "Drive_1", "--drive-object", "2", "--encoder", "0", "--encoder-type", "linear,absolute", "--apply");
             var types = Run("list-drive-projection", "--device", "Drive_1", "--drive-object", "2", "--encoder", "0").Answer["driveObjects"][0]["encoder"]["types"];
             Assert.Equal(new[] { "Linear", "Absolute" }, types.Select(t => (string)t["value"]));
+        }
+
+        [Fact]
+        public void EquivalentCircuitEntriesExistOnlyAfterTheSwitch()
+        {
+            Portal();
+            string[] Set(params string[] more) => new[] { "set-drive-projection", "--device", "Drive_1", "--drive-object", "3", "--motor", "0" }.Concat(more).ToArray();
+            Assert.StartsWith("'p350' is not an entry", Error(Set("--set", "p350=0.7")));
+            Assert.StartsWith("exists only after the switch", (string)Run(Set("--equivalent-circuit", "on", "--set", "p350=0.7")).Answer["changes"][0]["pending"]);
+            Assert.Equal("0.5", (string)Run(Set("--equivalent-circuit", "on", "--set", "p350=0.7", "--apply")).Answer["changes"][0]["from"]);
+            var optional = Run("list-drive-projection", "--device", "Drive_1", "--drive-object", "3", "--dataset", "0").Answer["driveObjects"][0]["motor"]["optional"];
+            Assert.Equal("0.7", (string)optional.Single()["value"]);
         }
 
         // --- the rules they rest on ---

@@ -3,8 +3,9 @@
 // acceptance test (test functions and the protocol file) and the DFI hardware projection (motor data
 // sets and encoders with their configuration entries). See Core.cs.
 // In the state file a drive's services sit under <Services> of its DeviceItem (or of a DriveObject);
-// a HardwareProjection holds <MotorConfigurations> (Dataset="N") and <EncoderConfigurations>
-// (Number="N"); a ConfigurationEntry names its enumeration in EnumValues="0=Text,1=Text".
+// a HardwareProjection holds <MotorConfigurations> (Dataset="N", the equivalent circuit entries aside
+// under <EquivalentCircuitEntries>) and <EncoderConfigurations> (Number="N"); a ConfigurationEntry
+// names its enumeration in EnumValues="0=Text,1=Text".
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -169,10 +170,20 @@ namespace Siemens.Engineering.MC.Drives.DFI
         public ConfigurationEntryComposition OptionalConfigurationEntries { get { return Composition<ConfigurationEntryComposition>("OptionalConfigurationEntries"); } }
         public bool CanSetEquivalentCircuitDiagramData() { return Get<bool>("CanSetEquivalentCircuitDiagramData"); }
 
+        // Switching the equivalent circuit diagram data on brings its entries (held aside under
+        // <EquivalentCircuitEntries>) into the optional entries; switching off puts them back.
         public bool SetEquivalentCircuitDiagramData(bool on)
         {
             if (on && !CanSetEquivalentCircuitDiagramData()) return false;
             Set("EquivalentCircuitDiagramData", on);
+            var from = Group(on ? "EquivalentCircuitEntries" : "OptionalConfigurationEntries");
+            var to = Group(on ? "OptionalConfigurationEntries" : "EquivalentCircuitEntries");
+            foreach (var entry in from.Where(e => on || e.Get<bool>("EquivalentCircuit")).ToList())
+            {
+                entry.Set("EquivalentCircuit", true);
+                from.Remove(entry);
+                to.Add(entry);
+            }
             return true;
         }
     }
