@@ -62,6 +62,15 @@ namespace Tia.Tests
         // --- one per verb ---
 
         [Fact]
+        public void APlcThatIsNoFCpuIsAnsweredNotSupported()
+        {
+            Cli.Portal("<Devices>" + Cli.Plc("PLC_1") + "</Devices>");
+            var info = Cli.Run("safety-info").Answer;
+            Assert.False((bool)info["supported"]);
+            Assert.StartsWith("This PLC does not expose SafetyAdministration", (string)info["reason"]);
+        }
+
+        [Fact]
         public void SafetyInfo()
         {
             Portal();

@@ -11,28 +11,6 @@ using System.Linq;
 using Siemens.Engineering.HW;
 using Siemens.Engineering.SW.Blocks;
 
-namespace Siemens.Engineering
-{
-    /// <summary>
-    /// What has a parent in the object tree. Declared here for the safety walk up from a PLC; the
-    /// stand-in types the walk passes implement it (the shared core's EngineeringObject does not).
-    /// </summary>
-    public partial interface IEngineeringInstance : IEngineeringObject { }
-
-    public partial class Project : IEngineeringInstance { }
-}
-
-namespace Siemens.Engineering.HW
-{
-    public partial class Device : IEngineeringInstance { }
-    public partial class DeviceItem : IEngineeringInstance { }
-}
-
-namespace Siemens.Engineering.SW
-{
-    public partial class PlcSoftware : IEngineeringInstance { }
-}
-
 namespace Siemens.Engineering.Safety
 {
     /// <summary>
