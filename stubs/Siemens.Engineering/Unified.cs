@@ -21,15 +21,9 @@ using Siemens.Engineering.HmiUnified.TextGraphicLists;
 using Siemens.Engineering.HmiUnified.UI.ScreenGroup;
 using Siemens.Engineering.HmiUnified.UI.Screens;
 
-namespace Siemens.Engineering.HW
-{
-    public partial class Device : IEngineeringInstance { }
-    public partial class DeviceItem : IEngineeringInstance { }
-}
-
 namespace Siemens.Engineering.HmiUnified
 {
-    public partial class HmiSoftware : IEngineeringInstance
+    public partial class HmiSoftware
     {
         public HmiScreenComposition Screens { get { return HmiUnifiedObject.Members<HmiScreenComposition>(this, "Screens"); } }
         public HmiScreenGroupComposition ScreenGroups { get { return HmiUnifiedObject.Members<HmiScreenGroupComposition>(this, "ScreenGroups"); } }
@@ -56,7 +50,7 @@ namespace Siemens.Engineering.HmiUnified
     /// objects. A declared Color or enum attribute is served as one and kept as text in the state
     /// file; any other attribute is what the file or the last write put there.
     /// </summary>
-    public class HmiUnifiedObject : EngineeringObject, IEngineeringObject, IEngineeringInstance
+    public class HmiUnifiedObject : EngineeringObject, IEngineeringObject
     {
         readonly Dictionary<string, Func<EngineeringObject>> parts = new Dictionary<string, Func<EngineeringObject>>(StringComparer.Ordinal);
         readonly Dictionary<string, Type> types = new Dictionary<string, Type>(StringComparer.Ordinal);
