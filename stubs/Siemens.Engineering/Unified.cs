@@ -163,6 +163,7 @@ namespace Siemens.Engineering.HmiUnified
 
         public T Create(string name)
         {
+            if (Find(name) != null) throw new EngineeringTargetInvocationException("Error when calling method 'Create' of type '" + GetType().FullName + "'. The name '" + name + "' is already used.");
             var made = new T();
             made.Name = name;
             Owner.Add(GroupName, made);
