@@ -37,7 +37,7 @@ namespace Tia.Tests
         public UnifiedTests()
         {
             Directory.CreateDirectory(dir);
-            System.IO.File.WriteAllText(Path.Combine(dir, "state.xml"), Panel);
+            File.WriteAllText(Path.Combine(dir, "state.xml"), Panel);
             Environment.SetEnvironmentVariable("TIA_STANDIN", Path.Combine(dir, "state.xml"));
         }
 
@@ -53,7 +53,7 @@ namespace Tia.Tests
         // A gated write with --apply and the study gate passed.
         static JToken Apply(params string[] args) { return Run(args.Concat(new[] { "--apply", "--no-study" }).ToArray()); }
 
-        string Write(string name, string text) { string path = Path.Combine(dir, name); System.IO.File.WriteAllText(path, text); return path; }
+        string Write(string name, string text) { string path = Path.Combine(dir, name); File.WriteAllText(path, text); return path; }
 
         [Fact]
         public void UnifiedInfo()
