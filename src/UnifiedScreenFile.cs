@@ -26,6 +26,9 @@ namespace Tia.Core
         public static Dictionary<string, object> Load(string file, out int replaced)
         {
             var doc = Read(file, out replaced) as Dictionary<string, object>;
+            // An answer saved in the v2 envelope carries the article under data.
+            object data;
+            if (doc != null && !doc.ContainsKey("format") && doc.TryGetValue("data", out data) && data is Dictionary<string, object>) doc = (Dictionary<string, object>)data;
             if (doc == null) throw new ArgumentException("'" + file + "' is not a " + Format + " article: its top level is not a JSON object.");
             return doc;
         }
@@ -110,7 +113,7 @@ namespace Tia.Core
             object format, version, screen, items;
             doc.TryGetValue("format", out format);
             if (!Format.Equals(format))
-                throw new ArgumentException("Not a screen article: format is '" + format + "', expected '" + Format + "' (export-unified-screen --format v1 --out FILE writes one).");
+                throw new ArgumentException("Not a screen article: format is '" + format + "', expected '" + Format + "' (export-unified-screen --out FILE writes one).");
             doc.TryGetValue("version", out version);
             long number;
             if (version == null || !long.TryParse(Convert.ToString(version, CultureInfo.InvariantCulture), NumberStyles.Integer, CultureInfo.InvariantCulture, out number) || number != Version)

@@ -260,5 +260,28 @@ namespace Tia.Tests
             Assert.StartsWith("  = {\"count\":1", (string)written["head"]);
             Assert.Contains("\"Line1\"", File.ReadAllText(file));
         }
+
+        [Fact]
+        public void AGatedWriteNeedsAFreshStudyReceiptOrLeavesAnAuditLine()
+        {
+            Cli.Portal("<Devices><Device Name=\"HMI_1\"><DeviceItems><DeviceItem Name=\"HMI_RT\"><Services><SoftwareContainer><Software><HmiSoftware Name=\"HMI_RT\"/>"
+                + "</Software></SoftwareContainer></Services></DeviceItem></DeviceItems></Device></Devices>");
+            string here = Directory.GetCurrentDirectory(), dir = Cli.Dir();
+            Directory.SetCurrentDirectory(dir);
+            try
+            {
+                var refused = Cli.Run("create-unified-screen", "--screen", "S1", "--apply");
+                Assert.Equal(2, refused.Code);
+                Assert.StartsWith("'create-unified-screen --apply' writes a WinCC Unified screen", (string)refused.Answer["error"]);
+                Assert.Equal(0, Cli.Run("create-unified-screen", "--screen", "S1").Code);
+                Assert.Equal(0, Cli.Run("create-unified-screen", "--screen", "S1", "--apply", "--no-study").Code);
+                Assert.Contains("--no-study: tia create-unified-screen --screen S1", File.ReadAllText(Path.Combine("workspace", "study-log.txt")));
+                File.WriteAllText(Path.Combine("workspace", "study-receipt.txt"), "studied");
+                Assert.Equal(0, Cli.Run("create-unified-screen", "--screen", "S2", "--apply").Code);
+                File.SetLastWriteTime(Path.Combine("workspace", "study-receipt.txt"), DateTime.Now.AddHours(-9));
+                Assert.Equal(2, Cli.Run("create-unified-screen", "--screen", "S3", "--apply").Code);
+            }
+            finally { Directory.SetCurrentDirectory(here); }
+        }
     }
 }
