@@ -293,7 +293,7 @@ namespace Tia.Tests
         }
 
         [Fact]
-        public void ImportDocReplacesAUnitDocument()
+        public void ImportDocReplacesABlockAndAUnitDocument()
         {
             Portal();
             string dir = Cli.Dir();
@@ -301,6 +301,7 @@ namespace Tia.Tests
             var plan = Ok("import-doc", "--dir", dir, "--name", "FB_Motor", "--override");
             Assert.Equal("Motors", (string)plan["folder"]);
             Assert.Contains("Pass --override", Error("import-doc", "--dir", dir, "--name", "FB_Motor"));
+            Assert.Equal("FB_Motor", (string)Ok("import-doc", "--dir", dir, "--name", "FB_Motor", "--override", "--apply")["importedBlocks"][0]);
             File.WriteAllText(Path.Combine(dir, "Recipe.nvt"), "NVT Recipe v2");
             Assert.Equal("override", (string)Ok("import-doc", "--unit", "Unit_A", "--dir", dir, "--name", "Recipe", "--override", "--apply")["action"]);
             Ok("export-doc", "--unit", "Unit_A", "--name", "Recipe", "--out-dir", Path.Combine(dir, "again"));

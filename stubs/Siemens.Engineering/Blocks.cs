@@ -267,6 +267,23 @@ namespace Siemens.Engineering.SW
 
 namespace Siemens.Engineering.SW.Blocks
 {
+    public class DocumentImportResultForPlcBlock
+    {
+        public DocumentResultState State { get; internal set; }
+        public IList<PlcBlock> ImportedPlcBlocks { get; internal set; }
+        public IList<DocumentResultMessage> Messages { get; internal set; }
+    }
+
+    public partial class PlcBlockComposition
+    {
+        /// <summary>Reads DIR/NAME.s7dcl, a block's document as ExportAsDocuments writes it, into this folder.</summary>
+        public DocumentImportResultForPlcBlock ImportFromDocuments(DirectoryInfo directory, string name, ImportDocumentOptions options)
+        {
+            var blocks = Import(new FileInfo(Path.Combine(directory.FullName, name + ".s7dcl")), options == ImportDocumentOptions.Override ? ImportOptions.Override : ImportOptions.None);
+            return new DocumentImportResultForPlcBlock { State = DocumentResultState.Success, ImportedPlcBlocks = blocks, Messages = new List<DocumentResultMessage>() };
+        }
+    }
+
     public partial class PlcBlock : IShowable, IGenerateSource, IEngineeringServiceProvider
     {
         // Every block offers these services, whether the state file lists them or the block was

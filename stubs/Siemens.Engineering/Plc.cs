@@ -16,7 +16,7 @@ namespace Siemens.Engineering.SW
 
 namespace Siemens.Engineering.SW.Blocks
 {
-    public class PlcBlockComposition : EngineeringComposition<PlcBlock> { }
+    public partial class PlcBlockComposition : EngineeringComposition<PlcBlock> { }
     public class PlcBlockUserGroupComposition : EngineeringComposition<PlcBlockUserGroup> { }
 
     public partial class PlcBlockGroup : EngineeringObject
