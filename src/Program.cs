@@ -60,6 +60,31 @@ namespace Tia.Core
             // F. Safety and drives
 
             // G. Classic HMI and texts
+            V("list-vbscripts [--device NAME]", Needs.Project, (o, s) => HmiParts.ListScripts(s, o["device"])),
+            V("export-vbscript [--device NAME] --name FOLDER/NAME [--out-dir DIR]", Needs.Project, (o, s) => HmiParts.ExportScript(s, o["device"], o["name"], o["out-dir"])),
+            V("import-vbscript [--device NAME] --file FILE.xml [--folder A/B] [--apply]", Needs.Project, (o, s) => HmiParts.ImportScript(s, o["device"], o["file"], o["folder"], o.Flag("apply"))),
+            V("delete-vbscript [--device NAME] --name FOLDER/NAME [--apply]", Needs.Project, (o, s) => HmiParts.DeleteScript(s, o["device"], o["name"], o.Flag("apply"))),
+            V("list-screen-parts [--device NAME]", Needs.Project, (o, s) => HmiParts.ListScreenParts(s, o["device"])),
+            V("export-screen-part [--device NAME] --kind template|popup|slidein|overview|globals [--name NAME] [--out-dir DIR]", Needs.Project, (o, s) => HmiParts.ExportScreenPart(s, o["device"], o["kind"], o["name"], o["out-dir"])),
+            V("import-screen-part [--device NAME] --kind template|popup|slidein --file FILE.xml [--folder A/B] [--apply]", Needs.Project, (o, s) => HmiParts.ImportScreenPart(s, o["device"], o["kind"], o["file"], o["folder"], o.Flag("apply"))),
+            V("delete-screen-part [--device NAME] --kind template|popup --name PATH [--apply]", Needs.Project, (o, s) => HmiParts.DeleteScreenPart(s, o["device"], o["kind"], o["name"], o.Flag("apply"))),
+            V("export-hmi-object [--device NAME] --kind textlist|cycle|connection --name NAME [--out-dir DIR]", Needs.Project, (o, s) => HmiParts.ExportObject(s, o["device"], o["kind"], o["name"], o["out-dir"])),
+            V("import-hmi-object [--device NAME] --kind textlist|cycle|connection --file FILE.xml [--force] [--apply]", Needs.Project, (o, s) => HmiParts.ImportObject(s, o["device"], o["kind"], o["file"], o.Flag("apply"), o.Flag("force"))),
+            V("delete-hmi-object [--device NAME] --kind textlist|cycle|connection --name NAME [--apply]", Needs.Project, (o, s) => HmiParts.DeleteObject(s, o["device"], o["kind"], o["name"], o.Flag("apply"))),
+            V("list-textlists [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => AlarmTexts.ListTextLists(s.GetPlc(o["plc"]), o["like"])),
+            V("export-alarm-texts [--plc NAME] --file FILE.xlsx [--language CULTURE...] [--out-dir DIR]", Needs.Project, (o, s) => AlarmTexts.ExportInstanceTexts(s, s.GetPlc(o["plc"]), o["file"], o.All("language"), o["out-dir"])),
+            V("import-alarm-texts [--plc NAME] --file FILE.xlsx [--language CULTURE...] [--apply]", Needs.Project, (o, s) => AlarmTexts.ImportInstanceTexts(s, s.GetPlc(o["plc"]), o["file"], o.All("language"), o.Flag("apply"))),
+            V("export-textlists [--plc NAME] --file FILE.xlsx [--name LIST...] [--language CULTURE...] [--out-dir DIR]", Needs.Project, (o, s) => AlarmTexts.ExportTextLists(s, s.GetPlc(o["plc"]), o["file"], o.All("name"), o.All("language"), o["out-dir"])),
+            V("import-textlists [--plc NAME] --file FILE.xlsx [--override] [--apply]", Needs.Project, (o, s) => AlarmTexts.ImportTextLists(s.GetPlc(o["plc"]), o["file"], o.Flag("override"), o.Flag("apply"))),
+            V("export-alarm-classes [--plc NAME] --file FILE.dat [--out-dir DIR]", Needs.Project, (o, s) => AlarmTexts.ExportClasses(s, PlcIfAny(s, o["plc"], false), o["file"], o["out-dir"])),
+            V("import-alarm-classes [--plc NAME] --file FILE.dat [--apply]", Needs.Project, (o, s) => AlarmTexts.ImportClasses(s, PlcIfAny(s, o["plc"], false), o["file"], o.Flag("apply"))),
+            V("list-text-categories", Needs.Project, (o, s) => ProjectTexts.ListCategories(s)),
+            V("export-project-texts --file FILE.xlsx [--source CULTURE] [--target CULTURE...] [--category NAME...] [--out-dir DIR]", Needs.Project, (o, s) => ProjectTexts.Export(s, o["file"], o["source"], o.All("target"), o.All("category"), o["out-dir"])),
+            V("import-project-texts --file FILE.xlsx [--update-source] [--apply]", Needs.Project, (o, s) => ProjectTexts.Import(s, o["file"], o.Flag("update-source"), o.Flag("apply"))),
+            V("object-id [--plc NAME] [--kind block|type|device] [--name NAME] [--identifier ID]", Needs.Project, (o, s) => ProjectTexts.ObjectId(s, PlcIfAny(s, o["plc"], o["identifier"] == null && !"device".Equals(o["kind"], StringComparison.OrdinalIgnoreCase)), o["kind"], o["name"], o["identifier"])),
+            V("list-supervisions [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => Supervisions.List(s.GetPlc(o["plc"]), o["like"])),
+            V("export-supervisions [--plc NAME] [--kind supervisions|settings] [--file FILE] [--out-dir DIR]", Needs.Project, (o, s) => Supervisions.Export(s.GetPlc(o["plc"]), o["kind"], o["file"], o["out-dir"])),
+            V("import-supervisions [--plc NAME] [--kind supervisions|settings] --file FILE [--apply]", Needs.Project, (o, s) => Supervisions.Import(s.GetPlc(o["plc"]), o["kind"], o["file"], o.Flag("apply"))),
 
             // H. WinCC Unified
         };
@@ -235,6 +260,16 @@ namespace Tia.Core
         {
             try { return JsonConvert.DeserializeObject<RequirementsConfig>(File.ReadAllText(file)) ?? new RequirementsConfig(); }
             catch (JsonException ex) { throw new ArgumentException("Requirements file: " + file + " is not valid JSON (" + ex.Message + ")."); }
+        }
+
+        // G. Classic HMI and texts: the PLC of a verb that may go without one (the alarm classes of
+        // the project, object-id of a device or by identifier): the named one, else the only one,
+        // else none. Where the verb needs it, GetPlc says why it cannot pick one.
+        static Siemens.Engineering.SW.PlcSoftware PlcIfAny(TiaSession s, string name, bool needed)
+        {
+            if (needed || name != null) return s.GetPlc(name);
+            var plcs = s.Plcs();
+            return plcs.Count == 1 ? plcs[0].Value : null;
         }
 
         /// <summary>The options of one verb: <c>--name value</c>, repeatable ones in order, bare flags.</summary>
