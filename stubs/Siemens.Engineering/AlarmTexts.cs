@@ -3,7 +3,6 @@
 // the stand-in's own plain tables (StandinTable); an import reads them back. A text in a language
 // is the attribute named after its culture ("en-US") on the object that holds it.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -46,14 +45,16 @@ namespace Siemens.Engineering
             File.WriteAllLines(path.FullName, lines);
         }
 
-        /// <summary>The rows as column name to value; a file of another kind is refused.</summary>
-        internal static List<Dictionary<string, string>> Read(FileInfo path, string title, string method, out List<string> columns)
+        /// <summary>The rows as column name to value; a file of another kind, or without the required columns, is refused.</summary>
+        internal static List<Dictionary<string, string>> Read(FileInfo path, string title, string method, out List<string> columns, params string[] required)
         {
             if (!path.Exists) throw new EngineeringTargetInvocationException(method + "The file '" + path.FullName + "' does not exist.");
             var lines = File.ReadAllLines(path.FullName).Where(l => l.Length > 0).ToList();
             if (lines.Count < 2 || lines[0] != "# tia stand-in: " + title)
                 throw new EngineeringTargetInvocationException(method + "The file '" + path.FullName + "' holds no " + title + ".");
             columns = lines[1].Split('\t').Select(Unescape).ToList();
+            foreach (var r in required)
+                if (!columns.Contains(r)) throw new EngineeringTargetInvocationException(method + "The file '" + path.FullName + "' has no column " + r + ".");
             var names = columns;
             return lines.Skip(2).Select(l =>
             {
@@ -107,12 +108,12 @@ namespace Siemens.Engineering.SW.Alarm
     /// <summary>What an alarm text or alarm class export/import did: state, counts and messages.</summary>
     public class PlcAlarmExportImportResult : EngineeringObject
     {
-        internal static PlcAlarmExportImportResult Of(List<KeyValuePair<string, string>> messages, string log)
+        internal static PlcAlarmExportImportResult Of(List<KeyValuePair<string, string>> messages)
         {
             var r = new PlcAlarmExportImportResult();
             int errors = messages.Count(m => m.Key == "Error"), warnings = messages.Count(m => m.Key == "Warning");
             r.Set("State", errors > 0 ? "Error" : warnings > 0 ? "Warning" : "Success");
-            r.Set("LogFilePath", log);
+            r.Set("LogFilePath", null);
             r.Set("ErrorCount", errors);
             r.Set("WarningCount", warnings);
             r.Group("Messages");
@@ -150,13 +151,13 @@ namespace Siemens.Engineering.SW.Alarm
             StandinTable.Write(path, Title, new[] { "Alarm" }.Concat(cultures).ToList(),
                 texts.Select(t => (IList<string>)new[] { t.Name }.Concat(cultures.Select(c => StandinTable.Text(t, c))).ToList()));
             return PlcAlarmExportImportResult.Of(new List<KeyValuePair<string, string>> {
-                new KeyValuePair<string, string>("Info", texts.Count + " instance texts exported in " + cultures.Count + " language(s).") }, null);
+                new KeyValuePair<string, string>("Info", texts.Count + " instance texts exported in " + cultures.Count + " language(s).") });
         }
 
         public PlcAlarmExportImportResult ImportInstanceTextsFromXlsx(FileInfo path, List<Language> languages)
         {
             List<string> columns;
-            var rows = StandinTable.Read(path, Title, Method("ImportInstanceTextsFromXlsx"), out columns);
+            var rows = StandinTable.Read(path, Title, Method("ImportInstanceTextsFromXlsx"), out columns, "Alarm");
             var messages = new List<KeyValuePair<string, string>>();
             var cultures = new List<string>();
             foreach (var l in languages)
@@ -167,14 +168,14 @@ namespace Siemens.Engineering.SW.Alarm
             int done = 0;
             foreach (var row in rows)
             {
-                string alarm = row.ContainsKey("Alarm") ? row["Alarm"] : "";
+                string alarm = row["Alarm"];
                 var text = Texts.FirstOrDefault(t => t.Name == alarm);
                 if (text == null) { messages.Add(new KeyValuePair<string, string>("Warning", "Alarm '" + alarm + "' not found in '" + (Parent as EngineeringObject)?.Name + "'; row skipped.")); continue; }
                 foreach (var c in cultures) text.Set(c, row[c]);
                 done++;
             }
             messages.Insert(0, new KeyValuePair<string, string>("Info", done + " instance texts imported in " + cultures.Count + " language(s)."));
-            return PlcAlarmExportImportResult.Of(messages, null);
+            return PlcAlarmExportImportResult.Of(messages);
         }
     }
 
@@ -194,20 +195,20 @@ namespace Siemens.Engineering.SW.Alarm
             columns.AddRange(classes.SelectMany(c => c.Attributes.Keys).Where(k => k != "Name").Distinct());
             StandinTable.Write(path, Title, columns, classes.Select(c => (IList<string>)columns.Select(k => StandinTable.Text(c, k)).ToList()));
             return PlcAlarmExportImportResult.Of(new List<KeyValuePair<string, string>> {
-                new KeyValuePair<string, string>("Info", classes.Count + " alarm classes exported.") }, null);
+                new KeyValuePair<string, string>("Info", classes.Count + " alarm classes exported.") });
         }
 
         /// <summary>A class of the file replaces the same-named one, or is added.</summary>
         public PlcAlarmExportImportResult Import(FileInfo path)
         {
             List<string> columns;
-            var rows = StandinTable.Read(path, Title, Method("Import"), out columns);
+            var rows = StandinTable.Read(path, Title, Method("Import"), out columns, "Name");
             var messages = new List<KeyValuePair<string, string>>();
             int made = 0, replaced = 0;
             foreach (var row in rows)
             {
-                string name;
-                if (!row.TryGetValue("Name", out name) || name.Length == 0) { messages.Add(new KeyValuePair<string, string>("Error", "A row has no Name; skipped.")); continue; }
+                string name = row["Name"];
+                if (name.Length == 0) { messages.Add(new KeyValuePair<string, string>("Error", "A row has no Name; skipped.")); continue; }
                 var existing = Group("AlarmClasses").OfType<AlarmClass>().FirstOrDefault(c => c.Name == name);
                 if (existing != null) { existing.Delete(); replaced++; } else made++;
                 var c2 = new AlarmClass();
@@ -215,7 +216,7 @@ namespace Siemens.Engineering.SW.Alarm
                 Add("AlarmClasses", c2);
             }
             messages.Insert(0, new KeyValuePair<string, string>("Info", made + " alarm classes added, " + replaced + " replaced."));
-            return PlcAlarmExportImportResult.Of(messages, null);
+            return PlcAlarmExportImportResult.Of(messages);
         }
     }
 }
@@ -287,7 +288,7 @@ namespace Siemens.Engineering.SW.Alarm.TextLists
                         .Concat(cultures.Select(c => StandinTable.Text(e, c))).ToList());
             StandinTable.Write(path, Title, new[] { "TextList", "Kind", "ListRange", "Range" }.Concat(cultures).ToList(), rows);
             return PlcAlarmExportImportResult.Of(new List<KeyValuePair<string, string>> {
-                new KeyValuePair<string, string>("Info", lists.Count + " text lists, " + rows.Count + " entries exported.") }, null);
+                new KeyValuePair<string, string>("Info", lists.Count + " text lists, " + rows.Count + " entries exported.") });
         }
 
         /// <summary>
@@ -297,7 +298,7 @@ namespace Siemens.Engineering.SW.Alarm.TextLists
         public PlcAlarmExportImportResult ImportFromXlsx(FileInfo path, ImportOptions options)
         {
             List<string> columns;
-            var rows = StandinTable.Read(path, Title, Method("ImportFromXlsx"), out columns);
+            var rows = StandinTable.Read(path, Title, Method("ImportFromXlsx"), out columns, "TextList", "Kind", "ListRange", "Range");
             var cultures = columns.Skip(4).ToList();
             var messages = new List<KeyValuePair<string, string>>();
             int made = 0, replaced = 0;
@@ -338,7 +339,7 @@ namespace Siemens.Engineering.SW.Alarm.TextLists
                 }
             }
             messages.Insert(0, new KeyValuePair<string, string>("Info", made + " text lists created, " + replaced + " replaced."));
-            return PlcAlarmExportImportResult.Of(messages, null);
+            return PlcAlarmExportImportResult.Of(messages);
         }
     }
 }

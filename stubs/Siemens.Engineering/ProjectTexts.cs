@@ -57,7 +57,7 @@ namespace Siemens.Engineering
         public ProjectTextResult ImportProjectTexts(FileInfo path, bool updateSourceLanguage)
         {
             List<string> columns;
-            var rows = StandinTable.Read(path, TextsTitle, "Error when calling method 'ImportProjectTexts' of type '" + GetType().FullName + "'. ", out columns);
+            var rows = StandinTable.Read(path, TextsTitle, "Error when calling method 'ImportProjectTexts' of type '" + GetType().FullName + "'. ", out columns, "Object", "Category");
             var active = LanguageSettings.ActiveLanguages.Select(l => l.Culture.Name).ToList();
             var log = new List<string>();
             var cultures = new List<string>();

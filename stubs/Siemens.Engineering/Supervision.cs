@@ -69,7 +69,7 @@ namespace Siemens.Engineering.SW.Supervision
         public SupervisionXlsxResult ImportSupervisionsFromXlsx(FileInfo path, ImportOptions options)
         {
             List<string> columns;
-            var rows = StandinTable.Read(path, Title, "Error when calling method 'ImportSupervisionsFromXlsx' of type '" + GetType().FullName + "'. ", out columns);
+            var rows = StandinTable.Read(path, Title, "Error when calling method 'ImportSupervisionsFromXlsx' of type '" + GetType().FullName + "'. ", out columns, "Block");
             var blocks = AllBlocks();
             var log = new List<string>();
             int done = 0;
@@ -131,7 +131,7 @@ namespace Siemens.Engineering.SW.Supervision
         public SupervisionSettingsExportImportResult Import(FileInfo path)
         {
             List<string> columns;
-            var rows = StandinTable.Read(path, Title, "Error when calling method 'Import' of type '" + GetType().FullName + "'. ", out columns);
+            var rows = StandinTable.Read(path, Title, "Error when calling method 'Import' of type '" + GetType().FullName + "'. ", out columns, "Setting", "Value");
             var messages = new List<string>();
             int warnings = 0, done = 0;
             foreach (var row in rows)
