@@ -17,7 +17,7 @@ namespace Tia.Tests
             + "<TextLists><TextList Name=\"OnOff\"/></TextLists><Cycles><Cycle Name=\"Fast\"/></Cycles><Connections><Connection Name=\"Conn_1\"/></Connections>"
             + "</HmiTarget></Software></SoftwareContainer></Services></DeviceItem></DeviceItems></Device>";
 
-        const string Plc = "<BlockGroup><PlcBlockSystemGroup><Blocks><FB Name=\"Motor\"><MultilingualTexts><MultilingualText Category=\"Title\" en-US=\"Motor\" de-DE=\"\"/></MultilingualTexts>"
+        const string Plc = "<BlockGroup><PlcBlockSystemGroup><Blocks><FB Name=\"Motor\"><MultilingualTexts><MultilingualText Category=\"Title\"><Items><MultilingualTextItem Language=\"en-US\" Text=\"Motor\"/></Items></MultilingualText></MultilingualTexts>"
             + "<Supervisions><Supervision Name=\"Hot\" Operand=\"Temp\"/></Supervisions></FB></Blocks>"
             + "<Groups><PlcBlockUserGroup Name=\"Valves\"><Blocks><FB Name=\"Valve\"/></Blocks></PlcBlockUserGroup></Groups></PlcBlockSystemGroup></BlockGroup>"
             + "<TypeGroup><PlcTypeSystemGroup><Types><PlcStruct Name=\"UDT_A\"/></Types></PlcTypeSystemGroup></TypeGroup>"

@@ -1,8 +1,8 @@
 // Stand-in for the TIA Portal Openness API: the project's languages, its text categories and the
-// project-text (translation) export/import, and the object identifiers. A multilingual text is a
-// MultilingualText child (group MultilingualTexts) of the object it belongs to: its Category
-// attribute names the text category by identifier, an attribute named after a culture ("en-US")
-// holds its text in that language. The "xlsx" of the project texts is the stand-in's plain table
+// project-text (translation) export/import, and the object identifiers. A project text is a
+// MultilingualText (UnifiedCommon.cs) child, group MultilingualTexts, of the object it belongs to:
+// its Category attribute names the text category by identifier, its items hold the text per
+// Language (culture name). The "xlsx" of the project texts is the stand-in's plain table
 // (StandinTable, AlarmTexts.cs).
 using System;
 using System.Collections.Generic;
@@ -46,7 +46,7 @@ namespace Siemens.Engineering
             var rows = new List<IList<string>>();
             foreach (var owner in objects.OfType<EngineeringObject>().SelectMany(StandinTree.Walk).Distinct())
                 foreach (var text in owner.Group("MultilingualTexts").OfType<MultilingualText>().Where(t => wanted.Contains(t.Get<string>("Category") ?? "")))
-                    rows.Add(new[] { StandinTree.PathOf(owner), text.Get<string>("Category") }.Concat(cultures.Select(c => StandinTable.Text(text, c))).ToList());
+                    rows.Add(new[] { StandinTree.PathOf(owner), text.Get<string>("Category") }.Concat(cultures.Select(c => text.TextIn(c))).ToList());
             StandinTable.Write(path, TextsTitle, new[] { "Object", "Category" }.Concat(cultures).ToList(), rows);
         }
 
@@ -74,7 +74,7 @@ namespace Siemens.Engineering
                 var owner = owners.FirstOrDefault(o => StandinTree.PathOf(o) == row["Object"]);
                 var text = owner?.Group("MultilingualTexts").OfType<MultilingualText>().FirstOrDefault(t => t.Get<string>("Category") == row["Category"]);
                 if (text == null) { log.Add("Warning: no " + row["Category"] + " text on '" + row["Object"] + "'; row skipped."); continue; }
-                foreach (var c in cultures) text.Set(c, row[c]);
+                foreach (var c in cultures) text.SetTextIn(c, row[c]);
                 set++;
             }
             log.Insert(0, "Info: " + set + " texts imported in " + cultures.Count + " language(s).");
@@ -109,8 +109,26 @@ namespace Siemens.Engineering
         public string Identifier { get { return Get<string>("Identifier"); } }
     }
 
-    /// <summary>A text of an object in every project language; see the head of this file.</summary>
-    public class MultilingualText : EngineeringObject { }
+    public partial class MultilingualText
+    {
+        internal string TextIn(string culture)
+        {
+            return Items.FirstOrDefault(i => i.Get<string>("Language") == culture)?.Text ?? "";
+        }
+
+        // The item of the language, made when the text has none in it yet.
+        internal void SetTextIn(string culture, string text)
+        {
+            var item = Items.FirstOrDefault(i => i.Get<string>("Language") == culture);
+            if (item == null)
+            {
+                item = new MultilingualTextItem();
+                item.Set("Language", culture);
+                Add("Items", item);
+            }
+            item.Text = text;
+        }
+    }
 
     public enum ProjectTextResultState { Success, Warning, Error }
 

@@ -1,0 +1,21 @@
+// Stand-in for the TIA Portal Openness API: multilingual text (one item per project language), which
+// the WinCC Unified area reads and writes and the shared core (Core.cs) does not carry yet. See Core.cs.
+// If the core takes it over, this file goes.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Siemens.Engineering
+{
+    /// <summary>A text in every project language: one item per language.</summary>
+    public partial class MultilingualText : EngineeringObject
+    {
+        public MultilingualTextItemComposition Items { get { return Composition<MultilingualTextItemComposition>("Items"); } }
+    }
+
+    public class MultilingualTextItemComposition : EngineeringComposition<MultilingualTextItem> { }
+
+    public partial class MultilingualTextItem : EngineeringObject
+    {
+        public string Text { get { return Get<string>("Text"); } set { Set("Text", value); } }
+    }
+}
