@@ -28,8 +28,6 @@ namespace Siemens.Engineering
 
     public partial class Project : ProjectBase
     {
-        // Every project has its language settings; a state file that leaves them out gets empty ones.
-        public LanguageSettings LanguageSettings { get { return Child<LanguageSettings>("LanguageSettings") ?? Add("LanguageSettings", new LanguageSettings()); } }
         public TextCategoryComposition TextCategories { get { return Composition<TextCategoryComposition>("TextCategories"); } }
 
         const string TextsTitle = "project texts";
@@ -87,17 +85,8 @@ namespace Siemens.Engineering
         }
     }
 
-    public class LanguageComposition : EngineeringComposition<Language> { }
-
-    /// <summary>A project language: Culture is its culture name ("en-US").</summary>
-    public class Language : EngineeringObject
+    public partial class LanguageSettings
     {
-        public CultureInfo Culture { get { return CultureInfo.GetCultureInfo(Get<string>("Culture")); } }
-    }
-
-    public class LanguageSettings : EngineeringObject
-    {
-        public LanguageComposition ActiveLanguages { get { return Composition<LanguageComposition>("ActiveLanguages"); } }
         // The attribute names the culture; the language is the active one of that culture.
         public Language EditingLanguage { get { return ActiveLanguages.FirstOrDefault(l => l.Get<string>("Culture") == Get<string>("EditingLanguage")); } }
     }
