@@ -352,7 +352,7 @@ namespace Tia.Core
             {
                 if (!Sim.IsPlcsimAccessPoint(chosen.PcInterface))
                 {
-                    plan["error"] = "PLC '" + plc.Name + "' is online through '" + chosen.PcInterface +
+                    plan["error"] = "PLC '" + label + "' is online through '" + chosen.PcInterface +
                         "', which is not a PLCSIM access point. download would have to go offline first, " +
                         "and that would drop a connection it cannot prove is simulated. Run go-offline yourself, then re-run.";
                     return plan;

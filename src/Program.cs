@@ -54,6 +54,27 @@ namespace Tia.Core
             V("delete-device-group --name PARENT/CHILD [--force] [--apply]", Needs.Project, (o, s) => DeviceGroups.Delete(s, o["name"], o.Flag("force"), o.Flag("apply"))),
 
             // D. Online and simulation
+            V("online-state [--plc NAME]", Needs.Project, (o, s) => Online.State(s, s.GetPlc(o["plc"]))),
+            V("list-online-targets [--plc NAME]", Needs.Project, (o, s) => Online.Targets(s, s.GetPlc(o["plc"]))),
+            V("go-online [--plc NAME] [--pc-interface TEXT] [--target TEXT] [--answer QUESTION=SELECTION...] [--user NAME] [--password PW] [--password-env VAR] [--allow-physical] [--apply]", Needs.Project,
+                (o, s) => Online.GoOnline(s, s.GetPlc(o["plc"]), o["pc-interface"], o.All("answer"), o["user"], o["password"], o["password-env"], o.Flag("apply"), o.Flag("allow-physical"), o["target"])),
+            V("go-offline [--plc NAME] [--apply]", Needs.Project, (o, s) => Online.GoOffline(s, s.GetPlc(o["plc"]), o.Flag("apply"))),
+            V("download [--plc NAME] [--device STATION] [--pc-interface TEXT] [--target TEXT] [--options A[,B]] [--answer QUESTION=SELECTION...] [--password PW] [--password-env VAR] [--to-dir DIR] [--allow-physical] [--apply]", Needs.Project,
+                (o, s) => Online.Download(s, o["device"] != null ? null : s.GetPlc(o["plc"]), o["pc-interface"], o["options"], o.All("answer"), o["password"], o["password-env"], o.Flag("apply"), o.Flag("allow-physical"), o["target"], o["device"], o["to-dir"])),
+            V("upload-station --device TEXT [--pc-interface TEXT] [--answer QUESTION=SELECTION...] [--password PW] [--password-env VAR] [--allow-physical] [--apply]", Needs.Project,
+                (o, s) => Online.UploadStation(s, o["device"], o["pc-interface"], o.All("answer"), o["password"], o["password-env"], o.Flag("apply"), o.Flag("allow-physical"))),
+            V("fingerprint-station --device TEXT [--pc-interface TEXT] [--answer QUESTION=SELECTION...] [--password PW] [--password-env VAR] [--allow-physical]", Needs.Portal,
+                (o, s) => Online.FingerprintStation(s, o["device"], o["pc-interface"], o.All("answer"), o["password"], o["password-env"], o.Flag("allow-physical"))),
+            V("compare-software [--plc NAME] [--to PLC] [--max N]", Needs.Project, (o, s) => Online.CompareSoftware(s, s.GetPlc(o["plc"]), o["to"], o.Int("max") ?? 0)),
+            V("sim-memory --instance NAME [--addr ADDRESS...] [--write ADDRESS=VALUE...] [--apply]", Needs.None, (o, s) => SimAdvanced.Memory(o["instance"], o.All("addr"), o.All("write"), o.Flag("apply"))),
+            V("sim-storage --instance NAME [--file PATH] [--restore] [--cleanup] [--offline-first] [--apply]", Needs.None,
+                (o, s) => SimAdvanced.Snapshot(o["instance"], o["file"], o.Flag("restore"), o.Flag("cleanup"), o.Flag("offline-first"), o.Flag("apply"))),
+            V("sim-time --instance NAME [--set-time ISO8601] [--scale FACTOR] [--mode MODE] [--min-cycle-ns N] [--run-ns N] [--apply]", Needs.None,
+                (o, s) => SimAdvanced.Time(o["instance"], o["set-time"], o["scale"], o["mode"], o["min-cycle-ns"], o["run-ns"], o.Flag("apply"))),
+            V("ua-info --url opc.tcp://HOST:PORT [--user NAME] [--password PW] [--password-env VAR]", Needs.None, (o, s) => OpcUaClient.Run("ua-info", UaOptions(o))),
+            V("ua-browse --url opc.tcp://HOST:PORT [--node ID] [--max N] [--user NAME] [--password PW] [--password-env VAR]", Needs.None, (o, s) => OpcUaClient.Run("ua-browse", UaOptions(o))),
+            V("ua-read --url opc.tcp://HOST:PORT --node ID... [--user NAME] [--password PW] [--password-env VAR]", Needs.None, (o, s) => OpcUaClient.Run("ua-read", UaOptions(o))),
+            V("ua-write --url opc.tcp://HOST:PORT --node ID=VALUE... [--user NAME] [--password PW] [--password-env VAR] [--allow-physical] [--apply]", Needs.None, (o, s) => OpcUaClient.Run("ua-write", UaOptions(o))),
 
             // E. Security and access
 
@@ -235,6 +256,17 @@ namespace Tia.Core
         {
             try { return JsonConvert.DeserializeObject<RequirementsConfig>(File.ReadAllText(file)) ?? new RequirementsConfig(); }
             catch (JsonException ex) { throw new ArgumentException("Requirements file: " + file + " is not valid JSON (" + ex.Message + ")."); }
+        }
+
+        // D. Online and simulation: the options of the ua- verbs (--node is one node to browse, or the
+        // repeatable nodes to read or write).
+        static OpcUaClient.Options UaOptions(Options o)
+        {
+            return new OpcUaClient.Options
+            {
+                Url = o["url"], Node = o["node"], Nodes = o.All("node"), User = o["user"], Password = o["password"],
+                PasswordEnv = o["password-env"], Apply = o.Flag("apply"), AllowPhysical = o.Flag("allow-physical"), Max = o.Int("max") ?? 50
+            };
         }
 
         /// <summary>The options of one verb: <c>--name value</c>, repeatable ones in order, bare flags.</summary>
