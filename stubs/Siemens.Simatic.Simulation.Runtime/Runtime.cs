@@ -136,7 +136,7 @@ namespace Siemens.Simatic.Simulation.Runtime
 
         public string StoragePath
         {
-            get { return Path.GetFullPath(Attr("StoragePath", Path.Combine(Path.GetDirectoryName(file), Name + ".storage"))); }
+            get { return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), Attr("StoragePath", Name + ".storage"))); }
         }
 
         public EOperatingState OperatingState
