@@ -22,6 +22,22 @@ namespace Tia.Tests
             return (code, answer, text);
         }
 
+        /// <summary>The answer of a run that must succeed.</summary>
+        public static JToken Ok(params string[] args)
+        {
+            var run = Run(args);
+            Assert.True(run.Code == 0, run.Text);
+            return run.Answer;
+        }
+
+        /// <summary>The error of a run that must fail.</summary>
+        public static string Error(params string[] args)
+        {
+            var run = Run(args);
+            Assert.True(run.Code != 0, run.Text);
+            return (string)run.Answer["error"];
+        }
+
         /// <summary>A fresh folder for one test.</summary>
         public static string Dir()
         {

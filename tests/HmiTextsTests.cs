@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tia.Tests.Cli;
 
 namespace Tia.Tests
 {
@@ -35,20 +36,6 @@ namespace Tia.Tests
         static string Setup(string project = Project)
         {
             return Cli.Portal(project + "<Devices>" + Cli.Plc("PLC_1", Plc) + Hmi + "</Devices>");
-        }
-
-        static JToken Ok(params string[] args)
-        {
-            var run = Cli.Run(args);
-            Assert.True(run.Code == 0, run.Text);
-            return run.Answer;
-        }
-
-        static string Error(params string[] args)
-        {
-            var run = Cli.Run(args);
-            Assert.NotEqual(0, run.Code);
-            return (string)run.Answer["error"];
         }
 
         static string Xml(string dir, string root, string name)

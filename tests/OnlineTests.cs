@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tia.Tests.Cli;
 
 namespace Tia.Tests
 {
@@ -57,20 +58,6 @@ namespace Tia.Tests
                 "<Node NodeId=\"ns=3;s=&quot;Data&quot;.Serial\" Name=\"Serial\" Class=\"Variable\" DataType=\"String\" Value=\"A\" Writable=\"false\" /></Node></AddressSpace>");
             Environment.SetEnvironmentVariable("OPCUA_STANDIN", file);
             return file;
-        }
-
-        static JToken Ok(params string[] args)
-        {
-            var run = Cli.Run(args);
-            Assert.True(run.Code == 0, run.Text);
-            return run.Answer;
-        }
-
-        static string Error(params string[] args)
-        {
-            var run = Cli.Run(args);
-            Assert.True(run.Code != 0, run.Text);
-            return (string)run.Answer["error"];
         }
 
         // --- one per verb ---

@@ -11,6 +11,7 @@ using Siemens.Engineering.SW;
 using Siemens.Engineering.SW.Blocks;
 using Tia.Core;
 using Xunit;
+using static Tia.Tests.Cli;
 
 namespace Tia.Tests
 {
@@ -79,20 +80,6 @@ namespace Tia.Tests
                 + "</PlcWatchAndForceTableSystemGroup></WatchAndForceTableGroup>";
             return Cli.Portal("<LanguageSettings><LanguageSettings><ActiveLanguages><Language Name=\"en-US\" Culture=\"en-US\"/></ActiveLanguages></LanguageSettings></LanguageSettings>"
                 + "<Devices>" + Cli.Plc("PLC_1", software) + "</Devices>");
-        }
-
-        static JToken Ok(params string[] args)
-        {
-            var run = Cli.Run(args);
-            Assert.True(run.Code == 0, run.Text);
-            return run.Answer;
-        }
-
-        static string Error(params string[] args)
-        {
-            var run = Cli.Run(args);
-            Assert.NotEqual(0, run.Code);
-            return (string)run.Answer["error"];
         }
 
         static string Bom(string dir, string name, string text)
