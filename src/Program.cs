@@ -45,8 +45,36 @@ namespace Tia.Core
             V("delete-project --dir DIR [--apply]", Needs.None, (o, s) => Paths.RemoveProject(Paths.DeletableProject(o["dir"]), o.Flag("apply"))),
             V("net-layout --dir DIR [--set FILE.json] [--apply]", Needs.None, (o, s) => NetLayout.Run(o["dir"], o["set"], o.Flag("apply"))),
             V("check-requirements --file REQUIREMENTS.json", Needs.None, (o, s) => Requirements.Check(ReadRequirements(o["file"]))),
+            V("batch --steps FILE [--from N]", Needs.None, (o, s) => Batch(o)),
 
             // B. PLC program
+            V("list-sources [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => Sources.List(s.GetPlc(o["plc"]), o["like"])),
+            V("add-source [--plc NAME] --file FILE [--name NAME] [--apply]", Needs.Project, (o, s) => Sources.Add(s.GetPlc(o["plc"]), o["file"], o["name"], o.Flag("apply"))),
+            V("delete-source [--plc NAME] --name NAME [--apply]", Needs.Project, (o, s) => Sources.Delete(s.GetPlc(o["plc"]), o["name"], o.Flag("apply"))),
+            V("generate-source [--plc NAME] [--name BLOCK] [--folder A/B] --file FILE [--out-dir DIR]", Needs.Project, (o, s) => Sources.Generate(s.GetPlc(o["plc"]), o["name"], o["folder"], o["file"], o["out-dir"])),
+            V("add-fb-param [--plc NAME] --name BLOCK --param SECTION.NAME:TYPE... [--force] [--out-dir DIR] [--apply]", Needs.Project, (o, s) => FbParam.Add(s.GetPlc(o["plc"]), o["name"], MemberSpecs(o.All("param")), o["out-dir"], o.Flag("force"), o.Flag("apply"))),
+            V("delete-fb-param [--plc NAME] --name BLOCK --param SECTION.NAME... [--force] [--out-dir DIR] [--apply]", Needs.Project, (o, s) => FbParam.Remove(s.GetPlc(o["plc"]), o["name"], MemberSpecs(o.All("param")), o["out-dir"], o.Flag("force"), o.Flag("apply"))),
+            V("import-scl [--plc NAME] --file FILE.scl [--apply]", Needs.Project, (o, s) => SclImport.Run(s.GetPlc(o["plc"]), o["file"], o.Flag("apply"))),
+            V("show [--plc NAME] --name NAME", Needs.Project, (o, s) => Editor.Show(s, () => s.GetPlc(o["plc"]), o["name"])),
+            V("list-protection [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => Protection.List(s.GetPlc(o["plc"]), o["like"])),
+            V("protect-block [--plc NAME] --name BLOCK --password PW [--apply]", Needs.Project, (o, s) => Protection.Protect(s.GetPlc(o["plc"]), o["name"], o["password"], o.Flag("apply"))),
+            V("unprotect-block [--plc NAME] --name BLOCK --password PW [--apply]", Needs.Project, (o, s) => Protection.Unprotect(s.GetPlc(o["plc"]), o["name"], o["password"], o.Flag("apply"))),
+            V("plc-checksum [--plc NAME]", Needs.Project, (o, s) => Fingerprints.Checksum(s.GetPlc(o["plc"]))),
+            V("list-fingerprints [--plc NAME] [--name NAME] [--like TEXT] [--kind block|type|udt]", Needs.Project, (o, s) => Fingerprints.List(s.GetPlc(o["plc"]), o["name"], o["like"], o["kind"])),
+            V("db-snapshot [--plc NAME] --name DB [--load] [--start-values] [--file FILE.xml] [--out-dir DIR] [--apply]", Needs.Project, (o, s) => Snapshots.DbSnapshot(s.GetPlc(o["plc"]), o["name"], o["file"], o["out-dir"], o.Flag("load"), o.Flag("start-values"), o.Flag("apply"))),
+            V("generate-loadable [--plc NAME] [--name BLOCKS] [--unit UNIT] [--target plc|plcsim] [--file FILE] [--out-dir DIR] [--force]", Needs.Project, (o, s) => Loadables.Generate(s.GetPlc(o["plc"]), o["name"], o["unit"], o["target"], o["file"], o["out-dir"], o.Flag("force"))),
+            V("list-unused [--plc NAME] [--out-dir DIR]", Needs.Project, (o, s) => Unused.Run(s.GetPlc(o["plc"]), o["out-dir"] ?? ".")),
+            V("export-doc [--plc NAME] [--unit UNIT] [--name NAME] [--folder A/B] --out-dir DIR", Needs.Project, (o, s) => o["unit"] == null
+                ? Documents.Export(s.GetPlc(o["plc"]), o["name"], o["folder"], o["out-dir"])
+                : PlcDocuments.Export(s.GetPlc(o["plc"]), o["unit"], o["name"], o["out-dir"])),
+            V("import-doc [--plc NAME] [--unit UNIT] --dir DIR --name NAME [--folder A/B] [--override] [--apply]", Needs.Project, (o, s) => o["unit"] == null
+                ? Documents.Import(s.GetPlc(o["plc"]), o["dir"], o["name"], o["folder"], o.Flag("override"), o.Flag("apply"))
+                : PlcDocuments.Import(s.GetPlc(o["plc"]), o["unit"], o["dir"], o["name"], o.Flag("override"), o.Flag("apply"))),
+            V("list-watch-tables [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => WatchTables.List(s.GetPlc(o["plc"]), o["like"])),
+            V("set-watch-table [--plc NAME] --name TABLE [--folder A/B] [--entry SYMBOL[:FORMAT]...] [--remove SYMBOL...] [--clear] [--show] [--apply]", Needs.Project, (o, s) => WatchTables.Set(s.GetPlc(o["plc"]), o["name"], o["folder"], o.All("entry"), o.All("remove"), o.Flag("clear"), o.Flag("show"), o.Flag("apply"))),
+            V("delete-watch-table [--plc NAME] --name TABLE [--folder A/B] [--apply]", Needs.Project, (o, s) => WatchTables.Delete(s.GetPlc(o["plc"]), o["name"], o["folder"], o.Flag("apply"))),
+            V("list-force-tables [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => ForceTables.List(s.GetPlc(o["plc"]), o["like"])),
+            V("set-force-table [--plc NAME] --name TABLE [--folder A/B] [--entry SYMBOL[:FORMAT]...] [--remove SYMBOL...] [--clear] [--show] [--apply]", Needs.Project, (o, s) => ForceTables.Set(s.GetPlc(o["plc"]), o["name"], o["folder"], o.All("entry"), o.All("remove"), o.Flag("clear"), o.Flag("show"), o.Flag("apply"))),
 
             // C. Hardware and network
             V("list-device-groups", Needs.Project, (o, s) => DeviceGroups.List(s)),
@@ -54,6 +82,27 @@ namespace Tia.Core
             V("delete-device-group --name PARENT/CHILD [--force] [--apply]", Needs.Project, (o, s) => DeviceGroups.Delete(s, o["name"], o.Flag("force"), o.Flag("apply"))),
 
             // D. Online and simulation
+            V("online-state [--plc NAME]", Needs.Project, (o, s) => Online.State(s, s.GetPlc(o["plc"]))),
+            V("list-online-targets [--plc NAME]", Needs.Project, (o, s) => Online.Targets(s, s.GetPlc(o["plc"]))),
+            V("go-online [--plc NAME] [--pc-interface TEXT] [--target TEXT] [--answer QUESTION=SELECTION...] [--user NAME] [--password PW] [--password-env VAR] [--allow-physical] [--apply]", Needs.Project,
+                (o, s) => Online.GoOnline(s, s.GetPlc(o["plc"]), o["pc-interface"], o.All("answer"), o["user"], o["password"], o["password-env"], o.Flag("apply"), o.Flag("allow-physical"), o["target"])),
+            V("go-offline [--plc NAME] [--apply]", Needs.Project, (o, s) => Online.GoOffline(s, s.GetPlc(o["plc"]), o.Flag("apply"))),
+            V("download [--plc NAME] [--device STATION] [--pc-interface TEXT] [--target TEXT] [--options A[,B]] [--answer QUESTION=SELECTION...] [--password PW] [--password-env VAR] [--to-dir DIR] [--allow-physical] [--apply]", Needs.Project,
+                (o, s) => Online.Download(s, o["device"] != null ? null : s.GetPlc(o["plc"]), o["pc-interface"], o["options"], o.All("answer"), o["password"], o["password-env"], o.Flag("apply"), o.Flag("allow-physical"), o["target"], o["device"], o["to-dir"])),
+            V("upload-station --device TEXT [--pc-interface TEXT] [--answer QUESTION=SELECTION...] [--password PW] [--password-env VAR] [--allow-physical] [--apply]", Needs.Project,
+                (o, s) => Online.UploadStation(s, o["device"], o["pc-interface"], o.All("answer"), o["password"], o["password-env"], o.Flag("apply"), o.Flag("allow-physical"))),
+            V("fingerprint-station --device TEXT [--pc-interface TEXT] [--answer QUESTION=SELECTION...] [--password PW] [--password-env VAR] [--allow-physical]", Needs.Portal,
+                (o, s) => Online.FingerprintStation(s, o["device"], o["pc-interface"], o.All("answer"), o["password"], o["password-env"], o.Flag("allow-physical"))),
+            V("compare-software [--plc NAME] [--to PLC] [--max N]", Needs.Project, (o, s) => Online.CompareSoftware(s, s.GetPlc(o["plc"]), o["to"], o.Int("max") ?? 0)),
+            V("sim-memory --instance NAME [--addr ADDRESS...] [--write ADDRESS=VALUE...] [--apply]", Needs.None, (o, s) => SimAdvanced.Memory(o["instance"], o.All("addr"), o.All("write"), o.Flag("apply"))),
+            V("sim-storage --instance NAME [--file PATH] [--restore] [--cleanup] [--offline-first] [--apply]", Needs.None,
+                (o, s) => SimAdvanced.Snapshot(o["instance"], o["file"], o.Flag("restore"), o.Flag("cleanup"), o.Flag("offline-first"), o.Flag("apply"))),
+            V("sim-time --instance NAME [--set-time ISO8601] [--scale FACTOR] [--mode MODE] [--min-cycle-ns N] [--run-ns N] [--apply]", Needs.None,
+                (o, s) => SimAdvanced.Time(o["instance"], o["set-time"], o["scale"], o["mode"], o["min-cycle-ns"], o["run-ns"], o.Flag("apply"))),
+            V("ua-info --url opc.tcp://HOST:PORT [--user NAME] [--password PW] [--password-env VAR]", Needs.None, (o, s) => OpcUaClient.Run("ua-info", UaOptions(o))),
+            V("ua-browse --url opc.tcp://HOST:PORT [--node ID] [--max N] [--user NAME] [--password PW] [--password-env VAR]", Needs.None, (o, s) => OpcUaClient.Run("ua-browse", UaOptions(o))),
+            V("ua-read --url opc.tcp://HOST:PORT --node ID... [--user NAME] [--password PW] [--password-env VAR]", Needs.None, (o, s) => OpcUaClient.Run("ua-read", UaOptions(o))),
+            V("ua-write --url opc.tcp://HOST:PORT --node ID=VALUE... [--user NAME] [--password PW] [--password-env VAR] [--allow-physical] [--apply]", Needs.None, (o, s) => OpcUaClient.Run("ua-write", UaOptions(o))),
 
             // E. Security and access
             V("list-users", Needs.Project, (o, s) => UserAccess.ListUsers(s)),
@@ -87,10 +136,81 @@ namespace Tia.Core
             V("unmark-object [--plc NAME] --name SYMBOL [--apply]", Needs.Project, (o, s) => Marks.Mark(s, s.GetPlc(o["plc"]), o["name"], true, o.Flag("apply"))),
 
             // F. Safety and drives
+            V("safety-info [--plc NAME]", Needs.Project, (o, s) => Safety.Info(s, s.GetPlc(o["plc"]))),
+            V("list-safety-groups [--plc NAME] [--name GROUP]", Needs.Project, (o, s) => Safety.ListGroups(s.GetPlc(o["plc"]), o["name"])),
+            V("create-safety-group [--plc NAME] --name GROUP [--block BLOCK] [--apply]", Needs.Project, (o, s) => Safety.CreateGroup(s.GetPlc(o["plc"]), o["name"], o["block"], o.Flag("apply"))),
+            V("delete-safety-group [--plc NAME] --name GROUP [--apply]", Needs.Project, (o, s) => Safety.DeleteGroup(s.GetPlc(o["plc"]), o["name"], o.Flag("apply"))),
+            V("set-safety-setting [--plc NAME] [--name SETTING] [--value VALUE] [--apply]", Needs.Project, (o, s) => Safety.SetSetting(s, s.GetPlc(o["plc"]), o["name"], o["value"], o.Flag("apply"))),
+            V("list-safety-tests [--name TEXT]", Needs.Project, (o, s) => Safety.ListTests(s, o["name"])),
+            V("create-safety-test --name TEST --device EVALUATION_DEVICE [--apply]", Needs.Project, (o, s) => Safety.CreateTest(s, o["name"], o["device"], o.Flag("apply"))),
+            V("delete-safety-test --name TEST [--apply]", Needs.Project, (o, s) => Safety.DeleteTest(s, o["name"], o.Flag("apply"))),
+            V("export-safety-test --name TEST [--file FILE.xlsx] [--out-dir DIR]", Needs.Project, (o, s) => Safety.TestReport(s, o["name"], o["file"], o["out-dir"])),
+            V("list-safety-signatures [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => Safety.ListSignatures(s.GetPlc(o["plc"]), o["like"])),
+            V("export-safety-printout [--plc NAME] [--file FILE] [--printer pdf|xps] [--kind all|compact] [--layout NAME]", Needs.Project, (o, s) => Safety.Printout(s.GetPlc(o["plc"]), o["file"], o["printer"], o["kind"], o["layout"])),
+            V("generate-safety-base-id [--plc NAME] [--apply]", Needs.Project, (o, s) => Safety.GenerateBaseId(s.GetPlc(o["plc"]), o.Flag("apply"))),
+            V("list-drive-modules --device NAME [--item TEXT]", Needs.Project, (o, s) => DriveModules.ListModules(s, o["device"], o["item"])),
+            V("set-drive-module-type --device NAME [--item TEXT] --type TYPE_ID [--apply]", Needs.Project, (o, s) => DriveModules.ChangeModuleType(s, o["device"], o["item"], o["type"], o.Flag("apply"))),
+            V("list-drive-safety-tests --device NAME [--item TEXT]", Needs.Project, (o, s) => DriveModules.ListSafetyTests(s, o["device"], o["item"])),
+            V("set-drive-safety-test --device NAME [--item TEXT] [--name IDENTIFIER] [--state on|off|true|false|1|0] [--clear] [--apply]", Needs.Project, (o, s) => DriveModules.SetSafetyTest(s, o["device"], o["item"], o["name"], o["state"], o.Flag("clear"), o.Flag("apply"))),
+            V("export-drive-safety-report --device NAME [--item TEXT] --file PATH [--overwrite] [--apply]", Needs.Project, (o, s) => DriveModules.ExportSafetyReport(s, o["device"], o["item"], o["file"], o.Flag("overwrite"), o.Flag("apply"))),
+            V("list-drive-projection --device NAME [--item TEXT] [--drive-object N] [--dataset N] [--encoder N] [--full]", Needs.Project, (o, s) => DriveProjection.List(s, o["device"], o["item"], o.Int("drive-object"), o.Int("dataset"), o.Int("encoder"), o.Flag("full"))),
+            V("set-drive-projection --device NAME [--item TEXT] [--drive-object N] [--motor N] [--encoder N] [--set NUM=VALUE...] [--encoder-type FLAG[,MODE]] [--equivalent-circuit on|off] [--apply]", Needs.Project, (o, s) => DriveProjection.Set(s, o["device"], o["item"], o.Int("drive-object"), o.Int("motor"), o.Int("encoder"), o.All("set"), o["encoder-type"], o["equivalent-circuit"], o.Flag("apply"))),
 
             // G. Classic HMI and texts
+            V("list-vbscripts [--device NAME]", Needs.Project, (o, s) => HmiParts.ListScripts(s, o["device"])),
+            V("export-vbscript [--device NAME] --name FOLDER/NAME [--out-dir DIR]", Needs.Project, (o, s) => HmiParts.ExportScript(s, o["device"], o["name"], o["out-dir"])),
+            V("import-vbscript [--device NAME] --file FILE.xml [--folder A/B] [--apply]", Needs.Project, (o, s) => HmiParts.ImportScript(s, o["device"], o["file"], o["folder"], o.Flag("apply"))),
+            V("delete-vbscript [--device NAME] --name FOLDER/NAME [--apply]", Needs.Project, (o, s) => HmiParts.DeleteScript(s, o["device"], o["name"], o.Flag("apply"))),
+            V("list-screen-parts [--device NAME]", Needs.Project, (o, s) => HmiParts.ListScreenParts(s, o["device"])),
+            V("export-screen-part [--device NAME] --kind template|popup|slidein|overview|globals [--name NAME] [--out-dir DIR]", Needs.Project, (o, s) => HmiParts.ExportScreenPart(s, o["device"], o["kind"], o["name"], o["out-dir"])),
+            V("import-screen-part [--device NAME] --kind template|popup|slidein --file FILE.xml [--folder A/B] [--apply]", Needs.Project, (o, s) => HmiParts.ImportScreenPart(s, o["device"], o["kind"], o["file"], o["folder"], o.Flag("apply"))),
+            V("delete-screen-part [--device NAME] --kind template|popup --name PATH [--apply]", Needs.Project, (o, s) => HmiParts.DeleteScreenPart(s, o["device"], o["kind"], o["name"], o.Flag("apply"))),
+            V("export-hmi-object [--device NAME] --kind textlist|cycle|connection --name NAME [--out-dir DIR]", Needs.Project, (o, s) => HmiParts.ExportObject(s, o["device"], o["kind"], o["name"], o["out-dir"])),
+            V("import-hmi-object [--device NAME] --kind textlist|cycle|connection --file FILE.xml [--force] [--apply]", Needs.Project, (o, s) => HmiParts.ImportObject(s, o["device"], o["kind"], o["file"], o.Flag("apply"), o.Flag("force"))),
+            V("delete-hmi-object [--device NAME] --kind textlist|cycle|connection --name NAME [--apply]", Needs.Project, (o, s) => HmiParts.DeleteObject(s, o["device"], o["kind"], o["name"], o.Flag("apply"))),
+            V("list-textlists [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => AlarmTexts.ListTextLists(s.GetPlc(o["plc"]), o["like"])),
+            V("export-alarm-texts [--plc NAME] --file FILE.xlsx [--language CULTURE...] [--out-dir DIR]", Needs.Project, (o, s) => AlarmTexts.ExportInstanceTexts(s, s.GetPlc(o["plc"]), o["file"], o.All("language"), o["out-dir"])),
+            V("import-alarm-texts [--plc NAME] --file FILE.xlsx [--language CULTURE...] [--apply]", Needs.Project, (o, s) => AlarmTexts.ImportInstanceTexts(s, s.GetPlc(o["plc"]), o["file"], o.All("language"), o.Flag("apply"))),
+            V("export-textlists [--plc NAME] --file FILE.xlsx [--name LIST...] [--language CULTURE...] [--out-dir DIR]", Needs.Project, (o, s) => AlarmTexts.ExportTextLists(s, s.GetPlc(o["plc"]), o["file"], o.All("name"), o.All("language"), o["out-dir"])),
+            V("import-textlists [--plc NAME] --file FILE.xlsx [--override] [--apply]", Needs.Project, (o, s) => AlarmTexts.ImportTextLists(s.GetPlc(o["plc"]), o["file"], o.Flag("override"), o.Flag("apply"))),
+            V("export-alarm-classes [--plc NAME] --file FILE.dat [--out-dir DIR]", Needs.Project, (o, s) => AlarmTexts.ExportClasses(s, PlcIfAny(s, o["plc"], false), o["file"], o["out-dir"])),
+            V("import-alarm-classes [--plc NAME] --file FILE.dat [--apply]", Needs.Project, (o, s) => AlarmTexts.ImportClasses(s, PlcIfAny(s, o["plc"], false), o["file"], o.Flag("apply"))),
+            V("list-text-categories", Needs.Project, (o, s) => ProjectTexts.ListCategories(s)),
+            V("export-project-texts --file FILE.xlsx [--source CULTURE] [--target CULTURE...] [--category NAME...] [--out-dir DIR]", Needs.Project, (o, s) => ProjectTexts.Export(s, o["file"], o["source"], o.All("target"), o.All("category"), o["out-dir"])),
+            V("import-project-texts --file FILE.xlsx [--update-source] [--apply]", Needs.Project, (o, s) => ProjectTexts.Import(s, o["file"], o.Flag("update-source"), o.Flag("apply"))),
+            V("object-id [--plc NAME] [--kind block|type|device] [--name NAME] [--identifier ID]", Needs.Project, (o, s) => ProjectTexts.ObjectId(s, PlcIfAny(s, o["plc"], o["identifier"] == null && !"device".Equals(o["kind"], StringComparison.OrdinalIgnoreCase)), o["kind"], o["name"], o["identifier"])),
+            V("list-supervisions [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => Supervisions.List(s.GetPlc(o["plc"]), o["like"])),
+            V("export-supervisions [--plc NAME] [--kind supervisions|settings] [--file FILE] [--out-dir DIR]", Needs.Project, (o, s) => Supervisions.Export(s.GetPlc(o["plc"]), o["kind"], o["file"], o["out-dir"])),
+            V("import-supervisions [--plc NAME] [--kind supervisions|settings] --file FILE [--apply]", Needs.Project, (o, s) => Supervisions.Import(s.GetPlc(o["plc"]), o["kind"], o["file"], o.Flag("apply"))),
 
             // H. WinCC Unified
+            V("unified-info [--device NAME]", Needs.Project, (o, s) => Unified.Info(s, o["device"])),
+            V("create-unified-screen [--device NAME] --screen NAME [--group A/B] [--apply]", Needs.Project, (o, s) => Unified.CreateScreen(s, o["device"], o["screen"], o["group"], o.Flag("apply"))),
+            V("delete-unified-screen [--device NAME] --screen NAME [--apply]", Needs.Project, (o, s) => Unified.DeleteScreen(s, o["device"], o["screen"], o.Flag("apply"))),
+            V("list-unified-items [--device NAME] --screen NAME", Needs.Project, (o, s) => Unified.ListItems(s, o["device"], o["screen"])),
+            V("add-unified-item [--device NAME] --screen NAME [--kind KIND] [--item NAME] [--type CONTAINED_TYPE] [--set ATTR=VALUE...] [--apply]", Needs.Project, (o, s) => Unified.AddItem(s, o["device"], o["screen"], o["kind"], o["item"], o["type"], o.All("set"), o.Flag("apply"))),
+            V("set-unified-item [--device NAME] --screen NAME --item NAME [--part PART] [--set ATTR=VALUE...] [--apply]", Needs.Project, (o, s) => Unified.SetItem(s, o["device"], o["screen"], o["item"], o.All("set"), o["part"], o.Flag("apply"))),
+            V("delete-unified-item [--device NAME] --screen NAME --item NAME [--apply]", Needs.Project, (o, s) => Unified.DeleteItem(s, o["device"], o["screen"], o["item"], o.Flag("apply"))),
+            V("list-dynamizations [--device NAME] --screen NAME [--item NAME]", Needs.Project, (o, s) => Unified.ListDynamizations(s, o["device"], o["screen"], o["item"])),
+            V("set-dynamization [--device NAME] --screen NAME [--item NAME] --property PROP [--kind expression|flashing|resourcelist|script|tag|tagparameter] [--set ATTR=VALUE...] [--apply]", Needs.Project, (o, s) => Unified.SetDynamization(s, o["device"], o["screen"], o["item"], o["property"], o["kind"], o.All("set"), o.Flag("apply"))),
+            V("delete-dynamization [--device NAME] --screen NAME [--item NAME] --property PROP [--apply]", Needs.Project, (o, s) => Unified.DeleteDynamization(s, o["device"], o["screen"], o["item"], o["property"], o.Flag("apply"))),
+            V("add-mapping-entry [--device NAME] --screen NAME [--item NAME] --property PROP --kind range|singlebit|multibit [--set ATTR=VALUE...] [--apply]", Needs.Project, (o, s) => Unified.AddMappingEntry(s, o["device"], o["screen"], o["item"], o["property"], o["kind"], o.All("set"), o.Flag("apply"))),
+            V("set-mapping-entry [--device NAME] --screen NAME [--item NAME] --property PROP --index N [--set ATTR=VALUE...] [--apply]", Needs.Project, (o, s) => Unified.SetMappingEntry(s, o["device"], o["screen"], o["item"], o["property"], o.Int("index").Value, o.All("set"), o.Flag("apply"))),
+            V("delete-mapping-entry [--device NAME] --screen NAME [--item NAME] --property PROP --index N [--apply]", Needs.Project, (o, s) => Unified.DeleteMappingEntry(s, o["device"], o["screen"], o["item"], o["property"], o.Int("index").Value, o.Flag("apply"))),
+            V("set-unified-setting [--device NAME] [--name SETTING] [--value VALUE] [--owner OWNER] [--apply]", Needs.Project, (o, s) => Unified.SetSetting(s, o["device"], o["name"], o["value"], o["owner"], o.Flag("apply"))),
+            V("list-unified-objects [--device NAME] [--kind PATH]", Needs.Project, (o, s) => Unified.ListObjects(s, o["device"], o["kind"])),
+            V("add-unified-object [--device NAME] --kind PATH --name NAME [--type TYPE] [--set ATTR=VALUE...] [--apply]", Needs.Project, (o, s) => Unified.AddObject(s, o["device"], o["kind"], o["name"], o["type"], o.All("set"), o.Flag("apply"))),
+            V("set-unified-object [--device NAME] --kind PATH --name NAME [--set ATTR=VALUE...] [--apply]", Needs.Project, (o, s) => Unified.SetObject(s, o["device"], o["kind"], o["name"], o.All("set"), o.Flag("apply"))),
+            V("delete-unified-object [--device NAME] --kind PATH --name NAME [--apply]", Needs.Project, (o, s) => Unified.DeleteObject(s, o["device"], o["kind"], o["name"], o.Flag("apply"))),
+            V("export-unified-objects [--device NAME] --kind PATH [--name NAME] --out-dir DIR", Needs.Project, (o, s) => Unified.Export(s, o["device"], o["kind"], o["name"], o["out-dir"])),
+            V("import-unified-objects [--device NAME] --kind PATH --dir DIR [--name NAME] [--apply]", Needs.Project, (o, s) => Unified.Import(s, o["device"], o["kind"], o["dir"], o["name"], o.Flag("apply"))),
+            V("validate-unified-objects [--device NAME] --kind PATH [--name NAME]", Needs.Project, (o, s) => Unified.Validate(s, o["device"], o["kind"], o["name"])),
+            V("list-unified-tags [--device NAME] [--table NAME]", Needs.Project, (o, s) => Unified.ListTags(s, o["device"], o["table"])),
+            V("add-unified-tag [--device NAME] --table NAME --name TAG [--type DATATYPE] [--connection NAME] [--address ADDRESS] [--plc-tag TAG] [--apply]", Needs.Project, (o, s) => Unified.AddTag(s, o["device"], o["table"], o["name"], o["type"], o["connection"], o["address"], o.Flag("apply"), o["plc-tag"])),
+            V("delete-unified-tag [--device NAME] --table NAME --name TAG [--apply]", Needs.Project, (o, s) => Unified.DeleteTag(s, o["device"], o["table"], o["name"], o.Flag("apply"))),
+            V("export-unified-screen [--device NAME] --screen NAME", Needs.Project, (o, s) => Unified.ExportScreen(s, o["device"], o["screen"])),
+            V("import-unified-screen [--device NAME] --file ARTICLE.json [--screen NEW_NAME] [--group A/B] [--apply]", Needs.Project, (o, s) => ImportScreen(o, s)),
+            V("lint-unified-screen --file ARTICLE.json [--tags TAGS.json] [--max N]", Needs.None, (o, s) => LintScreen(o["file"], o["tags"], o.Int("max"))),
         };
 
         // Options every verb takes.
@@ -122,34 +242,67 @@ namespace Tia.Core
             Options options = null;
             try
             {
-                if (verb == null)
-                    return Fail(output, name, new Refusal("Unknown verb '" + args[0] + "'." + ErrorText.UnknownVerbHint(args[0], Verbs.Select(v => v.Name))), args, null, agent);
-                options = Options.Parse(args.Skip(verb.Name.Split(' ').Length).ToArray());
-                options.Check(verb.Usage + " " + GlobalUsage);
-                string refusal = OpennessCompatibility.Refusal(args);
-                if (refusal != null) throw new Refusal(refusal);
-                StudyGateCheck(verb.Name, options, args);
-                if (options.Flag("no-backup")) Ops.NoBackup = true;
-
-                object result;
-                long attachMs = -1;
-                if (verb.Needs == Needs.None) result = verb.Call(options, null);
-                else
+                if (verb == null) throw Unknown(args[0]);
+                options = Prepare(verb, args);
+                using (var attached = new Attached(clock))
                 {
-                    using (var session = new TiaSession())
-                    {
-                        attachMs = clock.ElapsedMilliseconds;
-                        if (verb.Needs == Needs.Project && session.Project == null)
-                            throw new InvalidOperationException("No project is open in the Portal: open one there, then rerun " + verb.Name + ".");
-                        result = verb.Call(options, session);
-                    }
+                    options.Attached = attached;
+                    object result = Execute(verb, options, attached);
+                    return Answer(output, verb.Name, result, options, agent, clock.ElapsedMilliseconds, attached.Ms);
                 }
-                return Answer(output, verb.Name, result, options, agent, clock.ElapsedMilliseconds, attachMs);
             }
             catch (Exception ex)
             {
                 return Fail(output, name, ex, args, options, agent);
             }
+        }
+
+        static Refusal Unknown(string verb)
+        {
+            return new Refusal("Unknown verb '" + verb + "'." + ErrorText.UnknownVerbHint(verb, Verbs.Select(v => v.Name)));
+        }
+
+        // What runs before anything is attached: the options against the usage line, the Openness
+        // version, the study gate.
+        static Options Prepare(Verb verb, string[] args)
+        {
+            Options options = Options.Parse(args.Skip(verb.Name.Split(' ').Length).ToArray());
+            options.Args = args;
+            options.Check(verb.Usage + " " + GlobalUsage);
+            string refusal = OpennessCompatibility.Refusal(args);
+            if (refusal != null) throw new Refusal(refusal);
+            StudyGateCheck(verb.Name, options, args);
+            if (options.Flag("no-backup")) Ops.NoBackup = true;
+            return options;
+        }
+
+        static object Execute(Verb verb, Options options, Attached attached)
+        {
+            return verb.Call(options, verb.Needs == Needs.None ? null : attached.Session(verb));
+        }
+
+        /// <summary>The one attach of a run, made when the first verb that needs the Portal asks for it.</summary>
+        sealed class Attached : IDisposable
+        {
+            readonly Stopwatch clock;
+            TiaSession session;
+            public long Ms = -1;
+
+            public Attached(Stopwatch clock) { this.clock = clock; }
+
+            public TiaSession Session(Verb verb)
+            {
+                if (session == null)
+                {
+                    session = new TiaSession();
+                    Ms = clock.ElapsedMilliseconds;
+                }
+                if (verb.Needs == Needs.Project && session.Project == null)
+                    throw new InvalidOperationException("No project is open in the Portal: open one there, then rerun " + verb.Name + ".");
+                return session;
+            }
+
+            public void Dispose() { session?.Dispose(); }
         }
 
         static Verb Find(string[] args)
@@ -184,7 +337,8 @@ namespace Tia.Core
         static int Answer(TextWriter output, string verb, object result, Options options, bool agent, long ms, long attachMs)
         {
             string format = Envelope.Format(false, options["format"], Environment.GetEnvironmentVariable("TIA_FORMAT"), agent);
-            string select = options["select"];
+            // A batch projects each step's answer, not its own report.
+            string select = verb == "batch" ? null : options["select"];
             object shown = result;
             if (format == "v2")
             {
@@ -208,9 +362,11 @@ namespace Tia.Core
             string dir = Path.GetDirectoryName(full);
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             File.WriteAllText(full, Json(shown));
-            output.WriteLine(Json(new Dictionary<string, object> {
+            var stub = new Dictionary<string, object> {
                 { "verb", verb }, { "ok", code == 0 }, { "file", full }, { "fileRel", Relative(full) },
-                { "head", Envelope.ValueSample(format == "v2" ? ((IDictionary<string, object>)shown)["data"] : shown) } }));
+                { "head", Envelope.ValueSample(format == "v2" ? ((IDictionary<string, object>)shown)["data"] : shown) } };
+            Envelope.RunStub(stub, d);
+            output.WriteLine(Json(stub));
             return code;
         }
 
@@ -223,16 +379,23 @@ namespace Tia.Core
         // A failure: the error keys Envelope knows, filled from what the exception says.
         static int Fail(TextWriter output, string verb, Exception ex, string[] args, Options options, bool agent)
         {
+            var answer = ErrorAnswer(ex, args);
+            string format = Envelope.Format(false, options?["format"], Environment.GetEnvironmentVariable("TIA_FORMAT"), agent);
+            output.WriteLine(Json(format == "v2" ? Envelope.Wrap(verb, answer) : (object)answer));
+            return (int)answer["exitCode"];
+        }
+
+        static Dictionary<string, object> ErrorAnswer(Exception ex, string[] args)
+        {
             while ((ex is TargetInvocationException || ex is AggregateException) && ex.InnerException != null) ex = ex.InnerException;
             string type = ex.GetType().Name;
-            int code = ex is Refusal ? 2 : 1;
             string message = ex.Message;
             string[] call = ErrorText.SplitCallHeader(message);
             string io = ErrorText.IoMessage(ex, args);
             var answer = new Dictionary<string, object> { { "error", io ?? (call != null ? call[1] : message) } };
             if (io != null || call != null) answer["detail"] = message;
             answer["known"] = ErrorText.Known(message);
-            answer["exitCode"] = code;
+            answer["exitCode"] = ex is Refusal ? 2 : 1;
             var causes = new List<string>();
             for (Exception inner = ex.InnerException; inner != null; inner = inner.InnerException) causes.Add(inner.Message);
             if (causes.Count > 0) answer["causes"] = causes;
@@ -242,9 +405,109 @@ namespace Tia.Core
             answer["at"] = XmlPosition.From(ex);
             answer["next"] = ErrorText.NextFor(type);
             foreach (string key in answer.Where(kv => kv.Value == null).Select(kv => kv.Key).ToList()) answer.Remove(key);
-            string format = Envelope.Format(false, options?["format"], Environment.GetEnvironmentVariable("TIA_FORMAT"), agent);
-            output.WriteLine(Json(format == "v2" ? Envelope.Wrap(verb, answer) : (object)answer));
-            return code;
+            return answer;
+        }
+
+        // The batch: one command line per step, all in this run's attach. A dry step whose "not
+        // found" only blames what an earlier step of the batch plans is pending, not failed; a
+        // failure stops the batch and names the command that resumes it.
+        static object Batch(Options o)
+        {
+            var steps = File.ReadAllLines(o["steps"]).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#"))
+                .Select(Words).Select(w => w.Length > 0 && w[0] == "tia" ? w.Skip(1).ToArray() : w).ToList();
+            int from = DryChain.From(o["from"], steps.Count);
+            List<int> outside = DryChain.OutsideTransaction(steps, from);
+            var planned = new List<KeyValuePair<int, string>>();
+            var kinds = new Dictionary<int, string>();
+            var dialogs = new List<Dictionary<string, object>>();
+            var results = new List<object>();
+            var digest = new List<string>();
+            var errors = new List<object>();
+            int failed = 0, pending = 0;
+            string resume = null;
+            for (int i = from; i < steps.Count && resume == null; i++)
+            {
+                string[] step = steps[i];
+                var row = new Dictionary<string, object> { { "step", i }, { "verb", step[0] } };
+                if (outside.Contains(i)) row["outsideTransaction"] = true;
+                int since = dialogs.Count;
+                string error = null;
+                try
+                {
+                    Verb verb = Find(step) ?? throw Unknown(step[0]);
+                    if (verb.Name == "batch") throw new Refusal("A batch step cannot be a batch.");
+                    Options options = Prepare(verb, step);
+                    options.Attached = o.Attached;
+                    object result = Execute(verb, options, o.Attached);
+                    string select = options["select"] ?? o["select"];
+                    if (select != null) result = Select.Project(result, Select.ForEnvelope(select));
+                    var d = result as IDictionary<string, object>;
+                    row["action"] = d == null ? "read" : Envelope.Planned(Envelope.ActionOf(d), d);
+                    row["result"] = result;
+                    if (d != null && d.TryGetValue("error", out object said) && said != null) error = said.ToString();
+                    string counts = d == null ? null : Envelope.Acceptance(d);
+                    digest.Add(i + " " + step[0] + ": " + row["action"] + (counts == null ? "" : " " + counts) + Envelope.ValueSample(result));
+                }
+                catch (Exception ex)
+                {
+                    row["error"] = ErrorAnswer(ex, step);
+                    error = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException.Message : ex.Message;
+                }
+                if (error != null)
+                {
+                    int blamed = step.Contains("--apply") ? -1 : DryChain.DependsOn(error, planned, kinds);
+                    if (blamed >= 0)
+                    {
+                        pending++;
+                        row["pending"] = "waits for step " + blamed;
+                        digest.Add(i + " " + step[0] + ": pending on step " + blamed);
+                    }
+                    else
+                    {
+                        failed++;
+                        resume = DryChain.Resume(o.Args, i);
+                        errors.Add(new Dictionary<string, object> { { "step", i }, { "error", error } });
+                        digest.Add(i + " " + step[0] + ": failed: " + error);
+                    }
+                }
+                row["ok"] = error == null || row.ContainsKey("pending");
+                if (ModalWatch.Open != null) dialogs.Add(new Dictionary<string, object> { { "title", ModalWatch.Open } });
+                DryChain.Stamp(dialogs, since, i);
+                foreach (string target in DryChain.Targets(step)) planned.Add(new KeyValuePair<int, string>(i, target));
+                kinds[i] = DryChain.Kind(step[0]);
+                results.Add(row);
+            }
+            var report = new Dictionary<string, object>
+            {
+                { "steps", steps.Count }, { "from", from }, { "ran", results.Count },
+                { "failed", failed }, { "pending", pending }, { "aborted", resume != null },
+                { "transaction", new Dictionary<string, object> { { "outside", outside } } },
+                { "digest", digest }, { "errors", errors }, { "results", results },
+            };
+            if (dialogs.Count > 0) report["dialogs"] = dialogs;
+            if (resume != null)
+            {
+                report["resume"] = resume;
+                var stop = (Dictionary<string, object>)errors[errors.Count - 1];
+                report["error"] = "Step " + stop["step"] + " failed: " + stop["error"] + " The steps after it did not run; resume with: " + resume;
+            }
+            return report;
+        }
+
+        // One command line as its words; double quotes keep blanks inside a word.
+        static string[] Words(string line)
+        {
+            var words = new List<string>();
+            var word = new System.Text.StringBuilder();
+            bool quoted = false, any = false;
+            foreach (char c in line)
+            {
+                if (c == '"') { quoted = !quoted; any = true; }
+                else if (char.IsWhiteSpace(c) && !quoted) { if (any) words.Add(word.ToString()); word.Clear(); any = false; }
+                else { word.Append(c); any = true; }
+            }
+            if (any) words.Add(word.ToString());
+            return words.ToArray();
         }
 
         static string Json(object value)
@@ -266,11 +529,71 @@ namespace Tia.Core
             catch (JsonException ex) { throw new ArgumentException("Requirements file: " + file + " is not valid JSON (" + ex.Message + ")."); }
         }
 
+        // B. PLC program: each --param "SECTION.NAME[:TYPE]" as a member spec; the type is what follows
+        // the first ':', the name what follows the last '.' before it ("Speed:Real" has no section).
+        static List<DbMember.MemberSpec> MemberSpecs(List<string> specs)
+        {
+            return specs.Select(text =>
+            {
+                int colon = text.IndexOf(':');
+                string path = (colon < 0 ? text : text.Substring(0, colon)).Trim();
+                int dot = path.LastIndexOf('.');
+                return new DbMember.MemberSpec
+                {
+                    Path = dot < 0 ? null : path.Substring(0, dot), Name = path.Substring(dot + 1),
+                    Type = colon < 0 ? null : text.Substring(colon + 1).Trim()
+                };
+            }).ToList();
+        }
+
+        // H. WinCC Unified: the article is read into plain objects; the loader's count of keys the
+        // file wrote twice goes along as replaced.
+        static object ImportScreen(Options o, TiaSession s)
+        {
+            int replaced;
+            var doc = UnifiedScreenFile.Load(o["file"], out replaced);
+            return Unified.ImportScreen(s, o["device"], doc, o["screen"], o["group"], replaced, o.Flag("apply"));
+        }
+
+        // H. WinCC Unified: the article and the tag list are read into plain objects, which ScreenLint walks.
+        static object LintScreen(string file, string tagsFile, int? max)
+        {
+            int replaced;
+            var doc = UnifiedScreenFile.Load(file, out replaced);
+            var tags = tagsFile == null ? null : ScreenLint.TagNames(UnifiedScreenFile.Read(tagsFile, out replaced));
+            // No --max lists every finding.
+            return ScreenLint.Run(doc, tags, max ?? -1);
+        }
+
+        // G. Classic HMI and texts: the PLC of a verb that may go without one (the alarm classes of
+        // the project, object-id of a device or by identifier): the named one, else the only one,
+        // else none. Where the verb needs it, GetPlc says why it cannot pick one.
+        static Siemens.Engineering.SW.PlcSoftware PlcIfAny(TiaSession s, string name, bool needed)
+        {
+            if (needed || name != null) return s.GetPlc(name);
+            var plcs = s.Plcs();
+            return plcs.Count == 1 ? plcs[0].Value : null;
+        }
+
+        // D. Online and simulation: the options of the ua- verbs (--node is one node to browse, or the
+        // repeatable nodes to read or write).
+        static OpcUaClient.Options UaOptions(Options o)
+        {
+            return new OpcUaClient.Options
+            {
+                Url = o["url"], Node = o["node"], Nodes = o.All("node"), User = o["user"], Password = o["password"],
+                PasswordEnv = o["password-env"], Apply = o.Flag("apply"), AllowPhysical = o.Flag("allow-physical"), Max = o.Int("max") ?? 50
+            };
+        }
+
         /// <summary>The options of one verb: <c>--name value</c>, repeatable ones in order, bare flags.</summary>
         sealed class Options
         {
             readonly Dictionary<string, List<string>> values = new Dictionary<string, List<string>>(StringComparer.Ordinal);
             readonly HashSet<string> flags = new HashSet<string>(StringComparer.Ordinal);
+            // The whole command line, and the run's attach (the batch hands it to its steps).
+            public string[] Args;
+            public Attached Attached;
 
             public static Options Parse(string[] args)
             {
