@@ -105,6 +105,15 @@ namespace Tia.Core
             V("ua-write --url opc.tcp://HOST:PORT --node ID=VALUE... [--user NAME] [--password PW] [--password-env VAR] [--allow-physical] [--apply]", Needs.None, (o, s) => OpcUaClient.Run("ua-write", UaOptions(o))),
 
             // E. Security and access
+            V("list-certificates [--plc NAME]", Needs.Project, (o, s) => SecuritySettings.ListCertificates(s, s.GetPlc(o["plc"]))),
+            V("create-certificate [--plc NAME] [--usage USAGE] [--common-name CN] [--san TYPE:VALUE...] [--valid-from YYYY-MM-DD] [--valid-until YYYY-MM-DD] [--signature ALGORITHM] [--apply]", Needs.Project, (o, s) => SecuritySettings.NewCertificate(s, s.GetPlc(o["plc"]), o["usage"], o["common-name"], o.All("san"), o["valid-from"], o["valid-until"], o["signature"], o.Flag("apply"))),
+            V("set-drive-security --device NAME [--item NAME] [--drive-object N] [--umac on|off] [--dde on|off] [--password-env VAR] [--apply]", Needs.Project, (o, s) => SecuritySettings.SetDriveSecurity(s, o["device"], o["item"], o.Int("drive-object"), o["umac"], o["dde"], o["password-env"], o.Flag("apply"))),
+            V("list-syslog [--plc NAME]", Needs.Project, (o, s) => SecuritySettings.ListSyslog(s, s.GetPlc(o["plc"]))),
+            V("password-policy [--kind plus|legacy|umac] [--set NAME=VALUE...] [--apply]", Needs.Project, (o, s) => SecuritySettings.PasswordPolicy(s, o["kind"], o.All("set"), o.Flag("apply"))),
+            V("list-plc-access [--plc NAME]", Needs.Project, (o, s) => PlcAccess.List(s, s.GetPlc(o["plc"]))),
+            V("set-plc-access [--plc NAME] [--set NAME=VALUE...] [--secret on|off] [--password-env VAR] [--apply]", Needs.Project, (o, s) => PlcAccess.Set(s, s.GetPlc(o["plc"]), o.All("set"), o["secret"], o["password-env"], o.Flag("apply"))),
+            V("export-resources [--plc NAME] --file FILE.json [--set PlcPriority=N] [--apply]", Needs.Project, (o, s) => PlcAccess.ExportResources(s, s.GetPlc(o["plc"]), o["file"], o.All("set"), o.Flag("apply"))),
+            V("update-module-description [--plc NAME] [--device NAME] [--apply]", Needs.Project, (o, s) => PlcAccess.UpdateModuleDescription(s, s.GetPlc(o["plc"]), o["device"], o.Flag("apply"))),
             V("list-users", Needs.Project, (o, s) => UserAccess.ListUsers(s)),
             V("list-roles", Needs.Project, (o, s) => UserAccess.ListRoles(s)),
             V("list-device-rights [--device NAME]", Needs.Project, (o, s) => UserAccess.ListDeviceRights(s, o["device"])),
