@@ -21,6 +21,8 @@ namespace Tia.Core
             public string Name, Usage;
             public Needs Needs;
             public Func<Options, TiaSession, object> Call;
+            // A verb whose usage line has a --format of its own (a file format) owns the option.
+            public bool OwnsFormat { get { return Usage.Contains("--format "); } }
         }
 
         static Verb V(string usage, Needs needs, Func<Options, TiaSession, object> call)
@@ -70,6 +72,7 @@ namespace Tia.Core
             V("import-doc [--plc NAME] [--unit UNIT] --dir DIR --name NAME [--folder A/B] [--override] [--apply]", Needs.Project, (o, s) => o["unit"] == null
                 ? Documents.Import(s.GetPlc(o["plc"]), o["dir"], o["name"], o["folder"], o.Flag("override"), o.Flag("apply"))
                 : PlcDocuments.Import(s.GetPlc(o["plc"]), o["unit"], o["dir"], o["name"], o.Flag("override"), o.Flag("apply"))),
+            V("plc-compile-settings [--plc NAME] [--simulation on|off] [--virtual-plc on|off] [--apply]", Needs.Project, (o, s) => PlcCompile.CompileSettings(s, s.GetPlc(o["plc"]), o["simulation"], o["virtual-plc"], o.Flag("apply"))),
             V("list-watch-tables [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => WatchTables.List(s.GetPlc(o["plc"]), o["like"])),
             V("set-watch-table [--plc NAME] --name TABLE [--folder A/B] [--entry SYMBOL[:FORMAT]...] [--remove SYMBOL...] [--clear] [--show] [--apply]", Needs.Project, (o, s) => WatchTables.Set(s.GetPlc(o["plc"]), o["name"], o["folder"], o.All("entry"), o.All("remove"), o.Flag("clear"), o.Flag("show"), o.Flag("apply"))),
             V("delete-watch-table [--plc NAME] --name TABLE [--folder A/B] [--apply]", Needs.Project, (o, s) => WatchTables.Delete(s.GetPlc(o["plc"]), o["name"], o["folder"], o.Flag("apply"))),
@@ -257,12 +260,12 @@ namespace Tia.Core
                 {
                     options.Attached = attached;
                     object result = Execute(verb, options, attached);
-                    return Answer(output, verb.Name, result, options, agent, clock.ElapsedMilliseconds, attached.Ms);
+                    return Answer(output, verb, result, options, agent, clock.ElapsedMilliseconds, attached.Ms);
                 }
             }
             catch (Exception ex)
             {
-                return Fail(output, name, ex, args, options, agent);
+                return Fail(output, name, verb != null && verb.OwnsFormat, ex, args, options, agent);
             }
         }
 
@@ -277,7 +280,7 @@ namespace Tia.Core
         {
             Options options = Options.Parse(args.Skip(verb.Name.Split(' ').Length).ToArray());
             options.Args = args;
-            options.Check(verb.Usage + " " + GlobalUsage);
+            options.Check(verb.Usage + " " + (verb.OwnsFormat ? GlobalUsage.Replace("[--format v1|v2] ", "") : GlobalUsage));
             string refusal = OpennessCompatibility.Refusal(args);
             if (refusal != null) throw new Refusal(refusal);
             StudyGateCheck(verb.Name, options, args);
@@ -343,9 +346,10 @@ namespace Tia.Core
                 DateTime.Now.ToString("s") + " --no-study: tia " + string.Join(" ", args) + Environment.NewLine);
         }
 
-        static int Answer(TextWriter output, string verb, object result, Options options, bool agent, long ms, long attachMs)
+        static int Answer(TextWriter output, Verb named, object result, Options options, bool agent, long ms, long attachMs)
         {
-            string format = Envelope.Format(false, options["format"], Environment.GetEnvironmentVariable("TIA_FORMAT"), agent);
+            string verb = named.Name;
+            string format = Envelope.Format(named.OwnsFormat, options["format"], Environment.GetEnvironmentVariable("TIA_FORMAT"), agent);
             // A batch projects each step's answer, not its own report.
             string select = verb == "batch" ? null : options["select"];
             object shown = result;
@@ -386,10 +390,10 @@ namespace Tia.Core
         }
 
         // A failure: the error keys Envelope knows, filled from what the exception says.
-        static int Fail(TextWriter output, string verb, Exception ex, string[] args, Options options, bool agent)
+        static int Fail(TextWriter output, string verb, bool ownsFormat, Exception ex, string[] args, Options options, bool agent)
         {
             var answer = ErrorAnswer(ex, args);
-            string format = Envelope.Format(false, options?["format"], Environment.GetEnvironmentVariable("TIA_FORMAT"), agent);
+            string format = Envelope.Format(ownsFormat, options?["format"], Environment.GetEnvironmentVariable("TIA_FORMAT"), agent);
             output.WriteLine(Json(format == "v2" ? Envelope.Wrap(verb, answer) : (object)answer));
             return (int)answer["exitCode"];
         }

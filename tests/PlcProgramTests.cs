@@ -476,5 +476,18 @@ namespace Tia.Tests
             Assert.Equal("DInt", LadConverter.IecMemberType("CTU_DINT", "CV"));
             Assert.Null(LadConverter.IecMemberType("\"Motor\"", "Q"));
         }
+
+        [Fact]
+        public void PlcCompileSettingsReadsAndSwitches()
+        {
+            Cli.Portal("<Devices>" + Cli.Plc("PLC_1", "<Services><PlcSimulationSettingsProvider IsSimulationDuringBlockCompilationEnabled=\"false\"/>"
+                + "<VirtualPlcSettingsProvider IsVirtualPlcDuringBlockCompilationEnabled=\"false\"/></Services>") + "</Devices>");
+            Assert.False((bool)Ok("plc-compile-settings")["simulationEnabled"]);
+            Assert.False((bool)Ok("plc-compile-settings", "--simulation", "on")["simulationPrevious"]);
+            Ok("plc-compile-settings", "--simulation", "on", "--apply");
+            var now = Ok("plc-compile-settings");
+            Assert.True((bool)now["simulationEnabled"]);
+            Assert.False((bool)now["virtualPlcEnabled"]);
+        }
     }
 }

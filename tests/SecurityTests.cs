@@ -152,6 +152,8 @@ namespace Tia.Tests
             Assert.Equal("SimaticML", (string)a["format"]);
             Assert.True(File.Exists(Path.Combine(root, "ws", "Motor_FB.xml")));
             Assert.Equal("reuse", (string)Cli.Ok("add-workspace-object", "--workspace", "Main", "--block", "Motor_FB")["action"]);
+            // The verb's own --format is a file format, not the answer's.
+            Assert.Equal("Scl", (string)Cli.Ok("add-workspace-object", "--workspace", "Main", "--block", "Motor_FB", "--format", "Scl")["format"]);
             Assert.Equal("Block 'Ghost' not found.", Cli.Error("add-workspace-object", "--workspace", "Main", "--block", "Ghost"));
         }
 
