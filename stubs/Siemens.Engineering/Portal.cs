@@ -13,7 +13,7 @@ namespace Siemens.Engineering
     public enum TiaPortalMode { WithUserInterface, WithoutUserInterface }
     public enum TiaPortalAccessLevel { None, Published, Modify, Full }
 
-    public class TiaPortal : EngineeringObject, IDisposable
+    public partial class TiaPortal : EngineeringObject, IDisposable
     {
         internal string StateFile;
 
