@@ -19,22 +19,13 @@ namespace Tia.Core
             var devices = deviceName != null ? new List<Device> { Hardware.FindDevice(session, deviceName) } : session.AllDevices();
             var targets = new List<KeyValuePair<string, object>>();
             foreach (Device device in devices)
-                foreach (DeviceItem item in Items(device.DeviceItems))
+                foreach (DeviceItem item in HardwareNet.Walk(device.DeviceItems))
                 {
                     var software = item.GetService<SoftwareContainer>()?.Software;
                     if (software is HmiTarget || software is Siemens.Engineering.HmiUnified.HmiSoftware)
                         targets.Add(new KeyValuePair<string, object>(device.Name, software));
                 }
             return targets;
-        }
-
-        static IEnumerable<DeviceItem> Items(DeviceItemComposition items)
-        {
-            foreach (DeviceItem item in items)
-            {
-                yield return item;
-                foreach (DeviceItem child in Items(item.DeviceItems)) yield return child;
-            }
         }
 
         /// <summary>The classic HMI target --device names, or the only one when no device is named.</summary>
