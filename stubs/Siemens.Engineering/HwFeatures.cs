@@ -285,15 +285,9 @@ namespace Siemens.Engineering.HW
     /// <summary>Lookups over the project's hardware tree that the stand-in's references by name need.</summary>
     internal static class StandinHw
     {
-        internal static Project ProjectOf(IEngineeringObject at)
-        {
-            while (at != null && !(at is Project)) at = at.Parent;
-            return at as Project;
-        }
-
         internal static IEnumerable<Device> Devices(IEngineeringObject at)
         {
-            var project = ProjectOf(at);
+            var project = StandinTable.ProjectOf(at);
             if (project == null) return new List<Device>();
             return project.Devices.Concat(project.UngroupedDevicesGroup.Devices).Concat(Grouped(project.DeviceGroups)).ToList();
         }

@@ -14,9 +14,7 @@ namespace Siemens.Engineering.HW
                 // A node names its subnet; the subnet is the project's one of that name.
                 string name = Get<string>("ConnectedSubnet");
                 if (name == null) return null;
-                IEngineeringObject at = this;
-                while (at != null && !(at is Project)) at = at.Parent;
-                return (at as Project)?.Subnets.Find(name);
+                return StandinTable.ProjectOf(this)?.Subnets.Find(name);
             }
         }
     }
