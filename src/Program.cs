@@ -313,7 +313,7 @@ namespace Tia.Core
             string refusal = OpennessCompatibility.Refusal(args);
             if (refusal != null) throw new Refusal(refusal);
             StudyGateCheck(verb.Name, options, args);
-            if (options.Flag("no-backup")) Ops.NoBackup = true;
+            Ops.NoBackup = options.Flag("no-backup");
             return options;
         }
 
