@@ -284,7 +284,9 @@ namespace Tia.Core
             try
             {
                 if (verb == null) throw Unknown(args[0]);
-                options = Prepare(verb, args);
+                // Parsed before the checks, so a refusal still answers in the --format asked for.
+                options = Options.Parse(args.Skip(verb.Name.Split(' ').Length).ToArray());
+                Prepare(verb, options, args);
                 using (var attached = new Attached(clock))
                 {
                     options.Attached = attached;
@@ -305,16 +307,14 @@ namespace Tia.Core
 
         // What runs before anything is attached: the options against the usage line, the Openness
         // version, the study gate.
-        static Options Prepare(Verb verb, string[] args)
+        static void Prepare(Verb verb, Options options, string[] args)
         {
-            Options options = Options.Parse(args.Skip(verb.Name.Split(' ').Length).ToArray());
             options.Args = args;
             options.Check(verb.Usage + " " + (verb.OwnsFormat ? GlobalUsage.Replace("[--format v1|v2] ", "") : GlobalUsage));
             string refusal = OpennessCompatibility.Refusal(args);
             if (refusal != null) throw new Refusal(refusal);
             StudyGateCheck(verb.Name, options, args);
             Ops.NoBackup = options.Flag("no-backup");
-            return options;
         }
 
         static object Execute(Verb verb, Options options, Attached attached)
@@ -478,7 +478,8 @@ namespace Tia.Core
                 {
                     Verb verb = Find(step) ?? throw Unknown(step[0]);
                     if (verb.Name == "batch") throw new Refusal("A batch step cannot be a batch.");
-                    Options options = Prepare(verb, step);
+                    Options options = Options.Parse(step.Skip(verb.Name.Split(' ').Length).ToArray());
+                    Prepare(verb, options, step);
                     options.Attached = o.Attached;
                     object result = Execute(verb, options, o.Attached);
                     string select = options["select"] ?? o["select"];

@@ -222,6 +222,10 @@ namespace Tia.Tests
             var format = Cli.Run("env", "--format", "v3");
             Assert.Equal(2, format.Code);
             Assert.Equal("--format wants one of: v1, v2 (got 'v3').", (string)format.Answer["error"]);
+            // A refusal at the option check still answers in the --format asked for.
+            Environment.SetEnvironmentVariable("TIA_FORMAT", "v2");
+            try { Assert.Null(Cli.Run("add-device-group", "--format", "v1").Answer["verb"]); }
+            finally { Environment.SetEnvironmentVariable("TIA_FORMAT", null); }
             var missing = Cli.Run("add-device-group");
             Assert.Equal(2, missing.Code);
             Assert.StartsWith("--name is required", (string)missing.Answer["error"]);
