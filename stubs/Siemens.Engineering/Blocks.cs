@@ -65,6 +65,14 @@ namespace Siemens.Engineering
 
     internal static class Standin
     {
+        // The text a SecureString holds: the stand-ins keep or hash passwords from it.
+        internal static string Plain(SecureString secure)
+        {
+            IntPtr raw = System.Runtime.InteropServices.Marshal.SecureStringToGlobalAllocUnicode(secure);
+            try { return System.Runtime.InteropServices.Marshal.PtrToStringUni(raw); }
+            finally { System.Runtime.InteropServices.Marshal.ZeroFreeGlobalAllocUnicode(raw); }
+        }
+
         internal static string Hash(string text)
         {
             using (var sha = SHA1.Create())
@@ -329,7 +337,7 @@ namespace Siemens.Engineering.SW.Blocks
         {
             var block = (PlcBlock)Parent;
             if (block.IsKnowHowProtected) throw new EngineeringTargetInvocationException("Block '" + block.Name + "' is already know-how protected.");
-            block.Set("KnowHowPassword", Standin.Hash(Plain(password)));
+            block.Set("KnowHowPassword", Standin.Hash(Standin.Plain(password)));
             block.Set("IsKnowHowProtected", true);
         }
 
@@ -337,18 +345,12 @@ namespace Siemens.Engineering.SW.Blocks
         {
             var block = (PlcBlock)Parent;
             if (!block.IsKnowHowProtected) throw new EngineeringTargetInvocationException("Block '" + block.Name + "' is not know-how protected.");
-            if (block.Get<string>("KnowHowPassword") != Standin.Hash(Plain(password)))
+            if (block.Get<string>("KnowHowPassword") != Standin.Hash(Standin.Plain(password)))
                 throw new EngineeringTargetInvocationException("Error when calling method 'Unprotect' of type 'Siemens.Engineering.SW.Blocks.PlcBlockProtectionProvider'. The password is not correct.");
             block.Attributes.Remove("KnowHowPassword");
             block.Set("IsKnowHowProtected", false);
         }
 
-        static string Plain(SecureString s)
-        {
-            IntPtr p = System.Runtime.InteropServices.Marshal.SecureStringToGlobalAllocUnicode(s);
-            try { return System.Runtime.InteropServices.Marshal.PtrToStringUni(p); }
-            finally { System.Runtime.InteropServices.Marshal.ZeroFreeGlobalAllocUnicode(p); }
-        }
     }
 
     public class PlcBlockWriteProtectionProvider : EngineeringObject

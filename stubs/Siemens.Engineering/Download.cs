@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security;
 using Siemens.Engineering.Compare;
 using Siemens.Engineering.Connection;
@@ -198,17 +197,7 @@ namespace Siemens.Engineering.Download.Configurations
     public class DownloadPasswordConfiguration : DownloadConfiguration
     {
         internal string Password;
-        public void SetPassword(SecureString password) { Password = Secret.Plain(password); }
-    }
-
-    static class Secret
-    {
-        internal static string Plain(SecureString secure)
-        {
-            IntPtr raw = Marshal.SecureStringToGlobalAllocUnicode(secure);
-            try { return Marshal.PtrToStringUni(raw); }
-            finally { Marshal.ZeroFreeGlobalAllocUnicode(raw); }
-        }
+        public void SetPassword(SecureString password) { Password = Standin.Plain(password); }
     }
 }
 
@@ -285,7 +274,7 @@ namespace Siemens.Engineering.Upload.Configurations
     public class UploadPasswordConfiguration : UploadConfiguration
     {
         internal string Password;
-        public void SetPassword(SecureString password) { Password = Download.Configurations.Secret.Plain(password); }
+        public void SetPassword(SecureString password) { Password = Standin.Plain(password); }
     }
 }
 

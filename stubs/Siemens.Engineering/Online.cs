@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security;
 using Siemens.Engineering.Connection;
 using Siemens.Engineering.Online;
@@ -280,9 +279,7 @@ namespace Siemens.Engineering.Online.Security
 
         public void SetPassword(SecureString password)
         {
-            IntPtr raw = Marshal.SecureStringToGlobalAllocUnicode(password);
-            try { Password = Marshal.PtrToStringUni(raw); }
-            finally { Marshal.ZeroFreeGlobalAllocUnicode(raw); }
+            Password = Standin.Plain(password);
         }
     }
 

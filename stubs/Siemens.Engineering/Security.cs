@@ -19,7 +19,7 @@ namespace Siemens.Engineering
     {
         internal static string Hash(SecureString secret)
         {
-            string text = new System.Net.NetworkCredential(string.Empty, secret).Password;
+            string text = Standin.Plain(secret);
             using (var sha = SHA256.Create())
                 return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(text)));
         }

@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
@@ -71,10 +70,7 @@ namespace Siemens.Engineering.HW.Utilities
         {
             if (password == null || password.Length == 0)
                 throw new EngineeringTargetInvocationException("Error when calling method 'Export' of type '" + GetType().FullName + "'. The password is empty.");
-            IntPtr at = Marshal.SecureStringToGlobalAllocUnicode(password);
-            string text;
-            try { text = Marshal.PtrToStringUni(at); }
-            finally { Marshal.ZeroFreeGlobalAllocUnicode(at); }
+            string text = Standin.Plain(password);
             using (var sha = SHA256.Create())
                 Write(device, path, BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(device.Name + "\n" + text))).Replace("-", ""));
         }
