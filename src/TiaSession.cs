@@ -50,18 +50,11 @@ namespace Tia.Core
         public List<KeyValuePair<string, PlcSoftware>> Plcs()
         {
             var plcs = new List<KeyValuePair<string, PlcSoftware>>();
-            foreach (Device device in AllDevices()) Software(device.Name, device.DeviceItems, plcs);
+            foreach (Device device in AllDevices())
+                foreach (DeviceItem item in HardwareNet.Walk(device.DeviceItems))
+                    if (item.GetService<SoftwareContainer>()?.Software is PlcSoftware plc)
+                        plcs.Add(new KeyValuePair<string, PlcSoftware>(device.Name, plc));
             return plcs;
-        }
-
-        static void Software(string device, DeviceItemComposition items, List<KeyValuePair<string, PlcSoftware>> into)
-        {
-            foreach (DeviceItem item in items)
-            {
-                var plc = item.GetService<SoftwareContainer>()?.Software as PlcSoftware;
-                if (plc != null) into.Add(new KeyValuePair<string, PlcSoftware>(device, plc));
-                Software(device, item.DeviceItems, into);
-            }
         }
 
         /// <summary>The PLC named by --plc (its software or its device name); with no name, the only one.</summary>
