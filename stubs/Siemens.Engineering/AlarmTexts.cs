@@ -26,7 +26,7 @@ namespace Siemens.Engineering
         public static IEngineeringComposition GetComposition(this IEngineeringObject owner, string name)
         {
             var o = owner as EngineeringObject;
-            if (o == null || !o.Groups.ContainsKey(name)) return null;
+            if (o == null || !o.Children.ContainsKey(name)) return null;
             return new EngineeringComposition { Owner = o, GroupName = name };
         }
     }

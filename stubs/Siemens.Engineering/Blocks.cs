@@ -89,7 +89,7 @@ namespace Siemens.Engineering
         // Adds a service child of type T unless the object has one.
         internal static void Ensure<T>(EngineeringObject o) where T : EngineeringObject, new()
         {
-            if (o.Groups.Values.SelectMany(g => g).OfType<T>().FirstOrDefault() == null) o.Add("Services", new T());
+            if (o.Children.Values.SelectMany(g => g).OfType<T>().FirstOrDefault() == null) o.Add("Services", new T());
         }
 
         internal static T Up<T>(IEngineeringObject o) where T : class

@@ -73,7 +73,7 @@ namespace Siemens.Engineering
     {
         internal readonly Dictionary<string, object> Attributes = new Dictionary<string, object>(StringComparer.Ordinal);
         // Children grouped under the name of the property that holds them, in document order.
-        internal readonly Dictionary<string, List<EngineeringObject>> Groups = new Dictionary<string, List<EngineeringObject>>(StringComparer.Ordinal);
+        internal readonly Dictionary<string, List<EngineeringObject>> Children = new Dictionary<string, List<EngineeringObject>>(StringComparer.Ordinal);
         // The document an object was seeded or imported with; Export writes it back.
         internal string Document;
 
@@ -104,14 +104,14 @@ namespace Siemens.Engineering
         // A service is a child like any other: the first child of type T, in any group.
         public T GetService<T>() where T : class
         {
-            return Groups.Values.SelectMany(g => g).OfType<T>().FirstOrDefault();
+            return Children.Values.SelectMany(g => g).OfType<T>().FirstOrDefault();
         }
 
         public void Delete()
         {
             var owner = Parent as EngineeringObject;
             if (owner == null) return;
-            foreach (var g in owner.Groups.Values) g.Remove(this);
+            foreach (var g in owner.Children.Values) g.Remove(this);
         }
 
         public override string ToString() { return Name ?? GetType().Name; }
@@ -155,7 +155,7 @@ namespace Siemens.Engineering
         internal List<EngineeringObject> Group(string name)
         {
             List<EngineeringObject> g;
-            if (!Groups.TryGetValue(name, out g)) Groups[name] = g = new List<EngineeringObject>();
+            if (!Children.TryGetValue(name, out g)) Children[name] = g = new List<EngineeringObject>();
             return g;
         }
 

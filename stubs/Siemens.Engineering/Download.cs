@@ -163,7 +163,7 @@ namespace Siemens.Engineering.Download
         // Every named object of the software that is not a folder, as "Type 'Name'".
         static IEnumerable<string> Loaded(EngineeringObject o)
         {
-            foreach (var child in o.Groups.Values.SelectMany(g => g))
+            foreach (var child in o.Children.Values.SelectMany(g => g))
             {
                 if (!child.GetType().Name.EndsWith("Group", StringComparison.Ordinal) && child.Name != null)
                     yield return child.GetType().Name + " '" + child.Name + "'";
@@ -345,12 +345,12 @@ namespace Siemens.Engineering.Compare
 
         static IEnumerable<string> Keys(EngineeringObject o)
         {
-            return o.Groups.SelectMany(g => g.Value.Select(c => g.Key + "/" + c.GetType().Name + "/" + c.Name));
+            return o.Children.SelectMany(g => g.Value.Select(c => g.Key + "/" + c.GetType().Name + "/" + c.Name));
         }
 
         static EngineeringObject Find(EngineeringObject o, string key)
         {
-            return o.Groups.SelectMany(g => g.Value.Select(c => new { k = g.Key + "/" + c.GetType().Name + "/" + c.Name, c })).Where(x => x.k == key).Select(x => x.c).FirstOrDefault();
+            return o.Children.SelectMany(g => g.Value.Select(c => new { k = g.Key + "/" + c.GetType().Name + "/" + c.Name, c })).Where(x => x.k == key).Select(x => x.c).FirstOrDefault();
         }
 
         static List<string> Differences(EngineeringObject left, EngineeringObject right)

@@ -33,7 +33,7 @@ namespace Siemens.Engineering.Multiuser
         static IEnumerable<EngineeringObject> Walk(EngineeringObject o)
         {
             yield return o;
-            foreach (var child in o.Groups.Values.SelectMany(g => g).ToList())
+            foreach (var child in o.Children.Values.SelectMany(g => g).ToList())
                 foreach (var d in Walk(child)) yield return d;
         }
     }

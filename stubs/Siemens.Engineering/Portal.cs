@@ -183,7 +183,7 @@ namespace Siemens.Engineering
             foreach (var kv in o.Attributes)
                 if (kv.Value != null) e.SetAttributeValue(kv.Key, Text(kv.Value));
             if (o.Document != null) e.Add(new XElement("Document", o.Document));
-            foreach (var g in o.Groups)
+            foreach (var g in o.Children)
                 if (g.Value.Count > 0) e.Add(new XElement(g.Key, g.Value.Select(Write)));
             return e;
         }

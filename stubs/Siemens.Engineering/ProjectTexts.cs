@@ -159,7 +159,7 @@ namespace Siemens.Engineering
         internal static IEnumerable<EngineeringObject> Walk(EngineeringObject o)
         {
             yield return o;
-            foreach (var child in o.Groups.Values.SelectMany(g => g).ToList())
+            foreach (var child in o.Children.Values.SelectMany(g => g).ToList())
                 foreach (var d in Walk(child)) yield return d;
         }
 

@@ -216,7 +216,7 @@ namespace Siemens.Engineering
         {
             var o = owner as EngineeringObject;
             if (o == null) return new List<EngineeringCompositionInfo>();
-            return o.Groups.Where(g => g.Value.Count > 0).Select(g => new EngineeringCompositionInfo { Name = g.Key }).ToList();
+            return o.Children.Where(g => g.Value.Count > 0).Select(g => new EngineeringCompositionInfo { Name = g.Key }).ToList();
         }
     }
 }

@@ -114,7 +114,7 @@ namespace Siemens.Engineering.VersionControl
         static IEnumerable<EngineeringObject> Walk(EngineeringObject o)
         {
             yield return o;
-            foreach (var child in o.Groups.Values.SelectMany(g => g).ToList())
+            foreach (var child in o.Children.Values.SelectMany(g => g).ToList())
                 foreach (var d in Walk(child)) yield return d;
         }
 
