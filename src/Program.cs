@@ -145,7 +145,7 @@ namespace Tia.Core
             V("list-plc-access [--plc NAME]", Needs.Project, (o, s) => PlcAccess.List(s, s.GetPlc(o["plc"]))),
             V("set-plc-access [--plc NAME] [--set NAME=VALUE...] [--secret on|off] [--password-env VAR] [--apply]", Needs.Project, (o, s) => PlcAccess.Set(s, s.GetPlc(o["plc"]), o.All("set"), o["secret"], o["password-env"], o.Flag("apply"))),
             V("export-resources [--plc NAME] --file FILE.json [--set PlcPriority=N] [--apply]", Needs.Project, (o, s) => PlcAccess.ExportResources(s, s.GetPlc(o["plc"]), o["file"], o.All("set"), o.Flag("apply"))),
-            V("update-module-description [--plc NAME] [--device NAME] [--apply]", Needs.Project, (o, s) => PlcAccess.UpdateModuleDescription(s, s.GetPlc(o["plc"]), o["device"], o.Flag("apply"))),
+            V("update-module-description [--plc NAME] [--device NAME] [--apply]", Needs.Project, (o, s) => PlcAccess.UpdateModuleDescription(s, o["device"] != null ? null : s.GetPlc(o["plc"]), o["device"], o.Flag("apply"))),
             V("list-users", Needs.Project, (o, s) => UserAccess.ListUsers(s)),
             V("list-roles", Needs.Project, (o, s) => UserAccess.ListRoles(s)),
             V("list-device-rights [--device NAME]", Needs.Project, (o, s) => UserAccess.ListDeviceRights(s, o["device"])),
@@ -305,12 +305,14 @@ namespace Tia.Core
             return new Refusal("Unknown verb '" + verb + "'." + ErrorText.UnknownVerbHint(verb, Verbs.Select(v => v.Name)));
         }
 
-        // What runs before anything is attached: the options against the usage line, the Openness
-        // version, the study gate.
+        // What runs before anything is attached: the options against the usage line and --select,
+        // the Openness version, the study gate.
         static void Prepare(Verb verb, Options options, string[] args)
         {
             options.Args = args;
             options.Check(verb.Usage + " " + (verb.OwnsFormat ? GlobalUsage.Replace("[--format v1|v2] ", "") : GlobalUsage));
+            try { if (options["select"] != null) Select.Project(new Dictionary<string, object>(), options["select"]); }
+            catch (ArgumentException ex) { throw new Refusal(ex.Message); }
             string refusal = OpennessCompatibility.Refusal(args);
             if (refusal != null) throw new Refusal(refusal);
             StudyGateCheck(verb.Name, options, args);
@@ -470,7 +472,8 @@ namespace Tia.Core
             for (int i = from; i < steps.Count && resume == null; i++)
             {
                 string[] step = steps[i];
-                var row = new Dictionary<string, object> { { "step", i }, { "verb", step[0] } };
+                string name = Find(step)?.Name ?? step[0];
+                var row = new Dictionary<string, object> { { "step", i }, { "verb", name } };
                 if (outside.Contains(i)) row["outsideTransaction"] = true;
                 int since = dialogs.Count;
                 string error = null;
@@ -478,7 +481,9 @@ namespace Tia.Core
                 {
                     Verb verb = Find(step) ?? throw Unknown(step[0]);
                     if (verb.Name == "batch") throw new Refusal("A batch step cannot be a batch.");
-                    Options options = Options.Parse(step.Skip(verb.Name.Split(' ').Length).ToArray());
+                    // The batch's own --no-study and --no-backup reach each step, as its --select does.
+                    Options options = Options.Parse(step.Skip(verb.Name.Split(' ').Length)
+                        .Concat(new[] { "no-study", "no-backup" }.Where(o.Flag).Select(f => "--" + f)).ToArray());
                     Prepare(verb, options, step);
                     options.Attached = o.Attached;
                     object result = Execute(verb, options, o.Attached);
@@ -489,7 +494,7 @@ namespace Tia.Core
                     row["result"] = result;
                     if (d != null && d.TryGetValue("error", out object said) && said != null) error = said.ToString();
                     string counts = d == null ? null : Envelope.Acceptance(d);
-                    digest.Add(i + " " + step[0] + ": " + row["action"] + (counts == null ? "" : " " + counts) + Envelope.ValueSample(result));
+                    digest.Add(i + " " + name + ": " + row["action"] + (counts == null ? "" : " " + counts) + Envelope.ValueSample(result));
                 }
                 catch (Exception ex)
                 {
@@ -503,14 +508,14 @@ namespace Tia.Core
                     {
                         pending++;
                         row["pending"] = "waits for step " + blamed;
-                        digest.Add(i + " " + step[0] + ": pending on step " + blamed);
+                        digest.Add(i + " " + name + ": pending on step " + blamed);
                     }
                     else
                     {
                         failed++;
                         resume = DryChain.Resume(o.Args, i);
                         errors.Add(new Dictionary<string, object> { { "step", i }, { "error", error } });
-                        digest.Add(i + " " + step[0] + ": failed: " + error);
+                        digest.Add(i + " " + name + ": failed: " + error);
                     }
                 }
                 row["ok"] = error == null || row.ContainsKey("pending");

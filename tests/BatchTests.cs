@@ -37,6 +37,23 @@ namespace Tia.Tests
         }
 
         [Fact]
+        public void TheBatchHandsItsNoStudyToEachStepAndNamesATwoWordVerbWhole()
+        {
+            Cli.Portal("<Devices><Device Name=\"HMI_1\"><DeviceItems><DeviceItem Name=\"HMI_RT\"><Services><SoftwareContainer><Software><HmiSoftware Name=\"HMI_RT\"/>"
+                + "</Software></SoftwareContainer></Services></DeviceItem></DeviceItems></Device></Devices>");
+            string here = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Cli.Dir());
+            try
+            {
+                var run = Cli.Run("batch", "--steps", Steps("create-unified-screen --screen S1 --apply", "kb header --file none.tkb"), "--no-study").Answer;
+                Assert.True((bool)run["results"][0]["ok"]);
+                Assert.Equal("kb header", (string)run["results"][1]["verb"]);
+                Assert.StartsWith("1 kb header: failed", (string)run["digest"][1]);
+            }
+            finally { Directory.SetCurrentDirectory(here); }
+        }
+
+        [Fact]
         public void DependsOnBlamesOnlyAStepThatMakesTheKindTheMessageNames()
         {
             var planned = new List<KeyValuePair<int, string>> { new KeyValuePair<int, string>(0, "Speed"), new KeyValuePair<int, string>(1, "Main") };

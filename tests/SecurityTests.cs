@@ -537,6 +537,8 @@ namespace Tia.Tests
             State(Cli.Dir());
             Assert.True((bool)Cli.Ok("update-module-description", "--apply")["updated"]);
             Assert.Equal("no newer module description installed", (string)Cli.Ok("update-module-description", "--apply")["skipped"]);
+            // --device looks for no PLC, so a second PLC in the project does not ask for --plc.
+            State(Cli.Dir(), modules: "<DeviceItem Name='CPU_2'><Services><SoftwareContainer><Software><PlcSoftware Name='PLC_2' /></Software></SoftwareContainer></Services></DeviceItem>");
             Assert.Equal("Device 'Scale_1' has no item that exposes ModuleDescriptionUpdater.", Cli.Error("update-module-description", "--device", "Scale_1"));
         }
     }

@@ -263,6 +263,9 @@ namespace Tia.Tests
             Assert.Equal(file, (string)written["file"]);
             Assert.StartsWith("  = {\"count\":1", (string)written["head"]);
             Assert.Contains("\"Line1\"", File.ReadAllText(file));
+            // A malformed --select is refused before the verb writes anything.
+            Assert.Equal(2, Cli.Run("add-device-group", "--name", "Sel", "--apply", "--select", "a..b").Code);
+            Assert.Equal(1, (int)Cli.Ok("list-device-groups")["count"]);
         }
 
         [Fact]
