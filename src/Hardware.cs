@@ -108,7 +108,8 @@ namespace Tia.Core
                 || entry.Key.EndsWith("/" + itemName, StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>list-net: every node of every network interface, with its address, PROFINET name and subnet.</summary>
+        /// <summary>list-net: every node of every network interface, with its address, PROFINET name and subnet.
+        /// The interface is named with its device ("S1/PLC_1/X1"), so each interface of the project is told apart.</summary>
         public static object ListNet(TiaSession session, string deviceName)
         {
             var devices = deviceName != null ? new List<Device> { FindDevice(session, deviceName) } : session.AllDevices();
@@ -122,7 +123,7 @@ namespace Tia.Core
                         nodes.Add(new Dictionary<string, object>
                         {
                             { "device", device.Name },
-                            { "interface", entry.Key },
+                            { "interface", device.Name + "/" + entry.Key },
                             { "node", node.Name },
                             { "address", TryGet(node, "Address") },
                             { "pnName", TryGet(node, "PnDeviceName") },

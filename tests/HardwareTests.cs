@@ -64,7 +64,7 @@ namespace Tia.Tests
             Portal();
             var nodes = Ok("list-net")["nodes"];
             Assert.Equal(3, nodes.Count());
-            Assert.Equal("PLC_1/X1", (string)nodes[0]["interface"]);
+            Assert.Equal("S1/PLC_1/X1", (string)nodes[0]["interface"]);
             Assert.Equal("plc_1", (string)nodes[0]["pnName"]);
             Assert.Equal("PN/IE_1", (string)nodes[1]["subnet"]);
             Assert.Contains("Device 'S9' not found", Error("list-net", "--device", "S9"));
@@ -203,10 +203,10 @@ namespace Tia.Tests
         {
             Portal();
             var answer = Ok("scan-pc-interfaces", "--pc-interface", "intel");
-            Assert.Equal("PLC_1/X1", (string)answer["devices"][0]["project"]);
+            Assert.Equal("S1/PLC_1/X1", (string)answer["devices"][0]["project"]);
             Assert.Equal("address+pnName", (string)answer["devices"][0]["matchedBy"]);
             Assert.Equal(JTokenType.Null, answer["devices"][1]["project"].Type);
-            Assert.Equal("PLC_2/X1 127.0.0.2", (string)answer["notAnswering"].Single());
+            Assert.Equal("S2/PLC_2/X1 127.0.0.2", (string)answer["notAnswering"].Single());
             Assert.Contains("No PC interface matches 'wifi'", Error("scan-pc-interfaces", "--pc-interface", "wifi"));
         }
 
