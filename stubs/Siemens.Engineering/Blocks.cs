@@ -501,9 +501,12 @@ namespace Siemens.Engineering.SW.ExternalSources
             {
                 if (block.IsKnowHowProtected) throw new EngineeringTargetInvocationException("Block '" + block.Name + "' is know-how protected: no source can be generated from it.");
                 string kw = block is FB ? "FUNCTION_BLOCK" : block is FC ? "FUNCTION" : block is OB ? "ORGANIZATION_BLOCK" : "DATA_BLOCK";
-                text.Append(kw).Append(" \"").Append(block.Name).Append('"').Append(block is FC ? " : Void" : "").Append('\n');
                 XElement root = Standin.RootObject(block.Document);
-                foreach (XElement section in root?.Descendants().Where(e => e.Name.LocalName == "Section") ?? Enumerable.Empty<XElement>())
+                var sections = root?.Descendants().Where(e => e.Name.LocalName == "Section").ToList() ?? new List<XElement>();
+                // An FC's return value is the type its header names, not a variable.
+                string returns = sections.Where(e => (string)e.Attribute("Name") == "Return").Elements().Select(m => (string)m.Attribute("Datatype")).FirstOrDefault() ?? "Void";
+                text.Append(kw).Append(" \"").Append(block.Name).Append('"').Append(block is FC ? " : " + returns : "").Append('\n');
+                foreach (XElement section in sections.Where(e => (string)e.Attribute("Name") != "Return"))
                 {
                     var members = section.Elements().Where(e => e.Name.LocalName == "Member").ToList();
                     if (members.Count == 0) continue;

@@ -322,7 +322,8 @@ namespace Siemens.Engineering.Compare
         public IList<CompareResultElement> Elements { get; internal set; }
 
         // Children are paired by group, type and name; a pair differs when an attribute (other than
-        // the name) or the document differs, or when a child differs.
+        // the name) or the document differs, or when a child differs. The services the stand-in adds
+        // to an object are not its parts.
         internal static CompareResultElement Of(EngineeringObject left, EngineeringObject right)
         {
             var e = new CompareResultElement { LeftName = left == null ? null : left.Name, RightName = right == null ? null : right.Name, Elements = new List<CompareResultElement>() };
@@ -345,7 +346,7 @@ namespace Siemens.Engineering.Compare
 
         static IEnumerable<string> Keys(EngineeringObject o)
         {
-            return o.Children.SelectMany(g => g.Value.Select(c => g.Key + "/" + c.GetType().Name + "/" + c.Name));
+            return o.Children.Where(g => g.Key != "Services").SelectMany(g => g.Value.Select(c => g.Key + "/" + c.GetType().Name + "/" + c.Name));
         }
 
         static EngineeringObject Find(EngineeringObject o, string key)

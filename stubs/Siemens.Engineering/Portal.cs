@@ -146,7 +146,8 @@ namespace Siemens.Engineering
         public static EngineeringObject Read(XElement e)
         {
             var o = (EngineeringObject)Activator.CreateInstance(TypeOf(e.Name.LocalName), true);
-            foreach (var a in e.Attributes()) o.Attributes[a.Name.LocalName] = Infer(a.Value);
+            foreach (var a in e.Attributes().Where(a => !a.IsNamespaceDeclaration))
+                o.Attributes[a.Name.LocalName] = a.Name.Namespace == Verbatim ? a.Value : Infer(a.Value);
             foreach (var group in e.Elements())
             {
                 if (group.Name.LocalName == "Document") { o.Document = group.Value; continue; }
@@ -161,6 +162,10 @@ namespace Siemens.Engineering
             return o;
         }
 
+        // Text that must stay text where it reads as a bool or a number ("1234" as a user name) is
+        // written in this namespace (text:UserName="1234").
+        static readonly XNamespace Verbatim = "urn:tia-standin:text";
+
         // Plain text in the file becomes a bool or a number where it reads as one.
         internal static object Infer(string text)
         {
@@ -173,7 +178,9 @@ namespace Siemens.Engineering
 
         public static void Save(TiaPortal portal, string file)
         {
-            new XDocument(Write(portal)).Save(file);
+            var root = Write(portal);
+            root.SetAttributeValue(XNamespace.Xmlns + "text", Verbatim.NamespaceName);
+            new XDocument(root).Save(file);
         }
 
         public static XElement Write(EngineeringObject o)
@@ -181,7 +188,7 @@ namespace Siemens.Engineering
             var t = o.GetType();
             var e = new XElement(TypeOf(t.Name) == t ? t.Name : t.FullName);
             foreach (var kv in o.Attributes)
-                if (kv.Value != null) e.SetAttributeValue(kv.Key, Text(kv.Value));
+                if (kv.Value != null) e.SetAttributeValue(kv.Value is string s && !(Infer(s) is string) ? Verbatim + kv.Key : kv.Key, Text(kv.Value));
             if (o.Document != null) e.Add(new XElement("Document", o.Document));
             foreach (var g in o.Children)
                 if (g.Value.Count > 0) e.Add(new XElement(g.Key, g.Value.Select(Write)));
