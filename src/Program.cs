@@ -472,14 +472,15 @@ namespace Tia.Core
             for (int i = from; i < steps.Count && resume == null; i++)
             {
                 string[] step = steps[i];
-                string name = Find(step)?.Name ?? step[0];
+                Verb found = Find(step);
+                string name = found?.Name ?? step[0];
                 var row = new Dictionary<string, object> { { "step", i }, { "verb", name } };
                 if (outside.Contains(i)) row["outsideTransaction"] = true;
                 int since = dialogs.Count;
                 string error = null;
                 try
                 {
-                    Verb verb = Find(step) ?? throw Unknown(step[0]);
+                    Verb verb = found ?? throw Unknown(step[0]);
                     if (verb.Name == "batch") throw new Refusal("A batch step cannot be a batch.");
                     // The batch's own --no-study and --no-backup reach each step, as its --select does.
                     Options options = Options.Parse(step.Skip(verb.Name.Split(' ').Length)
