@@ -226,18 +226,20 @@ namespace Tia.Core
             catch (Exception) { throw new ArgumentException("--node '" + text + "' is not a NodeId (ns=3;s=\"DB\".Member, or i=2253; ua-browse prints them ready to paste)."); }
         }
 
-        // Arrays are cut to their first 50 elements.
+        // Arrays are cut to their first 50 elements; a byte string reads as base64.
         private static object Plain(object value)
         {
             if (value == null) return null;
             if (value is Array && !(value is byte[])) return ((Array)value).Cast<object>().Take(50).Select(Plain).ToList();
             if (value is bool || value is string || value.GetType().IsPrimitive || value is decimal) return value;
+            if (value is byte[]) return Convert.ToBase64String((byte[])value);
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         private static Session Connect(ApplicationConfiguration config, Options o, Dictionary<string, object> result)
         {
-            EndpointDescription endpoint = Opc.Ua.Client.CoreClientUtils.SelectEndpoint(o.Url, false, 15000);
+            // Credentials travel only on a secured channel where the server offers one.
+            EndpointDescription endpoint = Opc.Ua.Client.CoreClientUtils.SelectEndpoint(o.Url, !string.IsNullOrEmpty(o.User), 15000);
             ConfiguredEndpoint configured = new ConfiguredEndpoint(null, endpoint, EndpointConfiguration.Create(config));
             IUserIdentity identity;
             if (string.IsNullOrEmpty(o.User)) identity = new UserIdentity();
@@ -280,12 +282,14 @@ namespace Tia.Core
                     TrustedPeerCertificates = new CertificateTrustList { StoreType = @"Directory", StorePath = trusted },
                     TrustedIssuerCertificates = new CertificateTrustList { StoreType = @"Directory", StorePath = Path.Combine(root, "issuer") },
                     RejectedCertificateStore = new CertificateStoreIdentifier { StoreType = @"Directory", StorePath = Path.Combine(root, "rejected") },
-                    AutoAcceptUntrustedCertificates = true,
+                    AutoAcceptUntrustedCertificates = false,
                     AddAppCertToTrustedStore = true
                 }
             };
             config.Validate(ApplicationType.Client).GetAwaiter().GetResult();
-            config.CertificateValidator.CertificateValidation += (sender, e) => { e.Accept = true; };
+            // A server certificate is trusted only from the trusted folder; an untrusted one is refused and
+            // lands in the rejected folder, from where it can be moved to trusted.
+            config.CertificateValidator.CertificateValidation += (sender, e) => { e.Accept = config.SecurityConfiguration.AutoAcceptUntrustedCertificates; };
             new ApplicationInstance(config).CheckApplicationInstanceCertificate(false, 2048).GetAwaiter().GetResult();
             return config;
         }

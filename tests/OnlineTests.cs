@@ -180,9 +180,12 @@ namespace Tia.Tests
         [Fact]
         public void UaInfoListsTheEndpointsAndLogsInOnce()
         {
-            Space();
+            string file = Space();
+            File.WriteAllText(file, File.ReadAllText(file).Replace(" UserTokens", " SecurityModes=\"None SignAndEncrypt\" UserTokens"));
             var info = Ok("ua-info", "--url", "opc.tcp://127.0.0.1:4840", "--user", "op", "--password", "pw");
-            Assert.Equal(1, (int)info["count"]);
+            Assert.Equal(2, (int)info["count"]);
+            // A login takes the secured endpoint.
+            Assert.Equal("SignAndEncrypt", (string)info["securityMode"]);
             Assert.Equal("ok", (string)info["login"]);
             Assert.StartsWith("BadUserAccessDenied", Error("ua-info", "--url", "opc.tcp://127.0.0.1:4840", "--user", "op", "--password", "no"));
             Assert.StartsWith("BadNotConnected", Error("ua-info", "--url", "opc.tcp://127.0.0.1:4841"));
