@@ -89,10 +89,10 @@ public static class AlarmTexts
     public static object ExportInstanceTexts(TiaSession session, PlcSoftware plc,
         string file, IList<string>? languages, string? outDir)
     {
-        var path = ResolveOut(file, outDir, ".xlsx");
         var langs = Languages(session, languages);
         var provider = plc.GetService<PlcAlarmTextProvider>()
             ?? throw new InvalidOperationException(NoService("PlcAlarmTextProvider", plc));
+        var path = ResolveOut(file, outDir, ".xlsx");
 
         var result = provider.ExportInstanceTextsToXlsx(new FileInfo(path), langs,
             PlcAlarmTextXlsxExportOption.ExportInstanceTexts);
@@ -134,10 +134,10 @@ public static class AlarmTexts
     public static object ExportTextLists(TiaSession session, PlcSoftware plc,
         string file, IList<string>? names, IList<string>? languages, string? outDir)
     {
-        var path = ResolveOut(file, outDir, ".xlsx");
         var provider = plc.GetService<PlcAlarmTextListProvider>()
             ?? throw new InvalidOperationException(NoService("PlcAlarmTextListProvider", plc));
         var langs = Languages(session, languages);
+        var path = ResolveOut(file, outDir, ".xlsx");
         var wanted = (names ?? new List<string>()).ToList();
 
         // ExportToXlsx(FileInfo) with no names = all text lists.
@@ -145,9 +145,9 @@ public static class AlarmTexts
             ? provider.ExportToXlsx(new FileInfo(path))
             : provider.ExportToXlsx(new FileInfo(path), wanted, langs);
 
-        // When no names were given, the export call took no languages, yet the result still lists
-        // langs.
-        var head = XlsxResult("export-textlists", plc, path, langs, result);
+        // When no names were given, the export call took no languages and wrote every active one,
+        // so the result lists those.
+        var head = XlsxResult("export-textlists", plc, path, wanted.Count == 0 ? Languages(session, null) : langs, result);
         // Holds either the requested names or the literal "all", so consumers must handle both
         // shapes.
         head["textLists"] = wanted.Count > 0 ? wanted : "all";
@@ -185,8 +185,8 @@ public static class AlarmTexts
 
     public static object ExportClasses(TiaSession session, PlcSoftware plc, string file, string? outDir)
     {
-        var path = ResolveOut(file, outDir, ".dat");
         var provider = ClassProvider(session, plc);
+        var path = ResolveOut(file, outDir, ".dat");
 
         var result = provider.Export(new FileInfo(path));
         var head = new Dictionary<string, object?> { ["verb"] = "export-alarm-classes", ["file"] = path };
@@ -354,8 +354,8 @@ public static class AlarmTexts
         // the step is skipped there.
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         var full = Path.GetFullPath(path);
-        // An existing file is deleted here, before the caller's language check and service lookup.
-        // So it is already gone if either of them throws.
+        // An existing file is deleted here, so the callers resolve the path after their language
+        // check and service lookup: a refusal there leaves the file in place.
         if (File.Exists(full)) File.Delete(full);
         return full;
     }

@@ -105,8 +105,8 @@ namespace Tia.Core
         public static object Export(PlcSoftware plc, string kind, string name, string file, string outDir)
         {
             kind = RequireKindName(kind, name);
-            var outPath = ResolveOut(file, outDir, name);
             var item = FindNamed(plc, kind, name, false);
+            var outPath = ResolveOut(file, outDir, name);
 
             switch (kind)
             {

@@ -183,8 +183,10 @@ namespace Tia.Tests
             var de = Ok("export-alarm-texts", "--file", "a.xlsx", "--out-dir", dir, "--language", "DE-de", "--language", "de-DE");
             Assert.Equal(new[] { "de-DE" }, de["languages"].Select(l => (string)l));
             Assert.DoesNotContain("Hot\t", File.ReadAllText(Path.Combine(dir, "a.xlsx")).Replace("M1.Hot\t", ""));
+            // A refused export leaves the earlier file in place.
             Assert.Equal("Language 'fr-FR' is not active in the project. Active ones: en-US, de-DE.",
-                Error("export-alarm-texts", "--file", "b.xlsx", "--out-dir", dir, "--language", "fr-FR"));
+                Error("export-alarm-texts", "--file", "a.xlsx", "--out-dir", dir, "--language", "fr-FR"));
+            Assert.True(File.Exists(Path.Combine(dir, "a.xlsx")));
         }
 
         [Fact]
