@@ -23,6 +23,10 @@ namespace Tia.Core
             /// <summary>The conventional format name (what the dialog offers); null = the default.</summary>
             public string Format;
             public string Address;
+            /// <summary>What an existing row holds beside its format, written back when the table is rebuilt; null for a new row.</summary>
+            public string MonitorTrigger;
+            public string ModifyValue;
+            public MultilingualText Comment;
         }
 
         /// <summary>List the watch tables in the PLC (recursing through the folders), with their rows and formats.</summary>
@@ -78,9 +82,10 @@ namespace Tia.Core
             foreach (Entry entry in add)
             {
                 int at = rows.FindIndex(r => Matches(r, entry.Symbol));
-                // A known symbol keeps its position, symbol and address. Only its format changes,
-                // and only if one was given. It is not reported as added.
-                if (at >= 0) rows[at] = new Entry { Symbol = rows[at].Symbol, Address = rows[at].Address, Format = entry.Format ?? rows[at].Format };
+                // A known symbol keeps its position, symbol, address, comment, trigger and modify
+                // value. Only its format changes, and only if one was given. It is not reported as
+                // added.
+                if (at >= 0) rows[at].Format = entry.Format ?? rows[at].Format;
                 else { rows.Add(entry); added.Add(entry.Symbol); }
             }
             // A new table always counts as changed, even with no rows. For an existing one,
@@ -181,8 +186,8 @@ namespace Tia.Core
             int id = 0;
             // Per-entry comment: <ObjectList>/<MultilingualText CompositionName="Comment">/<ObjectList>/
             // <MultilingualTextItem CompositionName="Items"> with <AttributeList><Culture>xx-XX</Culture><Text>..</Text>,
-            // one empty item for every culture given.
-            Func<XElement> blankComment = () => new XElement("MultilingualText",
+            // one item for every culture given, holding the row's comment in that culture or empty.
+            Func<MultilingualText, XElement> comment = text => new XElement("MultilingualText",
                 new XAttribute("ID", (++id).ToString("X", CultureInfo.InvariantCulture)), new XAttribute("CompositionName", "Comment"),
                 new XElement("ObjectList", (cultures ?? new[] { "en-US" }).Select(culture =>
                     new XElement("MultilingualTextItem",
@@ -190,7 +195,7 @@ namespace Tia.Core
                         new XAttribute("CompositionName", "Items"),
                         new XElement("AttributeList",
                             new XElement("Culture", culture),
-                            new XElement("Text"))))));
+                            new XElement("Text", text == null ? null : text.Items.Where(i => i.Language.Culture.Name == culture).Select(i => i.Text).FirstOrDefault()))))));
             List<XElement> rows = new List<XElement>();
             foreach (Entry entry in entries ?? new List<Entry>())
             {
@@ -198,9 +203,11 @@ namespace Tia.Core
                     new XElement(entry.Symbol.StartsWith("%", StringComparison.Ordinal) ? "Address" : "Name", entry.Symbol));
                 // A null format leaves DisplayFormat out, so the table's default applies.
                 if (entry.Format != null) attrs.Add(new XElement("DisplayFormat", entry.Format));
+                if (entry.ModifyValue != null) attrs.Add(new XElement("ModifyValue", entry.ModifyValue));
+                if (entry.MonitorTrigger != null) attrs.Add(new XElement("MonitorTrigger", entry.MonitorTrigger));
                 rows.Add(new XElement(entryElement,
                     new XAttribute("ID", (++id).ToString("X", CultureInfo.InvariantCulture)), new XAttribute("CompositionName", "Entries"),
-                    attrs, new XElement("ObjectList", blankComment())));
+                    attrs, new XElement("ObjectList", comment(entry.Comment))));
             }
             XDocument document = new XDocument(new XDeclaration("1.0", "utf-8", null),
                 new XElement("Document",
@@ -258,7 +265,8 @@ namespace Tia.Core
                 string format = Safe(() => watchEntry.DisplayFormat.ToString());
                 // "Undef" becomes null, so an unset format counts as the default in Signature and
                 // is never written back as a DisplayFormat.
-                rows.Add(new Entry { Symbol = symbol, Format = format == "Undef" ? null : format, Address = Safe(() => watchEntry.Address) });
+                rows.Add(new Entry { Symbol = symbol, Format = format == "Undef" ? null : format, Address = Safe(() => watchEntry.Address),
+                    MonitorTrigger = Safe(() => watchEntry.MonitorTrigger.ToString()), ModifyValue = Safe(() => watchEntry.ModifyValue), Comment = watchEntry.Comment });
             }
             return rows;
         }

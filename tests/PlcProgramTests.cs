@@ -75,7 +75,8 @@ namespace Tia.Tests
                 + "<ExternalSourceGroup><PlcExternalSourceSystemGroup><ExternalSources><PlcExternalSource Name=\"Old.scl\"/></ExternalSources>"
                 + "<Groups><PlcExternalSourceUserGroup Name=\"Lib\"><ExternalSources><PlcExternalSource Name=\"Lib_Motor.scl\"/></ExternalSources></PlcExternalSourceUserGroup></Groups></PlcExternalSourceSystemGroup></ExternalSourceGroup>"
                 + "<WatchAndForceTableGroup><PlcWatchAndForceTableSystemGroup>"
-                + "<WatchTables><PlcWatchTable Name=\"WT_Motor\"><Entries><PlcWatchTableEntry Name=\"Start\" Address=\"%I0.0\" DisplayFormat=\"Bool\"/><PlcTableCommentEntry/></Entries></PlcWatchTable></WatchTables>"
+                + "<WatchTables><PlcWatchTable Name=\"WT_Motor\"><Entries><PlcWatchTableEntry Name=\"Start\" Address=\"%I0.0\" DisplayFormat=\"Bool\" MonitorTrigger=\"Once\" ModifyValue=\"TRUE\">"
+                + "<Comment><MultilingualText><Items><MultilingualTextItem Language=\"en-US\" Text=\"start button\"/></Items></MultilingualText></Comment></PlcWatchTableEntry><PlcTableCommentEntry/></Entries></PlcWatchTable></WatchTables>"
                 + "<Groups><PlcWatchAndForceTableUserGroup Name=\"Diag\"><ForceTables><PlcForceTable Name=\"FT_Diag\"><Entries><PlcForceTableEntry Name=\"Start\" DisplayFormat=\"Bool\" ForceValue=\"TRUE\"/></Entries></PlcForceTable></ForceTables></PlcWatchAndForceTableUserGroup></Groups>"
                 + "</PlcWatchAndForceTableSystemGroup></WatchAndForceTableGroup>";
             return Cli.Portal("<LanguageSettings><LanguageSettings><ActiveLanguages><Language Name=\"en-US\" Culture=\"en-US\"/></ActiveLanguages></LanguageSettings></LanguageSettings>"
@@ -313,6 +314,9 @@ namespace Tia.Tests
             Ok("set-watch-table", "--name", "WT_Motor", "--entry", "Start:hex", "--entry", "\"DB_Line\".Speed", "--apply", "--no-backup");
             var rows = Ok("list-watch-tables", "--like", "motor")["watchTables"][0]["entries"];
             Assert.Equal(new[] { "Hex", "Undef" }, rows.Select(r => (string)r["displayFormat"]));
+            // The amended row keeps its trigger, modify value and comment.
+            Assert.Equal("Once TRUE", rows[0]["monitorTrigger"] + " " + rows[0]["modifyValue"]);
+            Assert.Contains("<Text>start button</Text>", (string)Ok("set-watch-table", "--name", "WT_Motor", "--no-backup")["xml"]);
             Ok("set-watch-table", "--name", "WT_New", "--folder", "Diag/Sub", "--entry", "Start", "--apply", "--no-backup");
             Assert.Equal("Diag/Sub", (string)Ok("list-watch-tables", "--like", "new")["watchTables"][0]["folder"]);
             Assert.Contains("already exists in the folder 'Diag/Sub'", Error("set-watch-table", "--name", "WT_New"));

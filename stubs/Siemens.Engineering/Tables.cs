@@ -71,6 +71,10 @@ namespace Siemens.Engineering.SW.WatchAndForceTables
                 PlcTableCommentEntry made = e.Name.LocalName.EndsWith("CommentEntry") ? new PlcTableCommentEntry() : entry();
                 foreach (XElement a in e.Element("AttributeList")?.Elements().Where(x => !x.HasElements) ?? Enumerable.Empty<XElement>())
                     made.Attributes[a.Name.LocalName] = a.Value;
+                // The row's comment: one text item per culture of the document.
+                foreach (XElement item in e.Element("ObjectList")?.Descendants("MultilingualTextItem") ?? Enumerable.Empty<XElement>())
+                    (made.Child<MultilingualText>("Comment") ?? made.Add("Comment", new MultilingualText()))
+                        .SetTextIn((string)item.Element("AttributeList")?.Element("Culture"), (string)item.Element("AttributeList")?.Element("Text"));
                 made.Parent = table;
                 return made;
             }).ToList();
@@ -106,6 +110,7 @@ namespace Siemens.Engineering.SW.WatchAndForceTables
         public DisplayFormat DisplayFormat { get { return Get<DisplayFormat>("DisplayFormat"); } }
         public MonitorTrigger MonitorTrigger { get { return Get<MonitorTrigger>("MonitorTrigger"); } }
         public string ModifyValue { get { return Get<string>("ModifyValue"); } }
+        public MultilingualText Comment { get { return Child<MultilingualText>("Comment"); } }
     }
 
     public partial class PlcForceTableEntry : PlcTableCommentEntry

@@ -17,5 +17,7 @@ namespace Siemens.Engineering
     public partial class MultilingualTextItem : EngineeringObject
     {
         public string Text { get { return Get<string>("Text"); } set { Set("Text", value); } }
+        // The item's culture is kept as its Language attribute ("en-US").
+        public Language Language { get { var language = new Language(); language.Set("Culture", Get<string>("Language")); return language; } }
     }
 }
