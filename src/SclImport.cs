@@ -30,7 +30,7 @@ namespace Tia.Core
             if (block.Kind == null)
                 throw new InvalidOperationException("Line 1: no FUNCTION or FUNCTION_BLOCK header — import-scl takes one FC/FB per file.");
             List<SclSource.Stmt> statements = SclSource.Split(block);
-            var builder = new SclNetwork(block);
+            var builder = new SclNetwork(block, name => (Ops.FindBlock(plc, name) as InstanceDB)?.InstanceOfName);
             List<XElement> networks = statements.Select(s => builder.Build(s.Toks)).ToList();
             XDocument doc = Document(block, statements, networks, Culture(plc));
 

@@ -12,14 +12,16 @@ internal class SclNetwork
 
     private readonly SclSource.Block _block;
     private readonly string _source;
+    private readonly Func<string, string> _instanceOf;   /* a global instance DB's FB, null for any other name */
     private List<SclSource.Tok> _t;
     private int _p;
     private int _uid = 21;
 
-    public SclNetwork(SclSource.Block block)
+    public SclNetwork(SclSource.Block block, Func<string, string> instanceOf = null)
     {
         _block = block;
         _source = block.Source;
+        _instanceOf = instanceOf;
     }
 
     public XElement Build(List<SclSource.Tok> toks)
@@ -191,7 +193,8 @@ internal class SclNetwork
                         break;
                     }
                     if (t.IsSym("(") || t.IsSym("[")) depth++;
-                    if (t.IsSym(")") || t.IsSym("]")) depth--;
+                    // A closer with no opener in this sequence is a stray one.
+                    if ((t.IsSym(")") || t.IsSym("]")) && depth-- == 0) throw SclSource.Error(_source, t.Pos, $"Unbalanced '{t.Text}' in SCL network.");
                     parent.Add(E("Token", new XAttribute("Text", t.Text)));
                     _p++;
                     break;
@@ -350,11 +353,14 @@ internal class SclNetwork
             return;
         }
 
-        /* block call: a local instance names its FB type, anything else is a global FC */
-        var callInfo = E("CallInfo", new XAttribute("BlockType", isLocal ? "FB" : "FC"));
+        /* block call: a local instance or a global instance DB names its FB type, anything else is a
+           global FC named by itself */
+        string fb = isLocal ? member?.Type.Trim('"') : _instanceOf?.Invoke(head.Text);
+        bool instance = isLocal || fb != null;
+        var callInfo = E("CallInfo", new XAttribute("BlockType", instance ? "FB" : "FC"));
         // Quoted type names are stored without their quotes.
-        if (isLocal && member != null) callInfo.Add(new XAttribute("Name", member.Type.Trim('"')));
-        callInfo.Add(E("Instance", new XAttribute("Scope", isLocal ? "LocalVariable" : "GlobalVariable"),
+        if (!instance || fb != null) callInfo.Add(new XAttribute("Name", fb ?? head.Text));
+        if (instance) callInfo.Add(E("Instance", new XAttribute("Scope", isLocal ? "LocalVariable" : "GlobalVariable"),
             Component(head, quoted: head.Kind == SclSource.K.Global)));
         Args(parent, callInfo);
     }

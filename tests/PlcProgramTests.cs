@@ -420,7 +420,13 @@ namespace Tia.Tests
             // A comment between call arguments leaves the next one a named parameter.
             Assert.Equal(new[] { "IN", "PT" }, units[1].Descendants().Where(e => e.Name.LocalName == "Parameter").Select(e => (string)e.Attribute("Name")));
             Assert.Contains(units[2].Descendants(), e => e.Name.LocalName == "Component" && (string)e.Attribute("Name") == "Q");
-            Assert.Equal("FC", (string)units[3].Descendants().Single(e => e.Name.LocalName == "CallInfo").Attribute("BlockType"));
+            var call = units[3].Descendants().Single(e => e.Name.LocalName == "CallInfo");
+            Assert.Equal("FC FC_Scale", call.Attribute("BlockType").Value + " " + call.Attribute("Name").Value);
+            Assert.DoesNotContain(call.Elements(), e => e.Name.LocalName == "Instance");
+            // A global instance DB is called as its FB.
+            string db = Bom(Cli.Dir(), "d.scl", "FUNCTION_BLOCK \"D\"\nBEGIN\n\"FB_Motor_DB\"();\nEND_FUNCTION_BLOCK\n");
+            call = XDocument.Parse((string)Ok("import-scl", "--file", db)["xml"]).Descendants().Single(e => e.Name.LocalName == "CallInfo");
+            Assert.Equal("FB FB_Motor FB_Motor_DB", call.Attribute("BlockType").Value + " " + call.Attribute("Name").Value + " " + call.Descendants().First(e => e.Name.LocalName == "Component").Attribute("Name").Value);
             // The return type of an FC stops before a trailing comment; errors name the line.
             string fc = Bom(Cli.Dir(), "f.scl", "FUNCTION \"F\" : Int // speed\nBEGIN\n#F := 1;\nEND_FUNCTION\n");
             var ret = XDocument.Parse((string)Ok("import-scl", "--file", fc)["xml"]);
