@@ -377,7 +377,9 @@ namespace Tia.Core
                     else
                     {
                         string fb;
-                        if (instanceOf.TryGetValue(root, out fb)) { if (udts.ContainsKey(fb)) Enter(fb, comps, 1); }
+                        // An instance DB of an FB reads as that FB's members, so a UDT member
+                        // read through it marks the UDT's members.
+                        if (instanceOf.TryGetValue(root, out fb)) { if (udts.ContainsKey(fb)) Enter(fb, comps, 1); else if (locals.ContainsKey(fb)) Walk(null, locals[fb], comps, 1); }
                         else if (tags.TryGetValue(root, out var tag)) { used.Add("TAG|" + root); var udt = UdtOf(tag.Type); if (udt != null) Enter(udt, comps, 1); }
                     }
                 }

@@ -456,14 +456,19 @@ namespace Tia.Tests
             XDocument Doc(string item) => XDocument.Parse("<Document>" + item + "</Document>");
             var ob = Doc("<SW.Blocks.OB><AttributeList><Name>Main</Name></AttributeList><ObjectList><CallInfo Name=\"FC_A\"/>"
                 + "<Access Scope=\"GlobalVariable\"><Address Area=\"Memory\" BitOffset=\"80\" Type=\"Word\"/></Access></ObjectList></SW.Blocks.OB>");
-            var fc = Doc("<SW.Blocks.FC><AttributeList><Name>FC_A</Name></AttributeList><ObjectList>" + Global("Used") + "</ObjectList></SW.Blocks.FC>");
+            var fc = Doc("<SW.Blocks.FC><AttributeList><Name>FC_A</Name></AttributeList><ObjectList>" + Global("Used") + Global("M_DB", "cfg", "A") + "</ObjectList></SW.Blocks.FC>");
+            // A UDT member of an FB, read through the FB's instance DB.
+            var fb = Doc("<SW.Blocks.FB><AttributeList><Name>FB_M</Name><Interface><Sections><Section Name=\"Static\"><Member Name=\"cfg\" Datatype=\"&quot;UDT_Cfg&quot;\"/></Section></Sections></Interface></AttributeList></SW.Blocks.FB>");
+            var idb = Doc("<SW.Blocks.InstanceDB><AttributeList><Name>M_DB</Name><InstanceOfName>FB_M</InstanceOfName></AttributeList></SW.Blocks.InstanceDB>");
+            var udt = Doc("<SW.Types.PlcStruct><AttributeList><Name>UDT_Cfg</Name><Interface><Sections><Section Name=\"None\"><Member Name=\"A\" Datatype=\"Int\"/><Member Name=\"B\" Datatype=\"Int\"/></Section></Sections></Interface></AttributeList></SW.Types.PlcStruct>");
             var lonely = Doc("<SW.Blocks.FC><AttributeList><Name>FC_B</Name></AttributeList></SW.Blocks.FC>");
             var tags = Doc("<SW.Tags.PlcTagTable><AttributeList><Name>T</Name></AttributeList><ObjectList>"
                 + string.Concat(new[] { "Used:%I0.0", "Word:%MW10", "Idle:%Q1.0" }.Select(t => "<SW.Tags.PlcTag><AttributeList><Name>" + t.Split(':')[0] + "</Name><LogicalAddress>" + t.Split(':')[1] + "</LogicalAddress></AttributeList></SW.Tags.PlcTag>"))
                 + "</ObjectList></SW.Tags.PlcTagTable>");
-            var report = Unused.Analyze(new[] { ("", ob), ("Lib", fc), ("Lib", lonely), ("", tags) });
+            var report = Unused.Analyze(new[] { ("", ob), ("Lib", fc), ("Lib", lonely), ("", tags), ("", fb), ("", idb), ("", udt) });
             var unreachable = (List<object>)report["unreachableBlocks"];
-            Assert.Equal("FC_B", ((Dictionary<string, object>)unreachable.Single())["name"]);
+            Assert.Equal(new object[] { "FB_M", "FC_B" }, unreachable.Select(u => ((Dictionary<string, object>)u)["name"]));
+            Assert.Equal(new[] { "B" }, (List<string>)((Dictionary<string, object>)((List<object>)report["unusedMembers"]).Single())["members"]);
             Assert.Equal(new[] { "Idle" }, (List<string>)((Dictionary<string, object>)((List<object>)report["unusedTags"]).Single())["tags"]);
             Assert.Equal("Word", ((Dictionary<string, object>)((List<object>)report["unproven"]).Single())["tag"]);
         }
