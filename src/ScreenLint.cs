@@ -62,12 +62,11 @@ namespace Tia.Core
             while (stack.Count > 0)
             {
                 var entry = stack.Pop();
-                // An entry with a Properties composition is replaced by its children and never
-                // yielded itself, even when that list is empty. Leaf keys come out dotted, such as
-                // "moduleInterface.Speed".
+                // An entry with a Properties composition is yielded, then its children. Their keys
+                // come out dotted, such as "moduleInterface.Speed".
                 bool inner = Section(entry.Value, "compositions").Any(p => p.Key == "Properties");
                 if (inner) Push(stack, entry.Value, "Properties", entry.Key + ".");
-                else yield return entry;
+                yield return entry;
             }
         }
 

@@ -1775,6 +1775,9 @@ namespace Tia.Core
                 { "format", "tia-cli/unified-screen" }, { "version", 1 },
                 { "device", target.Key }, { "screen", screen.Name },
             };
+            // A screen in a group carries its group path, which the import takes without --group.
+            string key = AllScreens(target.Value).First(p => p.Value == screen).Key;
+            if (key.Contains("/")) article["group"] = key.Substring(0, key.LastIndexOf('/'));
             // Capture's sections, such as attributes, parts, compositions, events and
             // dynamizations, are merged into the article's top level next to format, version,
             // device and screen. ImportScreen applies the same document to the new screen.

@@ -293,6 +293,7 @@ namespace Tia.Tests
             var second = JObject.Parse(File.ReadAllText(copy));
             first.Remove("screen");
             second.Remove("screen");
+            second.Remove("group");
             Assert.True(JToken.DeepEquals(first, second));
             Assert.Equal("Copy", (string)Run("lint-unified-screen", "--file", copy)["screen"]);
         }
@@ -334,7 +335,10 @@ namespace Tia.Tests
         {
             string article = Write("lint.json", "{\"format\":\"tia-cli/unified-screen\",\"version\":1,\"screen\":\"Screen_1\",\"attributes\":{\"Width\":1920,\"Height\":1080},\"items\":[" +
                 "{\"kind\":\"HmiButton\",\"name\":\"Button_1\",\"attributes\":{\"Left\":20,\"Top\":120,\"Width\":160,\"Height\":40,\"BackColor\":\"#FFFF0000\"},\"parts\":{\"Font\":{\"attributes\":{\"Size\":12}}}," +
-                "\"dynamizations\":[{\"kind\":\"TagDynamization\",\"property\":\"Visible\",\"attributes\":{\"Tag\":\"Missing\"}}]}]}");
+                "\"dynamizations\":[{\"kind\":\"TagDynamization\",\"property\":\"Visible\",\"attributes\":{\"Tag\":\"Missing\"}}]}," +
+                "{\"kind\":\"HmiFaceplateContainer\",\"name\":\"FP_M01\",\"attributes\":{\"Left\":16,\"Top\":328,\"Width\":350,\"Height\":185,\"ContainedType\":\"Lib\\\\Types\\\\LBC_MotorStarterBasic\"}," +
+                "\"compositions\":{\"Interface\":[{\"kind\":\"HmiInterfaceProperty\",\"name\":\"moduleInterface\",\"attributes\":{\"Value\":\"M01_Interface\"}," +
+                "\"compositions\":{\"Properties\":[{\"kind\":\"HmiInterfaceProperty\",\"name\":\"Speed\",\"attributes\":{\"Value\":\"M01_Speed\"}}]}}]}}]}");
             string tags = Write("tags.json", "[{\"device\":\"HMI_1\",\"table\":\"T\",\"tags\":[{\"tag\":\"Run\"}]}]");
             var r = Run("lint-unified-screen", "--file", article, "--tags", tags, "--max", "1");
             Assert.False((bool)r["ok"]);
@@ -345,6 +349,9 @@ namespace Tia.Tests
             Assert.Single(checks["S5"]["list"]);
             Assert.Equal(1, (int)checks["S5"]["more"]);
             Assert.Contains("tag 'Missing'", (string)checks["S7"]["list"][0]);
+            // A faceplate interface with nested members counts as bound, and its tag is checked.
+            Assert.Equal(0, (int)checks["S6"]["findings"]);
+            Assert.Equal(2, (int)checks["S7"]["findings"]);
             Assert.Equal(1, (int)checks["S9"]["findings"]);
             var unchecked_ = Run("lint-unified-screen", "--file", article);
             Assert.False((bool)unchecked_["complete"]);
