@@ -41,11 +41,11 @@ public static class Select
             dict["selectKeys"]    = keys;
             return dict;
         }
-        var arr = (IList)projected;
+        var arr = projected as IList;                   // null for a scalar or null root, kept as items
         var wrap = new Dictionary<string, object> { ["selectMissing"] = missing, ["selectKeys"] = keys };
         // Items that all projected to empty objects become a count, e.g. three devices with no
         // matching keys give count 3. An empty list also gives count 0.
-        if (arr.Cast<object>().All(i => i is IDictionary<string, object> d && d.Count == 0)) wrap["count"] = arr.Count;
+        if (arr != null && arr.Cast<object>().All(i => i is IDictionary<string, object> d && d.Count == 0)) wrap["count"] = arr.Count;
         else wrap["items"] = projected;
         return wrap;
     }
@@ -88,8 +88,9 @@ public static class Select
             foreach (var m in hits.Where(x => x.Value.Length == 1)) hit[m.Key] = true; // settled when first stepped-to
             var rest = hits.Where(p => p.Value.Length > 1).Select(p => new KeyValuePair<int, string[]>(p.Key, p.Value.Skip(1).ToArray())).ToList();
             // Naming the key itself keeps its whole value; deeper paths that start with the same
-            // key are not walked under it.
-            keep[kv.Key] = hits.Any(p => p.Value.Length == 1) ? kv.Value : Walk(kv.Value, rest, hit, false);
+            // key are still walked under it, so they count as found where the value holds them.
+            var walked = Walk(kv.Value, rest, hit, false);
+            keep[kv.Key] = hits.Any(p => p.Value.Length == 1) ? kv.Value : walked;
         }
         return keep;
     }

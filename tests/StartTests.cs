@@ -258,6 +258,8 @@ namespace Tia.Tests
             Assert.Equal("Line1", (string)selected["groups"][0]["name"]);
             Assert.Null(selected["count"]);
             Assert.Equal("nothing", (string)selected["selectMissing"][0]);
+            // A scalar answer that a path misses gives the warnings.
+            Assert.Equal(new[] { "a" }, (List<string>)((Dictionary<string, object>)Select.Project(null, "a"))["selectMissing"]);
             string file = Path.Combine(Cli.Dir(), "groups.json");
             var written = Cli.Run("list-device-groups", "--out", file).Answer;
             Assert.Equal(file, (string)written["file"]);
