@@ -58,7 +58,7 @@ namespace Tia.Core
             // Depth stays 0 and Deepest stays null when the root itself is absent.
             if (current == null) { hit.MissingAt = path[0]; return hit; }
             hit.Deepest = current; hit.Depth = 1;
-            hit.UdtName = UdtOf(current);                          // the enclosing type hangs off the root
+            hit.UdtName = UdtOf(current); hit.UdtDepth = 1;        // the enclosing type hangs off the root
             for (int i = 1; i < path.Length; i++)
             {
                 XElement next = Child(current, path[i]);
@@ -66,7 +66,7 @@ namespace Tia.Core
                 current = next; hit.Deepest = current; hit.Depth = i + 1;
                 // The first UDT met stays, so a UDT nested inside another UDT never replaces the
                 // outer type name.
-                if (hit.UdtName == null) hit.UdtName = UdtOf(current); // keep the outermost enclosing Datatype="\"...\""
+                if (hit.UdtName == null) { hit.UdtName = UdtOf(current); hit.UdtDepth = i + 1; } // keep the outermost enclosing Datatype="\"...\""
             }
             hit.Member = current;
             return hit;
@@ -91,11 +91,11 @@ namespace Tia.Core
                 // Quotes are stripped for the command argument, while the message keeps the quoted
                 // form.
                 string udt = hit.UdtName.Trim('"');                // DB Datatype is quoted
-                // Depth is at least 1 whenever UdtName is set, because a failed root match returns
-                // before it is set. The Max keeps Take from yielding an empty holder. For path
-                // ["Motor","Cfg","Speed"] failing at "Speed", Depth is 2 and holder is
-                // "Motor.Cfg".
-                string holder = string.Join(".", path.Take(Math.Max(1, hit.Depth)));
+                // UdtDepth is at least 1 whenever UdtName is set, because a failed root match
+                // returns before it is set. The Max keeps Take from yielding an empty holder. For
+                // path ["Motor","Cfg","Speed"] with Motor typed by the UDT, failing at "Speed",
+                // UdtDepth is 1 and holder is "Motor".
+                string holder = string.Join(".", path.Take(Math.Max(1, hit.UdtDepth)));
                 return $"'{holder}' is an instance of UDT {hit.UdtName}, so '{whole}' cannot be created in the DB — " +
                        $"the member belongs to the type: tia export-type --name {udt} --out-file <dir>, " +
                        $"add the member to the XML, then tia import-type --file <xml> --apply.";
@@ -152,6 +152,8 @@ namespace Tia.Core
             public int Depth;
             public string MissingAt;
             public string UdtName;
+            /// <summary>The depth of the member typed by <see cref="UdtName"/>.</summary>
+            public int UdtDepth;
 
             /// <summary>
             /// Member is set only after every segment matched, so a partial walk is never Found.

@@ -115,7 +115,8 @@ namespace Tia.Core
             Type settingsType = method.GetParameters()[2].ParameterType;
             // Enum.Parse throws ArgumentException if the enum has no member with this exact name.
             object setting = Enum.Parse(settingsType, over ? "Override" : "None");
-            object result = method.Invoke(group.Blocks, new object[] { new DirectoryInfo(path), name, setting });
+            // The document is named by the file DeclFile found, which may be the sanitized name.
+            object result = method.Invoke(group.Blocks, new object[] { new DirectoryInfo(path), Path.GetFileNameWithoutExtension(file), setting });
 
             var imported = new List<string>();
             foreach (object b in Values(result, "ImportedPlcBlocks"))

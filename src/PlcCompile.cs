@@ -39,8 +39,9 @@ namespace Tia.Core
                 { "virtualPlcEnabled", virtualPlcSettings == null ? (object)null : virtualPlcSettings.IsVirtualPlcDuringBlockCompilationEnabled },
                 { "applied", apply },
             };
-            // With apply, simulation is already written if the virtual-PLC check below then
-            // throws.
+            // The virtual-PLC service is checked before the simulation write, so a CPU without it
+            // is refused with nothing changed.
+            if (wantVirtualPlc != null && virtualPlcSettings == null) throw new NotSupportedException("the CPU does not expose the VirtualPlcSettingsProvider service — plc-compile-settings with no option shows what it does expose.");
             if (wantSimulation != null)
             {
                 if (simulationSettings == null) throw new NotSupportedException("the CPU does not expose the PlcSimulationSettingsProvider service — plc-compile-settings with no option shows what it does expose.");
@@ -52,7 +53,6 @@ namespace Tia.Core
             }
             if (wantVirtualPlc != null)
             {
-                if (virtualPlcSettings == null) throw new NotSupportedException("the CPU does not expose the VirtualPlcSettingsProvider service — plc-compile-settings with no option shows what it does expose.");
                 result["virtualPlcPrevious"] = virtualPlcSettings.IsVirtualPlcDuringBlockCompilationEnabled;
                 if (apply) virtualPlcSettings.IsVirtualPlcDuringBlockCompilationEnabled = wantVirtualPlc.Value;
                 result["virtualPlcEnabled"] = wantVirtualPlc.Value;

@@ -95,7 +95,8 @@ namespace Tia.Core
                     "--tag only applies when creating: point '" + name + "' already exists. Delete it first to rebind.");
 
             var assignments = ParseSets(sets);
-            report["set"] = assignments.ToDictionary(p => p.Key, p => (object)p.Value);
+            // An attribute given twice shows its last value, the one the ordered assignments leave.
+            report["set"] = assignments.GroupBy(p => p.Key).ToDictionary(g => g.Key, g => (object)g.Last().Value);
 
             // A dry run has already resolved the CP, the protocol class, the tag and the --set
             // syntax. The attribute values themselves are only checked once applied.
@@ -126,8 +127,9 @@ namespace Tia.Core
                 // The attribute's current value is passed to Hardware.Coerce alongside the text.
                 point.SetAttribute(kv.Key, Hardware.Coerce(given, Hardware.TryGet(point, kv.Key)));
             }
-            // The point is read back from the composition, so the report shows what was stored.
-            report["now"] = Row(Find(cp.Value, name));
+            // The point is read back from the composition under its name now, which a --set may
+            // have changed, so the report shows what was stored.
+            report["now"] = Row(Find(cp.Value, point.Name));
             return report;
         }
 
