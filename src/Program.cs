@@ -36,7 +36,7 @@ namespace Tia.Core
         // The verb table: usage line (the help line), what it needs, and the call.
         static readonly Verb[] Verbs =
         {
-            // A. Start, help and portal-free verbs
+            // Start, help and portal-free verbs
             V("-v", Needs.None, (o, s) => new Dictionary<string, object> {
                 { "openness", OpennessBuild.Major }, { "layout", OpennessBuild.Layout },
                 { "features", OpennessBuild.Features.Split(' ') } }),
@@ -49,7 +49,7 @@ namespace Tia.Core
             V("check-requirements --file REQUIREMENTS.json", Needs.None, (o, s) => Requirements.Check(ReadRequirements(o["file"]))),
             V("batch --steps FILE [--from N]", Needs.None, (o, s) => Batch(o)),
 
-            // B. PLC program
+            // PLC program
             V("list-sources [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => Sources.List(s.GetPlc(o["plc"]), o["like"])),
             V("add-source [--plc NAME] --file FILE [--name NAME] [--apply]", Needs.Project, (o, s) => Sources.Add(s.GetPlc(o["plc"]), o["file"], o["name"], o.Flag("apply"))),
             V("delete-source [--plc NAME] --name NAME [--apply]", Needs.Project, (o, s) => Sources.Delete(s.GetPlc(o["plc"]), o["name"], o.Flag("apply"))),
@@ -79,7 +79,7 @@ namespace Tia.Core
             V("list-force-tables [--plc NAME] [--like TEXT]", Needs.Project, (o, s) => ForceTables.List(s.GetPlc(o["plc"]), o["like"])),
             V("set-force-table [--plc NAME] --name TABLE [--folder A/B] [--entry SYMBOL[:FORMAT]...] [--remove SYMBOL...] [--clear] [--show] [--apply]", Needs.Project, (o, s) => ForceTables.Set(s.GetPlc(o["plc"]), o["name"], o["folder"], o.All("entry"), o.All("remove"), o.Flag("clear"), o.Flag("show"), o.Flag("apply"))),
 
-            // C. Hardware and network
+            // Hardware and network
             V("list-device-groups", Needs.Project, (o, s) => DeviceGroups.List(s)),
             V("add-device-group --name PARENT/CHILD [--apply]", Needs.Project, (o, s) => DeviceGroups.Add(s, o["name"], o.Flag("apply"))),
             V("delete-device-group --name PARENT/CHILD [--force] [--apply]", Needs.Project, (o, s) => DeviceGroups.Delete(s, o["name"], o.Flag("force"), o.Flag("apply"))),
@@ -113,7 +113,7 @@ namespace Tia.Core
             V("export-telecontrol-points --device NAME [--item CP] --file FILE.csv", Needs.Project, (o, s) => Telecontrol.Export(s, o["device"], o["item"], o["file"])),
             V("import-telecontrol-points --device NAME [--item CP] --file FILE.csv [--apply]", Needs.Project, (o, s) => Telecontrol.Import(s, o["device"], o["item"], o["file"], o.Flag("apply"))),
 
-            // D. Online and simulation
+            // Online and simulation
             V("online-state [--plc NAME]", Needs.Project, (o, s) => Online.State(s, s.GetPlc(o["plc"]))),
             V("list-online-targets [--plc NAME]", Needs.Project, (o, s) => Online.Targets(s, s.GetPlc(o["plc"]))),
             V("go-online [--plc NAME] [--pc-interface TEXT] [--target TEXT] [--answer QUESTION=SELECTION...] [--user NAME] [--password PW] [--password-env VAR] [--allow-physical] [--apply]", Needs.Project,
@@ -136,7 +136,7 @@ namespace Tia.Core
             V("ua-read --url opc.tcp://HOST:PORT --node ID... [--user NAME] [--password PW] [--password-env VAR]", Needs.None, (o, s) => OpcUaClient.Run("ua-read", UaOptions(o))),
             V("ua-write --url opc.tcp://HOST:PORT --node ID=VALUE... [--user NAME] [--password PW] [--password-env VAR] [--allow-physical] [--apply]", Needs.None, (o, s) => OpcUaClient.Run("ua-write", UaOptions(o))),
 
-            // E. Security and access
+            // Security and access
             V("list-certificates [--plc NAME]", Needs.Project, (o, s) => SecuritySettings.ListCertificates(s, s.GetPlc(o["plc"]))),
             V("create-certificate [--plc NAME] [--usage USAGE] [--common-name CN] [--san TYPE:VALUE...] [--valid-from YYYY-MM-DD] [--valid-until YYYY-MM-DD] [--signature ALGORITHM] [--apply]", Needs.Project, (o, s) => SecuritySettings.NewCertificate(s, s.GetPlc(o["plc"]), o["usage"], o["common-name"], o.All("san"), o["valid-from"], o["valid-until"], o["signature"], o.Flag("apply"))),
             V("set-drive-security --device NAME [--item NAME] [--drive-object N] [--umac on|off] [--dde on|off] [--password-env VAR] [--apply]", Needs.Project, (o, s) => SecuritySettings.SetDriveSecurity(s, o["device"], o["item"], o.Int("drive-object"), o["umac"], o["dde"], o["password-env"], o.Flag("apply"))),
@@ -176,7 +176,7 @@ namespace Tia.Core
             V("mark-object [--plc NAME] --name SYMBOL [--apply]", Needs.Project, (o, s) => Marks.Mark(s, s.GetPlc(o["plc"]), o["name"], false, o.Flag("apply"))),
             V("unmark-object [--plc NAME] --name SYMBOL [--apply]", Needs.Project, (o, s) => Marks.Mark(s, s.GetPlc(o["plc"]), o["name"], true, o.Flag("apply"))),
 
-            // F. Safety and drives
+            // Safety and drives
             V("safety-info [--plc NAME]", Needs.Project, (o, s) => Safety.Info(s, s.GetPlc(o["plc"]))),
             V("list-safety-groups [--plc NAME] [--name GROUP]", Needs.Project, (o, s) => Safety.ListGroups(s.GetPlc(o["plc"]), o["name"])),
             V("create-safety-group [--plc NAME] --name GROUP [--block BLOCK] [--apply]", Needs.Project, (o, s) => Safety.CreateGroup(s.GetPlc(o["plc"]), o["name"], o["block"], o.Flag("apply"))),
@@ -197,7 +197,7 @@ namespace Tia.Core
             V("list-drive-projection --device NAME [--item TEXT] [--drive-object N] [--dataset N] [--encoder N] [--full]", Needs.Project, (o, s) => DriveProjection.List(s, o["device"], o["item"], o.Int("drive-object"), o.Int("dataset"), o.Int("encoder"), o.Flag("full"))),
             V("set-drive-projection --device NAME [--item TEXT] [--drive-object N] [--motor N] [--encoder N] [--set NUM=VALUE...] [--encoder-type FLAG[,MODE]] [--equivalent-circuit on|off] [--apply]", Needs.Project, (o, s) => DriveProjection.Set(s, o["device"], o["item"], o.Int("drive-object"), o.Int("motor"), o.Int("encoder"), o.All("set"), o["encoder-type"], o["equivalent-circuit"], o.Flag("apply"))),
 
-            // G. Classic HMI and texts
+            // Classic HMI and texts
             V("list-vbscripts [--device NAME]", Needs.Project, (o, s) => HmiParts.ListScripts(s, o["device"])),
             V("export-vbscript [--device NAME] --name FOLDER/NAME [--out-dir DIR]", Needs.Project, (o, s) => HmiParts.ExportScript(s, o["device"], o["name"], o["out-dir"])),
             V("import-vbscript [--device NAME] --file FILE.xml [--folder A/B] [--apply]", Needs.Project, (o, s) => HmiParts.ImportScript(s, o["device"], o["file"], o["folder"], o.Flag("apply"))),
@@ -224,7 +224,7 @@ namespace Tia.Core
             V("export-supervisions [--plc NAME] [--kind supervisions|settings] [--file FILE] [--out-dir DIR]", Needs.Project, (o, s) => Supervisions.Export(s.GetPlc(o["plc"]), o["kind"], o["file"], o["out-dir"])),
             V("import-supervisions [--plc NAME] [--kind supervisions|settings] --file FILE [--apply]", Needs.Project, (o, s) => Supervisions.Import(s.GetPlc(o["plc"]), o["kind"], o["file"], o.Flag("apply"))),
 
-            // H. WinCC Unified
+            // WinCC Unified
             V("unified-info [--device NAME]", Needs.Project, (o, s) => Unified.Info(s, o["device"])),
             V("create-unified-screen [--device NAME] --screen NAME [--group A/B] [--apply]", Needs.Project, (o, s) => Unified.CreateScreen(s, o["device"], o["screen"], o["group"], o.Flag("apply"))),
             V("delete-unified-screen [--device NAME] --screen NAME [--apply]", Needs.Project, (o, s) => Unified.DeleteScreen(s, o["device"], o["screen"], o.Flag("apply"))),
@@ -578,7 +578,7 @@ namespace Tia.Core
             catch (JsonException ex) { throw new ArgumentException("Requirements file: " + file + " is not valid JSON (" + ex.Message + ")."); }
         }
 
-        // B. PLC program: each --param "SECTION.NAME[:TYPE]" as a member spec; the type is what follows
+        // Each --param "SECTION.NAME[:TYPE]" as a member spec; the type is what follows
         // the first ':', the name what follows the last '.' before it ("Speed:Real" has no section).
         static List<DbMember.MemberSpec> MemberSpecs(List<string> specs)
         {
@@ -595,7 +595,7 @@ namespace Tia.Core
             }).ToList();
         }
 
-        // H. WinCC Unified: the article is read into plain objects; the loader's count of keys the
+        // The article is read into plain objects; the loader's count of keys the
         // file wrote twice goes along as replaced.
         static object ImportScreen(Options o, TiaSession s)
         {
@@ -604,7 +604,7 @@ namespace Tia.Core
             return Unified.ImportScreen(s, o["device"], doc, o["screen"], o["group"], replaced, o.Flag("apply"));
         }
 
-        // H. WinCC Unified: the article and the tag list are read into plain objects, which ScreenLint walks.
+        // The article and the tag list are read into plain objects, which ScreenLint walks.
         static object LintScreen(string file, string tagsFile, int? max)
         {
             int replaced;
@@ -614,7 +614,7 @@ namespace Tia.Core
             return ScreenLint.Run(doc, tags, max ?? -1);
         }
 
-        // G. Classic HMI and texts: the PLC of a verb that may go without one (the alarm classes of
+        // The PLC of a verb that may go without one (the alarm classes of
         // the project, object-id of a device or by identifier): the named one, else the only one,
         // else none. Where the verb needs it, GetPlc says why it cannot pick one.
         static Siemens.Engineering.SW.PlcSoftware PlcIfAny(TiaSession s, string name, bool needed)
@@ -624,7 +624,7 @@ namespace Tia.Core
             return plcs.Count == 1 ? plcs[0].Value : null;
         }
 
-        // D. Online and simulation: the options of the ua- verbs (--node is one node to browse, or the
+        // The options of the ua- verbs (--node is one node to browse, or the
         // repeatable nodes to read or write).
         static OpcUaClient.Options UaOptions(Options o)
         {

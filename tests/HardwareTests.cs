@@ -7,7 +7,7 @@ using static Tia.Tests.Cli;
 
 namespace Tia.Tests
 {
-    // The hardware and network verbs (area C): two stations on one subnet with ports, a CPU with an
+    // The hardware and network verbs: two stations on one subnet with ports, a CPU with an
     // I/O module (channels, addresses, a tag table), a telecontrol CP, and the portal's settings and
     // hardware utilities.
     [Collection("portal")]

@@ -6,7 +6,7 @@ using static Tia.Tests.Cli;
 
 namespace Tia.Tests
 {
-    // The classic HMI and text verbs (area G).
+    // The classic HMI and text verbs.
     [Collection("portal")]
     public class HmiTextsTests
     {

@@ -8,7 +8,7 @@ using static Tia.Tests.Cli;
 
 namespace Tia.Tests
 {
-    // The online and simulation verbs (area D): a CPU whose connection configuration has a PLCSIM
+    // The online and simulation verbs: a CPU whose connection configuration has a PLCSIM
     // access point and a physical one, PLCSIM Advanced instances in a folder, an OPC UA address space file.
     [Collection("portal")]
     public class OnlineTests

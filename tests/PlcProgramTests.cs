@@ -15,7 +15,7 @@ using static Tia.Tests.Cli;
 
 namespace Tia.Tests
 {
-    // The PLC program verbs (area B) on a PLC with blocks in a folder, a UDT, tags, a watch table,
+    // The PLC program verbs on a PLC with blocks in a folder, a UDT, tags, a watch table,
     // a force table and a unit holding a document, then the rules they rest on.
     [Collection("portal")]
     public class PlcProgramTests

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tia.Tests
 {
-    // The safety and drive verbs (area F) on an F-CPU with a runtime group and F-blocks, and a drive
+    // The safety and drive verbs on an F-CPU with a runtime group and F-blocks, and a drive
     // with two axes, a motor module and a Safety Integrated test selection.
     [Collection("portal")]
     public class SafetyTests

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tia.Tests
 {
-    // The security and access verbs (area E) on a stand-in portal written per test.
+    // The security and access verbs on a stand-in portal written per test.
     [Collection("portal")]
     public class SecurityTests
     {

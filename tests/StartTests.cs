@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tia.Tests
 {
-    // The start and the portal-free and device-group verbs (area A and the first of C).
+    // The start and the portal-free and device-group verbs.
     [Collection("portal")]
     public class StartTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tia.Tests
 {
-    // Area H (WinCC Unified) through Program's entry, on a panel written per test.
+    // The WinCC Unified verbs through Program's entry, on a panel written per test.
     [Collection("portal")]
     public class UnifiedTests : IDisposable
     {

@@ -1,4 +1,4 @@
-// Stand-in for the TIA Portal Openness API: what the PLC program verbs (area B) call on blocks,
+// Stand-in for the TIA Portal Openness API: what the PLC program verbs call on blocks,
 // types, external sources, software units and the PLC's program services (compile, cross
 // references, checksum, fingerprints, know-how protection, value snapshots, documents, loadables,
 // compile settings). Not the real API; see Core.cs. Every answer is computed from the objects and
@@ -28,8 +28,7 @@ namespace Siemens.Engineering
         void ShowInEditor();
     }
 
-    // The project's languages (the watch-table comments are written in each), declared as area G
-    // declares them, so that one of the two copies can be dropped at merge.
+    // The project's languages (the watch-table comments are written in each).
     public partial class Project
     {
         public LanguageSettings LanguageSettings { get { return Child<LanguageSettings>("LanguageSettings") ?? Add("LanguageSettings", new LanguageSettings()); } }

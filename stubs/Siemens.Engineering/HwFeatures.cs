@@ -1,4 +1,4 @@
-// Stand-in for the TIA Portal Openness API: what area C (hardware and network) reads on devices and
+// Stand-in for the TIA Portal Openness API: what the hardware and network verbs read on devices and
 // device items: ports and their connections, interface modes and transfer areas, GSD identities and
 // export, MRP and sync domains, subnet owners, addresses with their controllers, channels with their
 // linked PLC tags, hardware identifiers and the process image provider. Not the real API; see Core.cs.

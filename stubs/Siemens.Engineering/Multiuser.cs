@@ -1,5 +1,5 @@
-// Stand-in for the TIA Portal Openness API: the marking service of a multiuser local session
-// (area E). Not the real API; see Core.cs. A marking names its object by type and name ("Type",
+// Stand-in for the TIA Portal Openness API: the marking service of a multiuser local session.
+// Not the real API; see Core.cs. A marking names its object by type and name ("Type",
 // "Object"); marks by other users come from the state file, as a multiuser server would report them.
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for the TIA Portal Openness API: the OPC UA server of a PLC (area E): the provider with
+// Stand-in for the TIA Portal Openness API: the OPC UA server of a PLC: the provider with
 // its server interfaces, SIMATIC interfaces and reference namespaces (export/import of their XML),
 // the access control of the server, and the OPC UA users of the CPU. Not the real API; see Core.cs.
 using System.IO;

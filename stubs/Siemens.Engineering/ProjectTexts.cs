@@ -15,8 +15,7 @@ using System.Text;
 namespace Siemens.Engineering
 {
     /// <summary>
-    /// What the callers hold a project as. A partial interface here (the stand-in Project is the one
-    /// object behind it), so that each area adds the members it calls.
+    /// What the callers hold a project as (the stand-in Project is the one object behind it).
     /// </summary>
     public partial interface ProjectBase : IEngineeringObject
     {

@@ -1,4 +1,4 @@
-// Stand-in for the TIA Portal Openness API: the security services of a CPU and its project (area E):
+// Stand-in for the TIA Portal Openness API: the security services of a CPU and its project:
 // certificate manager and store with templates, syslog, the three password policies, the CPU access
 // services (access level, account locking, access control, master secret), resource assignment
 // export, module description update. Not the real API; see Core.cs.

@@ -1,8 +1,7 @@
-// Stand-in for the TIA Portal Openness API: the PLC's watch and force tables (area B verbs
+// Stand-in for the TIA Portal Openness API: the PLC's watch and force tables (the verbs
 // list/set/delete-watch-table, list/set-force-table, show). Not the real API; see Core.cs.
 // A table's rows are its Entries children, or, once a table was imported, the entries of the
-// document it was imported with. The folders and compositions (first section) are declared as area E
-// declares them, so that one of the two copies can be dropped at merge.
+// document it was imported with.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

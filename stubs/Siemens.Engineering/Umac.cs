@@ -1,4 +1,4 @@
-// Stand-in for the TIA Portal Openness API: user administration (UMAC) of a project (area E): the
+// Stand-in for the TIA Portal Openness API: user administration (UMAC) of a project: the
 // configurator with project users, UMC users and groups, system and custom roles, engineering and
 // device function rights, and the project user's password policy. Not the real API; see Core.cs.
 // A role association is written in the state file as a comma list of role names ("Roles"), a role's

@@ -1,6 +1,5 @@
 // Stand-in for the TIA Portal Openness API: multilingual text (one item per project language), which
-// the WinCC Unified area reads and writes and the shared core (Core.cs) does not carry yet. See Core.cs.
-// If the core takes it over, this file goes.
+// the WinCC Unified verbs and others read and write. Not the real API; see Core.cs.
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,4 +1,4 @@
-// Stand-in for the TIA Portal Openness API: the Version Control Interface of a project (area E):
+// Stand-in for the TIA Portal Openness API: the Version Control Interface of a project:
 // workspaces in groups, objects mapped to files in a workspace's root folder, compare and sync.
 // Not the real API; see Core.cs. A mapped object names its block ("Block"); the project side of a
 // compare is what the block exports now, the workspace side is the file on disk.

@@ -1,4 +1,4 @@
-// Stand-in for the TIA Portal Openness API: the CPU webserver (area E): its users and their
+// Stand-in for the TIA Portal Openness API: the CPU webserver: its users and their
 // permissions, the webserver access rules of the watch and force tables, the system web pages and
 // web applications, and the simple webserver users of a module. Not the real API; see Core.cs.
 // An access rule names its table ("WatchTable"/"ForceTable"); the table is found by that name in
