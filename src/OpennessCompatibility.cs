@@ -7,9 +7,9 @@ namespace Tia.Core
     // with the named prerequisite.
     public static class OpennessCompatibility
     {
-        public const int Major = 21;
+        public const int Major = OpennessBuild.Major;
         public const bool IsV19 = false;
-        public const string Layout = "split";
+        public const string Layout = OpennessBuild.Layout;
         public sealed class Requirement
         {
             public string Verb; public string Option; public string Api; public int MinMajor;
@@ -47,7 +47,7 @@ namespace Tia.Core
         {
             get
             {
-                return "CONNECTIONS DRIVE_MODULES DRIVE_SAFETY SAFETY_VALIDATION SAFETY_BASE_ID SAFETY_SIGNATURES OPCUA_ACCESS INTERPRETER_MAPPING PROJECT_TEXTS OBJECT_ID VCI_MAPPING GSD_EXPORT MRP_INSTANCES PROCESS_IMAGE CHANNEL_TAGS SERVER_GROUPS RESOURCE_ASSIGNMENT ACCOUNT_LOCKING COMPILE_SETTINGS DB_SNAPSHOT MARK_OBJECTS LIBRARY_EXPORT_DOCUMENTS LIBRARY_IMPORT_DOCUMENTS PLC_DOCUMENTS LIBRARY_EDIT LIBRARY_RELEASE LIBRARY_DISCARD SYSTEM_WEB_PAGES EXPRESSION_DYNAMIZATION TAG_PARAMETER_DYNAMIZATION WRITE_PROTECTION PROJECT_SYSLOG PLANT_VIEWS DRIVE_FUNCTION_IN_USE TECH_EXTENSION_IDENTIFIER SDR_CONNECTIONS SUPERIMPOSING_AXES CARD_PASSWORD PORTAL_SETTINGS SYSDIAG_SETTINGS LOADABLE CUSTOM_IDENTITY SAFETY_TEST_REPORT IDENT_TO CERTIFICATE_TEMPLATE DRIVE_SECURITY TELECONTROL TLS_CERTIFICATES BLOCK_DOCUMENTATION".Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                return OpennessBuild.Features.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             }
         }
 

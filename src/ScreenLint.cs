@@ -37,7 +37,7 @@ namespace Tia.Core
         static readonly object[][] Zones =
         {
             new object[] { "header", 0, 0, 1920, 104 },
-            new object[] { "process", 0, 104, 1920, 712 },
+            new object[] { "process", 0, 104, 1920, ContentH },
             new object[] { "alarms", 0, 816, 1920, 200 },
             new object[] { "navigation", 0, 1016, 1920, 64 },
         };
@@ -113,7 +113,7 @@ namespace Tia.Core
             bool topLevel = screenW == 1920 && screenH == 1080;
             bool processZone = screenW == 1920 && screenH == ContentH;
             // A missing or unparsable Width or Height reads 0 and fails all three tests.
-            bool popup = screenW > 0 && screenH > 0 && screenW <= 1920 && screenH <= ContentH;
+            bool popup = screenW > 0 && screenH > 0 && screenW <= PopupW && screenH <= PopupH;
             if (!topLevel && !processZone && !popup)
                 buckets[1].Add(screen + ": screen is " + screenW + " x " + screenH + "; fix: 1920 x 1080 top-level, 1920 x " + ContentH + " content or at most " + PopupW + " x " + PopupH + " popup");
             Name(screen, true, null, buckets[5]);

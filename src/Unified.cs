@@ -1772,7 +1772,7 @@ namespace Tia.Core
             var lost = new List<object>();
             var article = new Dictionary<string, object>
             {
-                { "format", "tia-cli/unified-screen" }, { "version", 1 },
+                { "format", UnifiedScreenFile.Format }, { "version", UnifiedScreenFile.Version },
                 { "device", target.Key }, { "screen", screen.Name },
             };
             // A screen in a group carries its group path, which the import takes without --group.
