@@ -110,8 +110,8 @@ namespace Tia.Core
                 object current = Hardware.TryGet(viaAddress, attribute);
                 object coerced = Hardware.Coerce(pip, current);
                 result["pipAttribute"] = attribute;
-                result["pipFrom"] = current == null ? (object)null : current.ToString();
-                result["pipTo"] = coerced == null ? (object)null : coerced.ToString();
+                result["pipFrom"] = current == null ? null : current.ToString();
+                result["pipTo"] = coerced == null ? null : coerced.ToString();
                 if (apply) ((IEngineeringObject)viaAddress).SetAttribute(attribute, coerced);
             }
             if (apply) provider.AssignProcessImageToOrganizationBlock(ob);
@@ -196,7 +196,7 @@ namespace Tia.Core
                     if (info.Name.IndexOf("ProcessImage", StringComparison.OrdinalIgnoreCase) < 0
                         && info.Name.IndexOf("OrganizationBlock", StringComparison.OrdinalIgnoreCase) < 0) continue;
                     object value = Hardware.TryGet(address, info.Name);
-                    pip[info.Name] = value == null ? (object)null : value.ToString();
+                    pip[info.Name] = value == null ? null : value.ToString();
                 }
                 pips.Add(pip);
             }

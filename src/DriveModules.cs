@@ -254,7 +254,7 @@ namespace Tia.Core
                 providers.Add(new Dictionary<string, object>
                 {
                     ["host"] = host.Key,
-                    ["testFunctions"] = read is string ? (object)read : functions,
+                    ["testFunctions"] = read is string ? read : functions,
                     // The report lives on the same host as the selection.
                     ["hasReport"] = Try(() => host.Value.GetService<SafetyAcceptanceTestReport>())
                         is SafetyAcceptanceTestReport

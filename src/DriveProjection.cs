@@ -57,10 +57,10 @@ namespace Tia.Core
                 {
                     { "number", Try(() => entry.Number) },
                     { "name", Try(() => entry.Name) },
-                    { "value", Drives.Scalar(Try(() => (object)entry.Value)) },
+                    { "value", Drives.Scalar(Try(() => entry.Value)) },
                     { "unit", Try(() => entry.Unit) },
-                    { "min", Drives.Scalar(Try(() => (object)entry.MinValue)) },
-                    { "max", Drives.Scalar(Try(() => (object)entry.MaxValue)) },
+                    { "min", Drives.Scalar(Try(() => entry.MinValue)) },
+                    { "max", Drives.Scalar(Try(() => entry.MaxValue)) },
                 };
             var Enumerated = Try(() => entry.EnumValueList) as IDictionary<int, string>;
             if (Enumerated != null && Enumerated.Count > 0)
@@ -272,7 +272,7 @@ namespace Tia.Core
                     string.Join(", ", Candidates.Select(e => Convert.ToString(Try(() => e.Name))).ToArray()) +
                     ". list-drive-projection shows them with their limits.");
 
-                var Current = Try(() => (object)Entry.Value);
+                var Current = Try(() => Entry.Value);
                 // A current value reported as "unavailable: ..." is refused rather than
                 // overwritten.
                 if (Current is string && ((string)Current).StartsWith("unavailable: "))
@@ -291,8 +291,8 @@ namespace Tia.Core
                     Coerced = Parsed;
                 }
                 else Coerced = Value = Hardware.Coerce(Text, Current);
-                var Min = Try(() => (object)Entry.MinValue);
-                var Max = Try(() => (object)Entry.MaxValue);
+                var Min = Try(() => Entry.MinValue);
+                var Max = Try(() => Entry.MaxValue);
                 // Limits are passed as doubles when they parse, otherwise as read. A numeric value
                 // is then compared numerically, not as text.
                 var Bad = Drives.OutOfRange(Coerced,

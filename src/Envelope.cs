@@ -26,7 +26,7 @@ namespace Tia.Core {
                 foreach (KeyValuePair<string, object> kv in (IDictionary<string, object>)result) {
                     IList items = kv.Value as IList;
                     // Only lists one level down are cut. Deeper nesting is serialized whole.
-                    cut[kv.Key] = items != null ? (object)items.Cast<object>().Take(SampleRows).ToList() : kv.Value;
+                    cut[kv.Key] = items != null ? items.Cast<object>().Take(SampleRows).ToList() : kv.Value;
                 }
                 shown = cut;
             }

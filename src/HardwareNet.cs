@@ -29,7 +29,7 @@ namespace Tia.Core
                 var own = device.GetService<GsdDevice>();
                 // The device's own row has a null `item`, which sets it apart from the item rows
                 // added next.
-                if (own != null) rows.Add(Row(device.Name, null, own.GsdId, own.GsdName, (string)Convert.ToString(own.GsdType), own.IsProfinet, own.IsProfibus));
+                if (own != null) rows.Add(Row(device.Name, null, own.GsdId, own.GsdName, Convert.ToString(own.GsdType), own.IsProfinet, own.IsProfibus));
                 // The prefix is empty, so top-level item paths start with the item name itself.
                 CollectGsdItems(device, device.DeviceItems, "", rows);
             }

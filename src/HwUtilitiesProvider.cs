@@ -11,7 +11,7 @@ namespace Tia.Core
         /// </summary>
         internal static T Provider<T>(TiaSession session) where T : class
         {
-            T provider = ((IEngineeringServiceProvider)session.Portal).GetService<T>();
+            T provider = session.Portal.GetService<T>();
             if (provider == null)
                 throw new InvalidOperationException("This TIA Portal does not expose the hardware utility " + typeof(T).Name + ": the hardware verbs on it need the Openness utilities of V21.");
             return provider;

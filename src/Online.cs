@@ -473,13 +473,12 @@ namespace Tia.Core
                         foreach (ConfigurationTargetInterface ti in pc.TargetInterfaces)
                             if (ti.Name != target.Name && !others.Contains(ti.Name))
                                 others.Add(ti.Name);
-            string hint =
+            return
                 " Tried target " + nameNode(target.Name) + " under '" + target.PcInterface + "'" +
                 (targetLike == null ? " (the first one; --target picks another)" : "") +
                 (others.Count > 0 ? ". Other targets: " + string.Join(", ", others.Select(nameNode).ToArray()) : "") +
                 ". `upload-station --device <station> --pc-interface \"" + target.PcInterface +
                 "\"` (dry-run) lists accessibleDevices with the address that answers.";
-            return hint;
         }
 
         // The outcome summary of a download.

@@ -109,7 +109,7 @@ namespace Tia.Core
             EndpointConfiguration endpointConfiguration = EndpointConfiguration.Create(config);
             using (DiscoveryClient client = DiscoveryClient.Create(new Uri(o.Url), endpointConfiguration))
             {
-                var endpoints = client.GetEndpoints(null).Cast<EndpointDescription>().ToList();
+                var endpoints = client.GetEndpoints(null).ToList();
                 result["count"] = endpoints.Count;
                 result["endpoints"] = endpoints.Select(e => new Dictionary<string, object>
                 {

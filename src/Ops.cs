@@ -126,8 +126,7 @@ namespace Tia.Core
         // The object element of a SimaticML document: the first child of Document other than its header.
         static XElement RootObject(string file)
         {
-            XElement document = XDocument.Load(file).Root;
-            return document?.Elements().FirstOrDefault(e => e.Name.LocalName != "Engineering" && e.Name.LocalName != "DocumentInfo");
+            return XDocument.Load(file).Root?.Elements().FirstOrDefault(e => e.Name.LocalName != "Engineering" && e.Name.LocalName != "DocumentInfo");
         }
 
         /// <summary>Refuses a file whose root object is not of the expected SimaticML type (a prefix such as "Hmi.RuntimeScripting." names a family).</summary>

@@ -159,7 +159,7 @@ namespace Tia.Core
                 Device device = Hardware.FindDevice(session, deviceName);
                 // CanUpdate=true items sort first; OrderByDescending is stable, so ties keep the
                 // device's item order.
-                var found = device.DeviceItems.Cast<DeviceItem>()
+                var found = device.DeviceItems
                     .Select(i => new { Item = i, Service = Webserver.Service<ModuleDescriptionUpdater>(i) })
                     .Where(x => x.Service != null)
                     .OrderByDescending(x => x.Service.CanUpdate)

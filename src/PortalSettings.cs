@@ -28,7 +28,7 @@ namespace Tia.Core
             // A culture setting needs the value to be a valid culture name or GetCultureInfo
             // throws; any other setting is coerced to the type of its current value.
             object coerced = current is System.Globalization.CultureInfo
-                ? (object)System.Globalization.CultureInfo.GetCultureInfo(value)
+                ? System.Globalization.CultureInfo.GetCultureInfo(value)
                 : Hardware.Coerce(value, current);
             var plan = new Dictionary<string, object> {
                 { "name", path }, { "from", current == null ? null : current.ToString() },
@@ -127,7 +127,7 @@ namespace Tia.Core
         private static SystemdiagnosticsSettingsDataProvider SysDiag(TiaSession session, PlcSoftware plc, out string host)
         {
             host = "project";
-            SystemdiagnosticsSettingsDataProvider p = ((IEngineeringServiceProvider)session.Project)?.GetService<SystemdiagnosticsSettingsDataProvider>();
+            SystemdiagnosticsSettingsDataProvider p = session.Project?.GetService<SystemdiagnosticsSettingsDataProvider>();
             if (p == null) throw new InvalidOperationException("The project does not expose SystemdiagnosticsSettingsDataProvider.");
             return p;
         }

@@ -425,7 +425,7 @@ namespace Tia.Core
         {
             var answer = ErrorAnswer(ex, args);
             string format = Envelope.Format(ownsFormat, options?["format"], Environment.GetEnvironmentVariable("TIA_FORMAT"), agent);
-            output.WriteLine(Json(format == "v2" ? Envelope.Wrap(verb, answer) : (object)answer));
+            output.WriteLine(Json(format == "v2" ? Envelope.Wrap(verb, answer) : answer));
             return (int)answer["exitCode"];
         }
 

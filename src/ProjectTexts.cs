@@ -222,7 +222,7 @@ namespace Tia.Core
         /// A category the project does not have is a request error, not a quiet skip.</summary>
         private static List<TextCategory> Categories(ProjectBase project, IList<string> wanted)
         {
-            List<TextCategory> all = project.TextCategories.Cast<TextCategory>().ToList();
+            List<TextCategory> all = project.TextCategories.ToList();
             if (wanted == null || wanted.Count == 0) return all;
             List<TextCategory> picked = new List<TextCategory>();
             foreach (string name in wanted)

@@ -40,22 +40,22 @@ namespace Tia.Core {
 
       var global = GlobalSettingsOf(session, plc);
       data["globalSettings"] = global == null ? null : new Dictionary<string, object> {
-        { "generationOfDefaultFailsafeProgram", Try(() => (object)global.GenerationOfDefaultFailsafeProgram()) },
-        { "managementOfFailsafeInSoftwareUnitsEnvironment", Try(() => (object)global.ManagementOfFailsafeInSoftwareUnitsEnvironment()) },
-        { "safetyModificationsPossible", Try(() => (object)global.SafetyModificationsPossible()) },
+        { "generationOfDefaultFailsafeProgram", Try(() => global.GenerationOfDefaultFailsafeProgram()) },
+        { "managementOfFailsafeInSoftwareUnitsEnvironment", Try(() => global.ManagementOfFailsafeInSoftwareUnitsEnvironment()) },
+        { "safetyModificationsPossible", Try(() => global.SafetyModificationsPossible()) },
         { "usernameForFChangeHistory", Try(() => global.UsernameForFChangeHistory()) }
       };
 
       data["login"] = new Dictionary<string, object> {
-        { "passwordSet", Try(() => (object)admin.IsSafetyOfflineProgramPasswordSet) },
-        { "loggedOn", Try(() => (object)admin.IsLoggedOnToSafetyOfflineProgram) }
+        { "passwordSet", Try(() => admin.IsSafetyOfflineProgramPasswordSet) },
+        { "loggedOn", Try(() => admin.IsLoggedOnToSafetyOfflineProgram) }
       };
       data["signatures"] = Signatures(admin);
       // This reports what OpennessCompatibility says, independent of whether any signature could
       // be read above.
       data["signaturesSupported"] = OpennessCompatibility.Has("SAFETY_SIGNATURES");
       // Only the number of groups is given here; ListGroups returns their details.
-      data["runtimeGroups"] = Try(() => (object)admin.RuntimeGroups.Count);
+      data["runtimeGroups"] = Try(() => admin.RuntimeGroups.Count);
       return data;
     }
 
@@ -150,7 +150,7 @@ namespace Tia.Core {
     /// of one name come back.
     /// </summary>
     private static IEnumerable<RuntimeGroup> Groups(SafetyAdministration admin, string name) {
-      return admin.RuntimeGroups.Cast<RuntimeGroup>()
+      return admin.RuntimeGroups
         .Where(g => name == null || string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase));
     }
 
@@ -243,7 +243,7 @@ namespace Tia.Core {
         { "count", tests.Count },
         { "tests", tests },
         { "userGroups", groups },
-        { "evaluationDevices", Try(() => (object)EvaluationDeviceNames(session)) }
+        { "evaluationDevices", Try(() => EvaluationDeviceNames(session)) }
       };
     }
 
@@ -344,7 +344,7 @@ namespace Tia.Core {
           { "testName", fn.TestName },
           { "state", fn.TestState.ToString() },
           { "description", fn.Description },
-          { "traced", Try(() => (object)fn.TraceConfiguration.IsTraced) },
+          { "traced", Try(() => fn.TraceConfiguration.IsTraced) },
           { "conditions", conditions }
         });
       }

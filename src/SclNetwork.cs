@@ -267,8 +267,7 @@ internal class SclNetwork
         }
 
         var symbol = E("Symbol");
-        var access = E("Access", new XAttribute("Scope", local ? "LocalVariable" : "GlobalVariable"), symbol);
-        parent.Add(access);
+        parent.Add(E("Access", new XAttribute("Scope", local ? "LocalVariable" : "GlobalVariable"), symbol));
         var first = Component(t, t.Kind == SclSource.K.Global);
         symbol.Add(first);
         _p++;

@@ -107,7 +107,7 @@ namespace Tia.Core
             var buckets = Enumerable.Range(0, 10).Select(_ => new List<string>()).ToArray();
 
             // A screen is a full top-level screen, the process content or a popup.
-            double screenW = (double)Num(doc, "Width"), screenH = (double)Num(doc, "Height");
+            double screenW = Num(doc, "Width"), screenH = Num(doc, "Height");
             // 1920 x 712 satisfies both processZone and popup. processZone is tested first below,
             // so such a screen is treated as the process content with origin 0,0.
             bool topLevel = screenW == 1920 && screenH == 1080;
@@ -293,8 +293,7 @@ namespace Tia.Core
             if (skippedOverlaps > 0) list[2]["skippedOverlaps"] = skippedOverlaps;
             // complete turns false once any check carries a skipped key, such as S7 without a tag
             // list.
-            var block = new Dictionary<string, object> { { "screen", screen }, { "items", items.Count }, { "ok", list.All(c => (bool)c["ok"]) }, { "findings", list.Sum(c => (int)c["findings"]) }, { "complete", list.All(c => !c.ContainsKey("skipped")) }, { "checks", list } };
-            return block;
+            return new Dictionary<string, object> { { "screen", screen }, { "items", items.Count }, { "ok", list.All(c => (bool)c["ok"]) }, { "findings", list.Sum(c => (int)c["findings"]) }, { "complete", list.All(c => !c.ContainsKey("skipped")) }, { "checks", list } };
         }
 
         // The tag names in a list-unified-tags JSON.

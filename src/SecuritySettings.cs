@@ -116,8 +116,8 @@ namespace Tia.Core
                 { "template", new Dictionary<string, object> { { "subjectCommonName", Try(() => template.SubjectCommonName) },
                     { "signature", Try(() => template.Signature.ToString()) }, { "validFrom", Try(() => template.ValidFrom.ToString("s")) },
                     { "validUntil", Try(() => template.ValidUntil.ToString("s")) }, { "subjectAlternativeNames", existing } } },
-                { "set", new Dictionary<string, object> { { "subjectCommonName", commonName }, { "signature", signatureAlgorithm == null ? (object)null : signatureAlgorithm.ToString() },
-                    { "validFrom", from == null ? (object)null : from.Value.ToString("s") }, { "validUntil", until == null ? (object)null : until.Value.ToString("s") },
+                { "set", new Dictionary<string, object> { { "subjectCommonName", commonName }, { "signature", signatureAlgorithm == null ? null : signatureAlgorithm.ToString() },
+                    { "validFrom", from == null ? null : from.Value.ToString("s") }, { "validUntil", until == null ? null : until.Value.ToString("s") },
                     { "subjectAlternativeNames", names.ConvertAll(n => (object)(n.Key.ToString() + ":" + n.Value)) } } },
                 { "applied", apply }
             };

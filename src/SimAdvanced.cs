@@ -246,7 +246,7 @@ namespace Tia.Core
             var plan = new Dictionary<string, object> { { "instance", instanceName } };
             if (!Attach(instanceName, plan, out instance)) return plan;
 
-            plan["storagePath"] = Sim.Try(() => (object)instance.StoragePath);
+            plan["storagePath"] = Sim.Try(() => instance.StoragePath);
             plan["state"] = instance.OperatingState.ToString();
             plan["archives"] = Sim.Try(() =>
             {
@@ -421,7 +421,7 @@ namespace Tia.Core
             {
                 plan["error"] = "refused by the PLCSIM API with the instance in '"
                     + instance.OperatingState + "' / mode '"
-                    + Sim.Try(() => (object)instance.OperatingMode.ToString())
+                    + Sim.Try(() => instance.OperatingMode.ToString())
                     + "': " + (ex.InnerException ?? ex).Message;
                 plan["readBack"] = Current(instance);
                 return plan;
@@ -462,11 +462,11 @@ namespace Tia.Core
         {
             return new Dictionary<string, object>
             {
-                { "systemTime", Sim.Try(() => (object)instance.SystemTime.ToString("o", CultureInfo.InvariantCulture)) },
-                { "scaleFactor", Sim.Try(() => (object)instance.ScaleFactor) },
-                { "operatingMode", Sim.Try(() => (object)instance.OperatingMode.ToString()) },
-                { "overwrittenMinimalCycleTime_ns", Sim.Try(() => (object)instance.OverwrittenMinimalCycleTime_ns) },
-                { "operatingState", Sim.Try(() => (object)instance.OperatingState.ToString()) },
+                { "systemTime", Sim.Try(() => instance.SystemTime.ToString("o", CultureInfo.InvariantCulture)) },
+                { "scaleFactor", Sim.Try(() => instance.ScaleFactor) },
+                { "operatingMode", Sim.Try(() => instance.OperatingMode.ToString()) },
+                { "overwrittenMinimalCycleTime_ns", Sim.Try(() => instance.OverwrittenMinimalCycleTime_ns) },
+                { "operatingState", Sim.Try(() => instance.OperatingState.ToString()) },
             };
         }
 

@@ -59,9 +59,9 @@ namespace Tia.Core
         static void Export(DataBlock db, string file, string outDir, System.Collections.Generic.Dictionary<string, object> result)
         {
             // The block itself is asked first, then its interface.
-            var snapshot = ((PlcBlock)db).GetService<InterfaceSnapshot>()
+            var snapshot = db.GetService<InterfaceSnapshot>()
                 ?? db.Interface.GetService<InterfaceSnapshot>()
-                ?? throw new InvalidOperationException("DB '" + ((PlcBlock)db).Name
+                ?? throw new InvalidOperationException("DB '" + db.Name
                     + "' does not expose InterfaceSnapshot — take the snapshot first (without --load, with --apply).");
 
             // A relative --file is combined with outDir, or with the current directory when outDir

@@ -42,12 +42,11 @@ namespace Tia.Core
                 });
             }
 
-            object res = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 ["device"] = device.Name,
                 ["cps"] = cps,
             };
-            return res;
         }
 
         /// <summary>
@@ -146,14 +145,13 @@ namespace Tia.Core
 
             if (apply) point.Delete();
 
-            object res = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 ["device"] = device.Name,
                 ["item"] = cp.Key,
                 ["point"] = name,
                 ["applied"] = apply,
             };
-            return res;
         }
 
         /// <summary>
@@ -180,7 +178,7 @@ namespace Tia.Core
             // FileInfo caches Exists and Length from before the export. Without Refresh it would
             // report the deleted file.
             fi.Refresh();
-            object res = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 ["device"] = device.Name,
                 ["item"] = cp.Key,
@@ -188,7 +186,6 @@ namespace Tia.Core
                 ["points"] = cp.Value.TelecontrolDataPoints.Count,
                 ["bytes"] = fi.Exists ? fi.Length : 0L,
             };
-            return res;
         }
 
         /// <summary>
@@ -248,11 +245,11 @@ namespace Tia.Core
 
         static void Collect(DeviceItem item, string path, List<KeyValuePair<string, TelecontrolManagement>> into)
         {
-            var service = ((HardwareObject)item).GetService<TelecontrolManagement>();
+            var service = item.GetService<TelecontrolManagement>();
             if (service != null) into.Add(new KeyValuePair<string, TelecontrolManagement>(path, service));
             // The walk continues below an item that has the service, so nested managers are listed
             // too. Keys look like "Rack/Slot/CP".
-            foreach (DeviceItem child in item.DeviceItems) Collect(child, path + "/" + ((HardwareObject)child).Name, into);
+            foreach (DeviceItem child in item.DeviceItems) Collect(child, path + "/" + child.Name, into);
         }
 
         static KeyValuePair<string, TelecontrolManagement> Single(Device device, string itemName)
@@ -350,7 +347,7 @@ namespace Tia.Core
             {
                 // An item's own PLC software wins, and its children are searched only if it has
                 // none. The first PLC in item order is returned.
-                var plc = ((HardwareObject)item).GetService<SoftwareContainer>()?.Software as PlcSoftware ?? PlcIn(((HardwareObject)item).DeviceItems);
+                var plc = item.GetService<SoftwareContainer>()?.Software as PlcSoftware ?? PlcIn(item.DeviceItems);
                 if (plc != null) return plc;
             }
             return null;

@@ -838,7 +838,7 @@ namespace Tia.Core
                 visited.Add(here.GetType().Name);
                 object provider = Try(() => ((IEngineeringServiceProvider)here).GetService<PlantViewsProvider>());
                 if (provider != null) { roots.Add(provider); visited.Add("+PlantViewsProvider"); break; }
-                here = Try(() => ((IEngineeringInstance)(IEngineeringObject)here).Parent);
+                here = Try(() => ((IEngineeringInstance)here).Parent);
             }
             return roots;
         }
@@ -1129,7 +1129,7 @@ namespace Tia.Core
             // Values come back in the form a writer would give them: the first language of a
             // multilingual text, a color as #AARRGGBB, and enums and other objects through
             // ToString. Strings and primitives stay as they are.
-            return mlt != null ? MultiText(mlt) : (raw is Color ? (object)ColorText((Color)raw) : raw == null || raw is string || raw.GetType().IsPrimitive ? raw : raw.ToString());
+            return mlt != null ? MultiText(mlt) : (raw is Color ? ColorText((Color)raw) : raw == null || raw is string || raw.GetType().IsPrimitive ? raw : raw.ToString());
         }
 
         // A bare property after the Openness attributes: Bounds, Canvas,
@@ -1275,7 +1275,7 @@ namespace Tia.Core
                 if (mlt != null) { values[info.Name] = MultiText(mlt); continue; }
                 var nested = raw as IEngineeringObject;
                 if (nested != null && depth > 0) values[info.Name] = Attributes(nested, depth - 1);
-                else values[info.Name] = raw is Color ? (object)ColorText((Color)raw) : raw == null || raw is string || raw.GetType().IsPrimitive ? raw : raw.ToString();
+                else values[info.Name] = raw is Color ? ColorText((Color)raw) : raw == null || raw is string || raw.GetType().IsPrimitive ? raw : raw.ToString();
             }
             return values;
         }
@@ -1879,7 +1879,7 @@ namespace Tia.Core
                     {
                         // The key in the path: the PropertyName, else the Name,
                         // else the index in the composition.
-                        object key = Property(mo, "PropertyName") ?? NameOf(mo) ?? (object)index.ToString(CultureInfo.InvariantCulture);
+                        object key = Property(mo, "PropertyName") ?? NameOf(mo) ?? index.ToString(CultureInfo.InvariantCulture);
                         members.Add(CaptureMember(mo, path + "." + info.Name + "[" + (key == null ? null : key.ToString()) + "]", lost, depth + 1));
                     }
                     index++;
@@ -1906,7 +1906,7 @@ namespace Tia.Core
             // Strings and primitives stay as they are. A color goes through ColorText, so SetValue
             // compares it in the same form Attribute reads back.
             if (raw == null || raw is string || raw.GetType().IsPrimitive) return raw;
-            return raw is Color ? (object)ColorText((Color)raw) : Convert.ToString(raw, CultureInfo.InvariantCulture);
+            return raw is Color ? ColorText((Color)raw) : Convert.ToString(raw, CultureInfo.InvariantCulture);
         }
 
         private static Dictionary<string, object> Lost(string path, string attribute, string reason)

@@ -37,8 +37,7 @@ namespace Tia.Core
         public static object Read(string file, out int replaced)
         {
             // A relative path is taken from the current folder; a missing file throws FileNotFoundException, which ErrorText names.
-            string text = File.ReadAllText(file);
-            return Parse(text, file, out replaced);
+            return Parse(File.ReadAllText(file), file, out replaced);
         }
 
         public static object Parse(string text, string source, out int replaced)

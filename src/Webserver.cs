@@ -314,7 +314,7 @@ namespace Tia.Core
             // name. With one, only the found item is walked, keyed by the name as passed. Child
             // paths append "/" and the child name, e.g. "Rack/Slot 2".
             var items = itemName == null
-                ? ((HardwareObject)device).DeviceItems.Select(i => new KeyValuePair<string, DeviceItem>(i.Name, i)).ToList()
+                ? device.DeviceItems.Select(i => new KeyValuePair<string, DeviceItem>(i.Name, i)).ToList()
                 : new List<KeyValuePair<string, DeviceItem>> { new KeyValuePair<string, DeviceItem>(itemName, Hardware.FindItem(device, itemName)) };
             foreach (var entry in items) CollectSimple(entry.Value, entry.Key, into);
             // An empty result always throws, so callers never receive an empty list.

@@ -67,8 +67,7 @@ public static class Loadables
             // are kept and order is preserved.
             foreach (var name in blocks.Split(',').Select(n => n.Trim()).Where(n => n.Length > 0))
             {
-                var hit = Ops.RequireBlock(plc, name);
-                list.Add(hit);
+                list.Add(Ops.RequireBlock(plc, name));
             }
             result["blocks"] = list.Select(b => b.Name).ToList();
             provider.GenerateLoadable(new FileInfo(full), list, option);

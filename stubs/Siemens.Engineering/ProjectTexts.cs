@@ -147,7 +147,7 @@ namespace Siemens.Engineering
         /// <summary>The object of the project with that identifier, or null.</summary>
         public IEngineeringObject Find(string identifier)
         {
-            var project = StandinTable.ProjectOf(this) as EngineeringObject;
+            var project = StandinTable.ProjectOf(this);
             return project == null ? null : StandinTree.Walk(project).Skip(1).FirstOrDefault(o => GetIdentifier(o) == identifier);
         }
     }

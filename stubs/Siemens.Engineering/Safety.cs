@@ -264,7 +264,7 @@ namespace Siemens.Engineering.SafetyValidation
             foreach (DeviceItem item in items)
             {
                 var container = item.GetService<HW.Features.SoftwareContainer>();
-                var plc = container == null ? null : container.Software as EngineeringObject;
+                var plc = container == null ? null : container.Software;
                 if (plc != null && plc.GetService<Safety.SafetyAdministration>() != null) into.Add(item);
                 Collect(item.DeviceItems, into);
             }
