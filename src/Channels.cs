@@ -136,8 +136,8 @@ namespace Tia.Core
                 if (dot > 0 && dot < name.Length && name[dot] == '.') continue;   // a member, not a tag
 
                 PlcTag tag = Inventory.FindTag(plc.TagTableGroup, name.Trim('"'));
-                int byte_ = tag == null ? -1 : InputByte(tag.LogicalAddress);
-                if (byte_ < 0) continue;
+                int inputByte = tag == null ? -1 : InputByte(tag.LogicalAddress);
+                if (inputByte < 0) continue;
                 // The scan of every device's input addresses runs at most once, and only when some
                 // written name resolves to an input bit.
                 if (inputs == null)
@@ -148,7 +148,7 @@ namespace Tia.Core
                 }
                 // Length is in bits and rounded up to whole bytes: StartAddress 4 with Length 12
                 // covers (12 + 7) / 8 = 2 bytes, so bytes 4 and 5 match and byte 6 does not.
-                KeyValuePair<string, Address> owner = inputs.FirstOrDefault(x => x.Value.StartAddress <= byte_ && byte_ < x.Value.StartAddress + (x.Value.Length + 7) / 8);
+                KeyValuePair<string, Address> owner = inputs.FirstOrDefault(x => x.Value.StartAddress <= inputByte && inputByte < x.Value.StartAddress + (x.Value.Length + 7) / 8);
                 // When no input covers the byte, FirstOrDefault returns a pair with a null Value.
                 // Inputs of the PLC's own station get no warning.
                 if (owner.Value != null && owner.Key != own)
@@ -201,18 +201,18 @@ namespace Tia.Core
                 pips.Add(pip);
             }
 
-            List<object> stationIds = new List<object>();
+            List<object> hwIdentifiers = new List<object>();
             foreach (HwIdentifier identifier in item.HwIdentifiers)
             {
                 List<string> controllers = Names(identifier.HwIdentifierControllers);
                 if (controllers.Count == 0) continue;
-                stationIds.Add(new Dictionary<string, object> { { "identifier", identifier.Identifier }, { "controllers", controllers } });
+                hwIdentifiers.Add(new Dictionary<string, object> { { "identifier", identifier.Identifier }, { "controllers", controllers } });
             }
 
             // A module with nothing controller-bound is omitted, but its children are still
             // searched.
-            if (pips.Count > 0 || stationIds.Count > 0)
-                into.Add(new Dictionary<string, object> { { "device", deviceName }, { "item", path }, { "addresses", pips }, { "hwIdentifiers", stationIds } });
+            if (pips.Count > 0 || hwIdentifiers.Count > 0)
+                into.Add(new Dictionary<string, object> { { "device", deviceName }, { "item", path }, { "addresses", pips }, { "hwIdentifiers", hwIdentifiers } });
             foreach (DeviceItem child in item.DeviceItems) CollectPip(deviceName, child, path + "/" + child.Name, into);
         }
 

@@ -186,7 +186,7 @@ namespace Tia.Core
             // Targets never returns an empty list, so Axes[0] exists once this check passes.
             if (Axes.Count > 1) throw new InvalidOperationException(
                 "More than one drive axis of '" + Device.Name + "' exposes HardwareProjection (" +
-                string.Join(", ", Axes.Select(TPair => TPair.Key).ToArray()) + "). Narrow with --item.");
+                string.Join(", ", Axes.Select(Axis => Axis.Key).ToArray()) + "). Narrow with --item.");
             var Target = Axes[0];
             var Projection = Target.Value;
 
@@ -323,7 +323,7 @@ namespace Tia.Core
             if (encoderType != null) Result["encoderType"] = TypeFlags.ToString()
                 + (TypeMode == null ? "" : "," + TypeMode.ToString());
             if (equivalentCircuit != null) Result["equivalentCircuit"] = EquivalentCircuit.Value;
-            foreach (var Ref in Applied) Result[Ref.Key] = Ref.Value;
+            foreach (var Done in Applied) Result[Done.Key] = Done.Value;
             // A dry run returns before any write. The switches above are also gated on apply, so a
             // preview changes nothing.
             if (!apply)

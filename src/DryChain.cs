@@ -202,11 +202,11 @@ namespace Tia.Core
         // such verb writes a project through: a step without it writes nothing.
         public static List<int> OutsideTransaction(IList<string[]> steps, int from)
         {
-            List<int> named = new List<int>();
+            List<int> outside = new List<int>();
             // from is expected to have passed From. Each step needs at least its verb.
             for (int i = from; i < steps.Count; i++)
-                if (NotTransacted.Contains(steps[i][0]) && steps[i].Contains("--apply")) named.Add(i);
-            return named;
+                if (NotTransacted.Contains(steps[i][0]) && steps[i].Contains("--apply")) outside.Add(i);
+            return outside;
         }
 
         // The command line that resumes the batch at a step: an earlier --from and its value

@@ -157,18 +157,18 @@ namespace Tia.Core {
             var scored = new List<Tuple<int, string>>();
             // Keys under 3 characters yield no suggestions.
             if (key.Length < 3) return new string[0];
-            string haystack = fold ? Ops.Squash(key) : key;
+            string probe = fold ? Ops.Squash(key) : key;
             // The tail is the part after the last '-', or the whole key when there is none.
-            string tail = haystack.Substring(haystack.LastIndexOf('-') + 1);
+            string tail = probe.Substring(probe.LastIndexOf('-') + 1);
             foreach (string item in items) {
                 // The exact-match check uses the raw key, so with fold an item differing only in
                 // case is still scored.
                 if (item == null || item == key || item.Length < 3) continue;
                 string candidate = fold ? Ops.Squash(item) : item;
-                int d = Distance(haystack, candidate);
+                int d = Distance(probe, candidate);
                 // Edit distance 0–2 is used as the cost. A prefix in either direction costs 3, the
                 // same last word costs 4, and anything else is dropped.
-                int cost = d <= 2 ? d : candidate.StartsWith(haystack, StringComparison.Ordinal) || haystack.StartsWith(candidate, StringComparison.Ordinal) ? 3 : tail.Length > 2 && candidate.EndsWith("-" + tail, StringComparison.Ordinal) ? 4 : -1;
+                int cost = d <= 2 ? d : candidate.StartsWith(probe, StringComparison.Ordinal) || probe.StartsWith(candidate, StringComparison.Ordinal) ? 3 : tail.Length > 2 && candidate.EndsWith("-" + tail, StringComparison.Ordinal) ? 4 : -1;
                 if (cost >= 0) scored.Add(Tuple.Create(cost, item));
             }
             // Ties sort by ordinal name, so the same input always gives the same three

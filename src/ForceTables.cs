@@ -91,13 +91,13 @@ namespace Tia.Core
             // entries.
             if (clear) current.Clear();
 
-            var notFound = new List<string>();
-            var notRemoved = new List<string>();
+            var removed = new List<string>();
+            var removeNotFound = new List<string>();
             // Removals run before adds, so a symbol both removed and added ends up present.
             foreach (var symbol in (removes ?? new List<string>()))
             {
-                if (current.RemoveAll(r => WatchTables.Matches(r, symbol)) == 0) notRemoved.Add(symbol);
-                else notFound.Add(symbol);
+                if (current.RemoveAll(r => WatchTables.Matches(r, symbol)) == 0) removeNotFound.Add(symbol);
+                else removed.Add(symbol);
             }
             var added = new List<string>();
             foreach (var entry in entries)
@@ -123,8 +123,8 @@ namespace Tia.Core
                 { "plc", plc.Name }, { "table", name }, { "folder", folder },
                 { "action", existing == null ? "create" : "reuse" },
                 { "entriesBefore", entriesBefore }, { "entriesAfter", current.Count },
-                { "added", added }, { "removed", notFound },
-                { "removeNotFound", notRemoved },
+                { "added", added }, { "removed", removed },
+                { "removeNotFound", removeNotFound },
                 { "changed", changed }, { "applied", apply && changed }
             };
             if (forcedLost > 0) result["forceValuesLost"] = forcedLost;

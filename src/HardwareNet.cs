@@ -179,10 +179,10 @@ namespace Tia.Core
             var path = HwUtilities.ResolveOut(file, outDir, itemPath.Replace('/', '_'), string.IsNullOrWhiteSpace(file) ? ".xml" : Path.GetExtension(file));
             // The label defaults to the device name and the description to an empty string. These
             // same values are passed to Export and echoed in the result.
-            var label_ = label ?? device.Name;
-            var description_ = description ?? "";
-            provider.Export(new FileInfo(path), label_, description_);
-            return HwUtilities.Wrote(path, new Dictionary<string, object> { ["device"] = device.Name, ["item"] = itemPath, ["label"] = label_, ["description"] = description_ });
+            var exportLabel = label ?? device.Name;
+            var exportDescription = description ?? "";
+            provider.Export(new FileInfo(path), exportLabel, exportDescription);
+            return HwUtilities.Wrote(path, new Dictionary<string, object> { ["device"] = device.Name, ["item"] = itemPath, ["label"] = exportLabel, ["description"] = exportDescription });
         }
 
         // The provider of the I-device interface: with `item`, only DeviceItems of that path are

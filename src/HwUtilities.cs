@@ -100,10 +100,10 @@ namespace Tia.Core
         {
             // The device name is sanitized only when --file is omitted: "PLC/1" gives "PLC_1.psc";
             // --file is taken unchanged.
-            string base_ = string.IsNullOrWhiteSpace(file) ? Sanitize(name) + extension : file;
+            string fileName = string.IsNullOrWhiteSpace(file) ? Sanitize(name) + extension : file;
             // Relative paths are joined to outDir, or to the current directory when outDir is
             // null.
-            string path = Path.IsPathRooted(base_) ? base_ : Path.Combine(outDir ?? ".", base_);
+            string path = Path.IsPathRooted(fileName) ? fileName : Path.Combine(outDir ?? ".", fileName);
             // The check also applies to --file, so "cfg.txt" is rejected for a .psc export.
             if (!Path.GetExtension(path).Equals(extension, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("--file must end in " + extension + ".");

@@ -228,14 +228,14 @@ namespace Tia.Core
 
             // A running Portal could write the project back and undo an
             // offline write: refuse while a process has this project open.
-            var dir2 = Path.GetFullPath(dir).TrimEnd('\\', '/');
+            var projectDir = Path.GetFullPath(dir).TrimEnd('\\', '/');
             var open = new List<string>();
             foreach (var p in TiaPortal.GetProcesses())
             {
                 // A process whose project path cannot be read counts as open, so the write is
-                // refused. GetDirectoryName has no trailing separator, hence the trim on dir2.
+                // refused. GetDirectoryName has no trailing separator, hence the trim on projectDir.
                 try { if (p.ProjectPath != null && string.Equals(
-                        Path.GetDirectoryName(p.ProjectPath.FullName), dir2,
+                        Path.GetDirectoryName(p.ProjectPath.FullName), projectDir,
                         StringComparison.OrdinalIgnoreCase)) open.Add("pid " + p.Id); }
                 catch (Exception) { open.Add("pid " + p.Id + " (busy, cannot tell)"); }
             }

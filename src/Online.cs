@@ -889,10 +889,10 @@ namespace Tia.Core
         {
             // The order is the project first, then each device, then that device's top-level
             // items; nested items are not searched.
-            var projectComposition = session.Project as IEngineeringServiceProvider;
-            if (projectComposition != null)
+            var projectServices = session.Project as IEngineeringServiceProvider;
+            if (projectServices != null)
             {
-                var on = projectComposition.GetService<StationUploadProvider>();
+                var on = projectServices.GetService<StationUploadProvider>();
                 if (on != null)
                 {
                     foundOn = "project";
@@ -901,8 +901,8 @@ namespace Tia.Core
             }
             foreach (Device device in session.AllDevices())
             {
-                var composition = device as IEngineeringServiceProvider;
-                var onDevice = composition == null ? null : composition.GetService<StationUploadProvider>();
+                var deviceServices = device as IEngineeringServiceProvider;
+                var onDevice = deviceServices == null ? null : deviceServices.GetService<StationUploadProvider>();
                 if (onDevice != null)
                 {
                     foundOn = "device:" + device.Name;

@@ -85,10 +85,10 @@ namespace Tia.Core
             var groups = new HashSet<string>(eq.Values.Where(e => !string.IsNullOrEmpty(e?.Group)).Select(e => e.Group));
             var tags   = new SortedSet<string>();
             var errors = new List<string>();
-            var acts   = r.Actions ?? new List<RequirementAction>();
-            var ints   = r.Interlocks ?? new List<RequirementInterlock>();
+            var actions = r.Actions ?? new List<RequirementAction>();
+            var interlocks = r.Interlocks ?? new List<RequirementInterlock>();
 
-            Action<string, string> qualified = (where, w) =>
+            Action<string, string> checkWhen = (where, w) =>
             {
                 if (string.IsNullOrWhiteSpace(w)) { errors.Add(where + ": `when` is empty"); return; }
                 // This must come before TagFor. The phrase has three words and no "for", so TagFor
@@ -108,22 +108,22 @@ namespace Tia.Core
                 else errors.Add(where + ": `when` '" + w + "' is not TAG, TAG for <time>, EQUIP on|off or own breaker open");
             };
 
-            foreach (var kv in states) qualified("state " + kv.Key, kv.Value?.When);
-            foreach (var it in ints)
+            foreach (var kv in states) checkWhen("state " + kv.Key, kv.Value?.When);
+            foreach (var it in interlocks)
             {
                 // A null Ref or Id concatenates as empty, and Trim removes the stray space.
                 var where = "interlock " + (it.Ref + " " + it.Id).Trim();
-                qualified(where, it.When);
+                checkWhen(where, it.When);
                 if (it.Stop != "each" && !eq.ContainsKey(it.Stop ?? "") && !groups.Contains(it.Stop ?? ""))
                     errors.Add(where + ": `stop` '" + it.Stop + "' is not an equipment, a group or each");
                 // A missing `modes` counts as all, matching the property default.
                 if (!new[] { "all", "auto", "local" }.Contains(it.Modes ?? "all"))
                     errors.Add(where + ": `modes` '" + it.Modes + "' is not all, auto or local");
                 foreach (var x in (it.Except ?? new List<string>()))
-                    if (!acts.Any(a => a.Id == x))
+                    if (!actions.Any(a => a.Id == x))
                         errors.Add(where + ": `except` '" + x + "' is not an action id");
             }
-            foreach (var a in acts)
+            foreach (var a in actions)
             {
                 var where = "action " + (a.Ref + " " + a.Id).Trim();
                 if (!states.ContainsKey(a.On ?? ""))
@@ -150,24 +150,24 @@ namespace Tia.Core
             // where this file cannot decide it, a warning.
             var conflicts = new List<string>();
             var warnings  = new List<string>();
-            foreach (var a in acts)
+            foreach (var a in actions)
             {
                 var set  = a.Set ?? new Dictionary<string, string>();
                 // Validation has already thrown unless `On` is a key of `states` and that state's
                 // `when` is non-blank, so this lookup and the Trim cannot fail.
-                var wnow = states[a.On].When.Trim();
+                var stateWhen = states[a.On].When.Trim();
                 // Interlocks limited to auto or local are skipped, so they never produce a
                 // conflict or a warning.
-                foreach (var i in ints.Where(x => (x.Modes ?? "all") == "all" &&
-                                                  !(x.Except ?? new List<string>()).Contains(a.Id) &&
-                                                  // The breaker row stops on an open breaker, never on a set.
-                                                  !x.When.Trim().Equals(Breaker, StringComparison.OrdinalIgnoreCase)))
+                foreach (var i in interlocks.Where(x => (x.Modes ?? "all") == "all" &&
+                                                        !(x.Except ?? new List<string>()).Contains(a.Id) &&
+                                                        // The breaker row stops on an open breaker, never on a set.
+                                                        !x.When.Trim().Equals(Breaker, StringComparison.OrdinalIgnoreCase)))
                 {
                     // Only outputs switched on can be stopped, so an action that only switches
                     // things off never yields a finding.
                     var hits = set.Where(kv => kv.Value == "on" && Covers(i.Stop, kv.Key, eq)).Select(kv => kv.Key).ToList();
                     if (hits.Count == 0) continue;
-                    var holds = Holds(i.When.Trim(), set, wnow);
+                    var holds = Holds(i.When.Trim(), set, stateWhen);
                     var action      = (a.Ref + " " + a.Id).Trim();
                     var interlock   = (i.Ref + " " + i.Id).Trim();
                     // A conflict lists the action's whole `set`, while a warning lists only the
@@ -211,9 +211,9 @@ namespace Tia.Core
             // Only the tag is compared; the "for <time>" part is dropped on both sides. So "CLR_M
             // for 1 s" holds in a state whose `when` is "CLR_M for 5 s". A state written as "P1
             // on" fails TagFor and gives null.
-            var when_tag = TagFor.Match(when).Groups[1].Value;
+            var whenTag = TagFor.Match(when).Groups[1].Value;
             var m = TagFor.Match(trigger);
-            return m.Success && m.Groups[1].Value == when_tag ? true : (bool?)null;
+            return m.Success && m.Groups[1].Value == whenTag ? true : (bool?)null;
         }
     }
 }

@@ -498,12 +498,12 @@ namespace Tia.Core
                 {
                     // The region name is the source text to the line end, comments included. It
                     // becomes the heading only when no comment is pending.
-                    int semi = i + 1; while (semi < all.Count && all[semi].Kind != K.Nl) semi++;
-                    string name = semi > i + 1 ? b.Source.Substring(all[i + 1].Pos, all[semi - 1].End - all[i + 1].Pos).Trim() : "";
+                    int lineEnd = i + 1; while (lineEnd < all.Count && all[lineEnd].Kind != K.Nl) lineEnd++;
+                    string name = lineEnd > i + 1 ? b.Source.Substring(all[i + 1].Pos, all[lineEnd - 1].End - all[i + 1].Pos).Trim() : "";
                     if (pending.Count == 0 && name.Length > 0) pending.Add(name);
                     // Region ids start at 1 and rise in source order; 0 means outside any region.
                     regions.Push(++id);
-                    i = semi; continue;
+                    i = lineEnd; continue;
                 }
                 if (t.IsWord("END_REGION") || t.IsSym(";")) // never joins a statement
                 {

@@ -252,13 +252,13 @@ namespace Tia.Core
                     {
                         // The rectangle exemption holds only when the rectangle comes first in
                         // item order and wholly contains the later item.
-                        bool routed = Overlay(items[i]) || Overlay(items[j])
+                        bool exempt = Overlay(items[i]) || Overlay(items[j])
                             || Mirror(items[i]) || Mirror(items[j])
                             || (Shape(items[i]["kind"] as string) && Shape(items[j]["kind"] as string))
                             || (items[i]["kind"] as string == "HmiRectangle" && Inside(b, a))
                             || (views.TryGetValue(placed[i].Key, out var shownFirst) && views.TryGetValue(placed[j].Key, out var shownSecond)
                                 && !shownFirst.Overlaps(shownSecond));
-                        if (routed) { skippedOverlaps++; continue; }
+                        if (exempt) { skippedOverlaps++; continue; }
                         buckets[3].Add(placed[i].Key + ": overlaps " + placed[j].Key + "; fix: move one of them apart");
                     }
                 }
@@ -272,22 +272,22 @@ namespace Tia.Core
                     if (!Exists(tag, tags)) buckets[7].Add(pair.Substring(0, at) + ": tag '" + tag + "' is not in the tag list; fix: add-unified-tag first");
                 }
 
-            var api = new List<object>();
-            api.Add(Audit.Check("S1 resolution: screen size, items inside it", buckets[1], max, -1));
+            var checks = new List<object>();
+            checks.Add(Audit.Check("S1 resolution: screen size, items inside it", buckets[1], max, -1));
             // The S2 findings are collected either way but dropped when the size fits none of the
             // three screen forms.
-            api.Add((topLevel || processZone || popup)
+            checks.Add((topLevel || processZone || popup)
                 ? Audit.Check("S2 zones: one zone per item, alarm zone for the alarm control", buckets[2], max, -1)
                 : Audit.Skipped("S2 zones: one zone per item, alarm zone for the alarm control", "screen size is not 1920 x 1080, 1920 x " + ContentH + " or a popup (S1)"));
-            api.Add(Audit.Check("S3 grid: " + Grid + " grid, no overlap, " + Gap + " margin, faceplate pitch", buckets[3], max, -1));
-            api.Add(Audit.Check("S4 palette: static colors grey, thresholds grey or alarm", buckets[4], max, -1));
-            api.Add(Audit.Check("S5 names without counters", buckets[5], max, -1));
-            api.Add(Audit.Check("S6 faceplates: type, native size, interface bound", buckets[6], max, -1));
+            checks.Add(Audit.Check("S3 grid: " + Grid + " grid, no overlap, " + Gap + " margin, faceplate pitch", buckets[3], max, -1));
+            checks.Add(Audit.Check("S4 palette: static colors grey, thresholds grey or alarm", buckets[4], max, -1));
+            checks.Add(Audit.Check("S5 names without counters", buckets[5], max, -1));
+            checks.Add(Audit.Check("S6 faceplates: type, native size, interface bound", buckets[6], max, -1));
             // The count is of distinct owner|tag pairs, not distinct tags.
-            api.Add(tags != null ? Audit.Check("S7 tags exist", buckets[7], max, usedTags.Distinct().Count()) : Audit.Skipped("S7 tags exist", "no --tags: pass the list-unified-tags JSON"));
-            api.Add(Audit.Check("S9 text sizes: 20 title, 13 label, 11 note", buckets[9], max, -1));
+            checks.Add(tags != null ? Audit.Check("S7 tags exist", buckets[7], max, usedTags.Distinct().Count()) : Audit.Skipped("S7 tags exist", "no --tags: pass the list-unified-tags JSON"));
+            checks.Add(Audit.Check("S9 text sizes: 20 title, 13 label, 11 note", buckets[9], max, -1));
 
-            var list = api.Cast<Dictionary<string, object>>().ToList();
+            var list = checks.Cast<Dictionary<string, object>>().ToList();
             // list[2] is the S3 entry only because S1, S2 and S3 are added first in that order.
             // Reordering the checks above moves this count onto another check.
             if (skippedOverlaps > 0) list[2]["skippedOverlaps"] = skippedOverlaps;
@@ -427,8 +427,8 @@ namespace Tia.Core
             {
                 var events = item.ContainsKey("events") ? item["events"] as IList : null;
                 if (events == null) continue;
-                foreach (var item0 in events.OfType<Dictionary<string, object>>())
-                    foreach (Match hit in ShowsItem.Matches(item0.ContainsKey("script") ? item0["script"] as string ?? "" : ""))
+                foreach (var handler in events.OfType<Dictionary<string, object>>())
+                    foreach (Match hit in ShowsItem.Matches(handler.ContainsKey("script") ? handler["script"] as string ?? "" : ""))
                     {
                         // Only the literal false, case-sensitive, is skipped; False or 0 still
                         // count as showing.

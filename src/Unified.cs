@@ -1035,10 +1035,10 @@ namespace Tia.Core
                 result["applied"] = false;
                 return result;
             }
-            var before = new List<object>();
+            var changes = new List<object>();
             foreach (var pair in attributes)
             {
-                before.Add(new Dictionary<string, object>
+                changes.Add(new Dictionary<string, object>
                 {
                     { "name", pair.Key },
                     { "from", Try(() => Attribute(item, pair.Key)) },
@@ -1046,13 +1046,13 @@ namespace Tia.Core
                 });
                 Assign(item, pair.Key, pair.Value, apply);
             }
-            result["changes"] = before;
+            result["changes"] = changes;
             if (apply)
             {
                 // The object is worth reading back only after the write went through.
                 object fresh = Try(() => MemberOf(Composition(target.Value, kind), kind, NameOf(item))) ?? item;
                 int changed = 0;
-                foreach (Dictionary<string, object> change in before)
+                foreach (Dictionary<string, object> change in changes)
                 {
                     object landed = Try(() => Attribute(fresh, (string)change["name"]));
                     // Compared as invariant text with case ignored, so True read back for "true"

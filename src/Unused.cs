@@ -165,9 +165,9 @@ namespace Tia.Core
             var bit = m.Groups[4].Success;
             // %MW10 gives start 80 and width 16, bits 80 to 95. %M10.3 gives start 83 and width 1.
             var start = int.Parse(m.Groups[3].Value) * 8 + (bit ? int.Parse(m.Groups[4].Value) : 0);
-            var type = m.Groups[2].Value.ToUpperInvariant();
+            var size = m.Groups[2].Value.ToUpperInvariant();
             // A byte address with no size letter and no bit counts as one bit.
-            var width = bit ? 1 : type == "B" ? 8 : type == "W" ? 16 : type == "D" ? 32 : 1;
+            var width = bit ? 1 : size == "B" ? 8 : size == "W" ? 16 : size == "D" ? 32 : 1;
             return start < x.Start + x.Width && x.Start < start + width;                    // span, not equality: %IW10 covers %I10.4
         }
 

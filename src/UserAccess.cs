@@ -285,11 +285,10 @@ namespace Tia.Core
             };
             if (mapped == null && apply)
             {
-                // The underscore keeps this name apart from the result dictionary above.
-                MappedObject result_ = workspace.ExportObject(
+                MappedObject exported = workspace.ExportObject(
                     block, directory, blockName, chosen);
-                result["file"] = result_.FileNameWithoutExtension;
-                result["directory"] = result_.DirectoryPath == null ? null : result_.DirectoryPath.FullName;
+                result["file"] = exported.FileNameWithoutExtension;
+                result["directory"] = exported.DirectoryPath == null ? null : exported.DirectoryPath.FullName;
             }
             return result;
         }

@@ -187,10 +187,10 @@ namespace Tia.Core
             // means the device does not offer it.
             var device   = session.DeviceItemOf(plc);
             var system   = Service<SystemWebPagesFeature>(device);
-            var dynamic  = Service<DefaultWebPagesFeature>(device);
+            var defaultPages = Service<DefaultWebPagesFeature>(device);
             var apps     = new List<object>();
-            if (dynamic != null)
-                foreach (WebApplicationConfiguration app in dynamic.WebApplicationConfigurations)
+            if (defaultPages != null)
+                foreach (WebApplicationConfiguration app in defaultPages.WebApplicationConfigurations)
                     apps.Add(new Dictionary<string, object>
                     {
                         { "name",           app.Name },
@@ -204,7 +204,7 @@ namespace Tia.Core
                 { "plc",                 plc.Name },
                 { "systemWebPagesSupported", system != null },
                 { "systemWebPagesEnabled",   system == null ? (object)null : system.EnableSystemWebPages },
-                { "webApplicationsSupported", dynamic != null },
+                { "webApplicationsSupported", defaultPages != null },
                 { "count",               apps.Count },
                 { "webApplications",     apps }
             };

@@ -54,8 +54,8 @@ public static class Loadables
 
         if (unit != null)
         {
-            var provider2 = plc.GetService<PlcUnitProvider>();
-            var found = provider2 == null ? null : provider2.UnitGroup.Units.Find(unit);
+            var unitProvider = plc.GetService<PlcUnitProvider>();
+            var found = unitProvider == null ? null : unitProvider.UnitGroup.Units.Find(unit);
             if (found == null) throw new InvalidOperationException("Software unit '" + unit + "' not found.");
             result["unit"] = found.Name;
             provider.GenerateLoadable(new FileInfo(full), new[] { found }, option);

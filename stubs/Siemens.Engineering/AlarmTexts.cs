@@ -211,9 +211,9 @@ namespace Siemens.Engineering.SW.Alarm
                 if (name.Length == 0) { messages.Add(new KeyValuePair<string, string>("Error", "A row has no Name; skipped.")); continue; }
                 var existing = Group("AlarmClasses").OfType<AlarmClass>().FirstOrDefault(c => c.Name == name);
                 if (existing != null) { existing.Delete(); replaced++; } else made++;
-                var c2 = new AlarmClass();
-                foreach (var kv in row.Where(kv => kv.Value.Length > 0)) c2.Attributes[kv.Key] = StandinState.Infer(kv.Value);
-                Add("AlarmClasses", c2);
+                var alarmClass = new AlarmClass();
+                foreach (var kv in row.Where(kv => kv.Value.Length > 0)) alarmClass.Attributes[kv.Key] = StandinState.Infer(kv.Value);
+                Add("AlarmClasses", alarmClass);
             }
             messages.Insert(0, new KeyValuePair<string, string>("Info", made + " alarm classes added, " + replaced + " replaced."));
             return PlcAlarmExportImportResult.Of(messages);
