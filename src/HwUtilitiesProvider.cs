@@ -1,5 +1,4 @@
 using System;
-using Siemens.Engineering;
 
 namespace Tia.Core
 {
